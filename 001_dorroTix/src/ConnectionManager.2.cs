@@ -1,0 +1,459 @@
+#region using statements
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Xml.Linq;
+
+#endregion
+
+namespace dorroTix
+{
+
+    public partial class ConnectionManager : IDisposable
+    {
+
+        private void ProbeCheckPoint()
+        {
+            Socket socket;
+            gr = null;
+            socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+            IAsyncResult connectResult = socket.BeginConnect(gq, a =>
+            {
+                try
+                {
+                    socket.EndConnect(a);
+                    socket.Disconnect(false);
+                    gr = (System.Net.IPEndPoint)socket.RemoteEndPoint;
+                }
+                catch
+                {
+                }
+
+                try
+                {
+                    socket.Close();
+                    socket.Dispose();
+                    socket = null;
+                }
+                catch
+                {
+                }
+
+                Authenticate();
+
+            }, null);
+            connectResult.AsyncWaitHandle.WaitOne(7000);
+
+
+            if (connectResult.IsCompleted == false && socket != null)
+            {
+                Logger.WriteLogEntry(this, e.da(16401173));
+                fn(this, SessionFailReason.SERVER_UNREACHABLE);
+                if (gb != null)
+                {
+                    gb(this, false, SessionFailReason.SERVER_UNREACHABLE);
+                    gb = null;
+                }
+
+                try
+                {
+                    socket.Close();
+                    socket.Dispose();
+                    socket = null;
+                }
+                catch
+                {
+                }
+            }
+
+        }
+
+        private void Authenticate()
+        {
+            if (fz)
+            {
+                return;
+            }
+
+            if (gw)
+            {
+                return;
+            }
+
+
+            if (gp == ConnectionManagerStatus.CONNECTING)
+            {
+                return;
+            }
+
+
+            gx = 0;
+
+            if (gr == null)
+            {
+                ProbeCheckPoint();
+                return;
+            }
+
+
+            hp(ConnectionManagerStatus.CONNECTING);
+            Logger.WriteLogEntry(this, e.da(16406501) + gr.ToString());
+
+            gi.HostName = Dns.GetHostName();
+            gi.LocalEP = (IPEndPoint)gj.OperatingSocket.socket.LocalEndPoint;
+            gi.CanTCPAccept = NetworkHelper.getInterfaceCanTcpAccept(gi.LocalEP.Address);
+
+            gi.Socket = gj.OperatingSocket.socket;
+            gi.CheckPointEP = gr;
+            gi.State = 0;
+            gi.NatType = Stun.NAT_Type.Unknown;
+            var request = new CheckPointMessage();
+            request.Type = CheckPointMessage.CheckPointMessageType.AuthenticateRequest;
+            request.ProviderToken = hp();
+            request.ApplicationToken = hq();
+            request.Me = gi;
+            request.MeID = gi.UID;
+            request.TransactionUid = Guid.NewGuid();
+
+            hp(Helper.EmptyIfNull(agx()));
+            if (agx() != string.Empty)
+            {
+                var key = new byte[32];
+
+                var accessCode = agx().ToCharArray();
+
+                for (var i = 0; i < 32; i++)
+                {
+                    if (i < accessCode.Length)
+                    {
+                        key[i] = (byte)accessCode[i];
+                    } else
+                    {
+                        key[i] = 0xff;
+                    }
+                }
+
+                var aes = new Security.AES(Security.AES.KeySize.Bits256, key, Security.AES.Padding.None, Security.AES.Mode.CBC);
+                aes.CBCInitialVector = request.TransactionUid.ToByteArray();
+                var encryptedSeed = new byte[32];
+                aes.Crypt(Helper.Combine(hp().ToByteArray(), hq().ToByteArray()), encryptedSeed);
+
+
+                request.AccessSeed = string.Join("", encryptedSeed.Select(x => ((byte)x).ToString("X2")).ToArray());
+            } else
+            {
+                request.AccessSeed = string.Empty;
+            }
+
+            gc = request.TransactionUid;
+            if (gj.Send(request, gr, gx, null, -1, false) == false)
+            {
+                gc = Guid.Empty;
+                fn(this, SessionFailReason.CLIENT_ERROR);
+                if (gb != null)
+                {
+                    gb(this, false, SessionFailReason.CLIENT_ERROR);
+                }
+                gb = null;
+                Logger.WriteLogEntry(this, e.da(16406476));
+            }
+        }
+
+
+        public Guid Query(Guid PeerUID, PeerQueryCompleted Callback = null)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+
+            var q = new XElement(e.da(16406076));
+            q.SetAttributeValue(e.da(16406068), hq());
+
+            var handle = VNManager.IndexHandleFromGuid(PeerUID);
+            q.Value = e.da(16406047) + handle + e.da(16406113);
+
+            return SendQuery(q, Callback, 0, 0);
+        }
+
+        public Guid Query(string QueryText, PeerQueryCompleted Callback = null, int page = 0, int pageLimit = 64)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+
+            if (pageLimit <= 0)
+            {
+                pageLimit = 64;
+            }
+
+            if (pageLimit > 256)
+            {
+                pageLimit = 256;
+            }
+
+
+            var q = new XElement(e.da(16406076));
+            q.SetAttributeValue(e.da(16406068), hq());
+            q.Value = QueryText;
+
+            return SendQuery(q, Callback, page, pageLimit);
+        }
+
+        private Guid SendQuery(XElement query, PeerQueryCompleted callback, int page, int pageLimit)
+        {
+            query.SetAttributeValue(e.da(16406136), page);
+            query.SetAttributeValue(e.da(16406133), pageLimit);
+
+            var cPMsg = new CheckPointMessage();
+            cPMsg.Type = CheckPointMessage.CheckPointMessageType.QueryPeersRequest;
+            cPMsg.MeID = LocalPeer.UID;
+            cPMsg.Query = query;
+
+            var q = new av();
+            q.os(callback);
+            q.os(new List<Peer>());
+            q.os(cPMsg.TransactionUid);
+            q.os(DateTime.MinValue);
+            q.os(page);
+            q.ot(pageLimit);
+
+            this.gn.Add(q);
+            gj.Send(cPMsg, gr, gx, null, -1, false);
+
+            Helper.Delay(16500, () =>
+            {
+                if (!q.ru())
+                {
+                    return;
+                }
+
+                q.ov(true);
+                Logger.WriteLogEntry(this, e.da(16405981));
+            });
+
+
+            return q.os();
+        }
+
+        #region State Tracking
+
+        public Guid RegisterStateTracking(Guid PeerUID)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+            var s = new List<Guid>();
+            s.Add(PeerUID);
+            return RegisterStateTracking(s);
+        }
+
+        public Guid UnregisterStateTracking(Guid PeerUID)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+            var s = new List<Guid>();
+            s.Add(PeerUID);
+            return UnregisterStateTracking(s);
+        }
+
+        public Guid RegisterStateTracking(List<Guid> PeerUIDList)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+            if (PeerUIDList != null && PeerUIDList.Count != 0)
+            {
+                var s = new CheckPointMessage();
+                s.Type = CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack;
+                s.MeID = LocalPeer.UID;
+                s.PeerUIDS = PeerUIDList;
+                gj.Send(s, gr, gx, null, -1, false);
+                return s.TransactionUid;
+            }
+            return Guid.Empty;
+        }
+
+        public Guid UnregisterStateTracking(List<Guid> PeerUIDList)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+            if (PeerUIDList != null && PeerUIDList.Count != 0)
+            {
+
+                var s = new CheckPointMessage();
+                s.Type = CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack;
+                s.MeID = LocalPeer.UID;
+                s.PeerUIDS = PeerUIDList;
+                gj.Send(s, gr, gx, null, -1, false);
+                return s.TransactionUid;
+            }
+            return Guid.Empty;
+        }
+
+        #endregion
+
+
+        #region Public
+
+
+        #region Public Sending Instant Message
+
+        public Guid SendInstantMessage(Guid RemotePeerCheckpointUID, Guid RemotePeerUID, byte[] messageBytes, int InstantMessageType = 0, SendInstantMessageComplete Callback = null)
+        {
+            if (fz)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+            }
+
+            if (messageBytes.Length > 85196800)
+            {
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_INSTANT_MESSAGE_SIZE_EXCIDED);
+            }
+
+
+            int ChunkSize = 1300;
+
+            var total_messages = (ushort)Math.Ceiling((double)messageBytes.Length / (double)ChunkSize);
+
+            int executionCount = 0;
+
+
+            Guid cDeliveryGUID = Guid.NewGuid();
+
+            Helper.Delay(3, () =>
+            {
+                try
+                {
+                    AutoResetEvent ev;
+
+                    for (UInt16 i = 0; i < total_messages; i++)
+                    {
+
+                        ev = new AutoResetEvent(false);
+
+                        if (i + 1 == total_messages)
+                        {
+                            gj.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, g =>
+                            {
+
+                                if ((g.sn() - g.sq()) != g.so.Length && g.sz())
+                                {
+                                    try
+                                    {
+                                        g.si -= 1;
+                                    }
+                                    catch
+                                    {
+
+                                    }
+                                    ev.Set();
+                                    return;
+                                }
+
+                                Thread.Sleep(11);
+                                Interlocked.Increment(ref executionCount);
+                                ev.Set();
+
+
+                            }, InstantMessageType, cDeliveryGUID);
+                        } else
+                        {
+                            gj.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, (g) =>
+                            {
+
+                                if ((g.sn() - g.sq()) != g.so.Length && g.sz())
+                                {
+                                    try
+                                    {
+                                        g.si -= 1;
+                                    }
+                                    catch
+                                    {
+
+                                    }
+                                    ev.Set();
+                                    return;
+                                }
+
+                                Thread.Sleep(11);
+                                Interlocked.Increment(ref executionCount);
+                                ev.Set();
+
+
+                            }, InstantMessageType, cDeliveryGUID);
+                        }
+
+                    }
+                    while (executionCount < total_messages)
+                    {
+                        Thread.Sleep(39);
+                    }
+
+                    if (Callback != null)
+                    {
+                        Callback(this, true);
+                    }
+
+                }
+                catch
+                {
+                    if (Callback != null)
+                    {
+                        Callback(this, false);
+                    }
+
+
+                    Logger.WriteLogEntry(this, e.da(16406102));
+
+                }
+
+            });
+
+            return cDeliveryGUID;
+        }
+
+        public Guid SendInstantMessage(Guid RemotePeerCheckpointUID, Guid RemotePeerUID, string Message, int InstantMessageType = 0, SendInstantMessageComplete Callback = null)
+        {
+            return SendInstantMessage(RemotePeerCheckpointUID, RemotePeerUID, Message.ToCharArray().Select(x => (byte)x).ToArray(), InstantMessageType, Callback);
+        }
+
+        public Guid SendInstantMessage(Peer Peer, byte[] messageBytes, int InstantMessageType = 0, SendInstantMessageComplete Callback = null)
+        {
+            return SendInstantMessage(Peer.CheckPointUID, Peer.UID, messageBytes, InstantMessageType, Callback);
+        }
+
+        public Guid SendInstantMessage(Peer Peer, string Message, int InstantMessageType = 0, SendInstantMessageComplete Callback = null)
+        {
+            return SendInstantMessage(Peer.CheckPointUID, Peer.UID, Message.ToCharArray().Select(x => (byte)x).ToArray(), InstantMessageType, Callback);
+
+        }
+        #endregion
+
+        #endregion
+
+
+        #region Private Methods
+
+        private void StartKeepAliveTimer()
+        {
+            hs();
+            gk = new Timer(hp, this, Timeout.Infinite, Timeout.Infinite);
+            gk.Change(25000, 25000);
+        }
+
+        #endregion
+
+    }
+}

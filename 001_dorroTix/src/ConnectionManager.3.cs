@@ -1,0 +1,580 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using System.Collections.Generic;
+using System.Xml.XPath;
+using System.Net;
+using System.Net.Sockets;
+
+namespace dorroTix
+{
+	public partial class ConnectionManager : IDisposable
+	{
+		private void hp(CPMessageDispatcher dispatcher, CheckPointMessage message, IPEndPoint checkPointEP)
+		{
+			if (fz)
+			{
+				return;
+			}
+			try
+			{
+				if (Status != ConnectionManagerStatus.CONNECTED)
+				{
+					switch (message.Type)
+					{
+						case CheckPointMessage.CheckPointMessageType.AuthenticateResponse:
+							if (message.Outcome > 0)
+							{
+								if (gc.Equals(message.TransactionUid))
+								{
+									Peer oldPeer = gi;
+									gi = message.Me;
+									gi.HasNUPnP = gf || gg;
+									gi.LocalEP = dispatcher.OperatingSocket.socket.LocalEndPoint as IPEndPoint;
+									gi.CheckPointEP = checkPointEP;
+									gr = checkPointEP;
+									IndexServers = message.IndexServers;
+									StunServers = message.StunServers;
+									gx = message.Service;
+									IPEndPoint ipVnius = null;
+									if (IndexServers != null && IndexServers.Count() > 0)
+									{
+										int index = 0;
+										if (IndexServers.Count() > 1)
+										{
+											DateTime t = DateTime.Now;
+											index = new Random((int)(t.ToFileTimeUtc() & 0x3D0900)).Next(0, IndexServers.Count());
+										}
+										ipVnius = IndexServers.Keys.ElementAt(index);
+										if (gu == null)
+										{
+											gu = new VNManager(gi, ipVnius, IndexServers[ipVnius]);
+										}
+										else
+										{
+											gu.Open(gi, ipVnius, IndexServers[ipVnius]);
+										}
+									}
+									hp(ConnectionManagerStatus.CONNECTED);
+									Helper.Delay(10, hw);
+									bool verified = false;
+									if (oldPeer.PublicEP == null)
+									{
+										verified = true;
+									}
+									else
+									{
+										if (oldPeer.PublicEP.Address != LocalPeer.PublicEP.Address)
+										{
+											verified = true;
+										}
+									}
+									if (verified)
+									{
+										Helper.Delay(5, hx);
+									}
+									SessionOpenSuccess oss = fm;
+									Helper.Raise(oss, new object[] { this });
+									if (gb != null)
+									{
+										gb(this, true, SessionFailReason.NONE);
+										gb = null;
+									}
+									Logger.WriteLogEntry(this, "[C-715]: Handshake success. Session open with UID = " + gi.UID.ToString());
+									hr();
+								}
+							}
+							else
+							{
+								hp(ConnectionManagerStatus.DOWN);
+								SessionFailReason reason = SessionFailReason.AUTHENTFICATION_FAILURE;
+								if (message.Outcome == -5) // API version unsupported.
+								{
+									reason = SessionFailReason.API_VERSION_UNSUPPORTED;
+								}
+								SessionOpenFailure fail = fn;
+								Helper.Raise(fail, new object[] { this, reason });
+								if (gb != null)
+								{
+									gb(this, false, reason);
+									gb = null;
+								}
+								string additionalInfo = string.Empty;
+								if (message.Data != null && message.Data.Length > 0)
+								{
+									additionalInfo = Const.cref08 + new string(message.Data.Select(b => (char)b).ToArray());
+								}
+								Logger.WriteLogEntry(this, Const.cref13 + reason.ToString() + additionalInfo);
+							}
+							break;
+						case CheckPointMessage.CheckPointMessageType.RedirectCheckPoint:
+							Logger.WriteLogEntry(this, Const.cref06);
+							gr = message.RedirectCheckPoint;
+							aha();
+							break;
+						case CheckPointMessage.CheckPointMessageType.NotFound:
+							{
+								if (gy.TransactionUid.Equals(message.TransactionUid))
+								{
+									aha();
+								}
+							}
+							break;
+						default:
+							{
+								if (gp == ConnectionManagerStatus.DOWN)
+								{
+									if (gy.TransactionUid.Equals(message.TransactionUid))
+									{
+										aha();
+									}
+								}
+							}
+							break;
+					}
+				}
+				else if (Status == ConnectionManager.ConnectionManagerStatus.CONNECTED)
+				{
+					Logger.WriteLogEntry(this, Const.cref07 + message.Type.ToString() + Const.cref04 + message.TransactionUid.ToString() + Const.cref05 + message.ID.ToString());
+					switch (message.Type)
+					{
+						case CheckPointMessage.CheckPointMessageType.PeerConnectResponse: // response for peerA
+							{
+								if (message.MeID.Equals(LocalPeer.UID))
+								{
+									var cm = gm.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+									if (cm != null)
+									{
+										gm.Remove(cm);
+										List<PeerConnectionManager> availableConnectionManagers = gt.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).ToList();
+										if (availableConnectionManagers.Count == 0)
+										{
+											if (message.Outcome > 0)
+											{
+												Logger.WriteLogEntry(this, Const.cref09 + message.Peers[0].UID.ToString() + Const.cref12);
+												LocalPeer.HasNUPnP = gf || gg;
+												PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Connect, (PeerConnectCallback)cm.PeerConnectCallback);
+												cml.PeerStateChanged += cm.PeerStateChangedHandler;
+												cml.PeerStateChanged += hp;
+												gt.Add(cml);
+											}
+											else
+											{
+												PeerConnectFailureReason reason = PeerConnectFailureReason.UNKNOWN;
+												if (message.Outcome == -4)
+												{
+													reason = PeerConnectFailureReason.REFUSED_BY_PEER;
+												}
+												else if (message.Outcome == -2)
+												{
+													reason = PeerConnectFailureReason.PEER_NOT_FOUND;
+												}
+												else if (message.Outcome == -6)
+												{
+													reason = PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK;
+												}
+												PeerConnectFailure failure = fv;
+												Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, reason });
+												if (cm.PeerConnectCallback != null)
+												{
+													(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, message.TransactionUid, false, reason);
+												}
+												Logger.WriteLogEntry(this, Const.cref09 + cm.Message.Connect.ToString() +
+													Const.cref10 + reason.ToString());
+											}
+										}
+									}
+								}
+							}
+							break;
+						case CheckPointMessage.CheckPointMessageType.QueryPeersResponse:
+							{
+								var cm = (from itm in gn
+										  where itm.TransactionUid.Equals(message.TransactionUid)
+										  select itm).FirstOrDefault();
+								if (cm != null)
+								{
+									bool isStartDateTimeMinValue = cm.StartDateTime == DateTime.MinValue;
+									cm.StartDateTime = DateTime.Now;
+									bool lastRequestSubPart = false;
+									if (message.Outcome > 0)
+									{
+										cm.AvailableData.AddRange(message.Peers);
+										if (cm.PartDataCount > 0)
+										{
+											int tqp = (int)Math.Ceiling((double)message.Outcome / (double)cm.PartDataCount);
+											if (cm.PartDataCurrent == tqp - 1)
+											{
+												int ltirs = message.Outcome - ((message.Outcome / cm.PartDataCount) * cm.PartDataCount);
+												if (ltirs == 0)
+												{
+													ltirs = cm.PartDataCount;
+												}
+												lastRequestSubPart = ltirs == message.Peers.Count();
+											}
+										}
+									}
+									if (cm.AvailableData.Count() == message.Outcome || (cm.PartDataCount != 0 && (cm.AvailableData.Count() == cm.PartDataCount || lastRequestSubPart)))
+									{
+										gn.Remove(cm);
+										PeerQueryCompleted completed = fq;
+										Helper.Raise(completed, new object[] { cm.AvailableData, true, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, message.Outcome });
+										if (cm.PeerQueryCompleted != null)
+										{
+											cm.PeerQueryCompleted(cm.AvailableData, true, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount,
+												message.Outcome);
+										}
+										Logger.WriteLogEntry(this, Const.cref24);
+									}
+									else if (message.Outcome < 0)
+									{
+										gn.Remove(cm);
+										PeerQueryCompleted completed = fq;
+										Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+										if (cm.PeerQueryCompleted != null)
+										{
+											cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+										}
+										Logger.WriteLogEntry(this, Const.cref20);
+									}
+									else
+									{
+										if (isStartDateTimeMinValue)
+										{
+											Helper.stateArgCallbackFunctionWithArg queryTimeout = null;
+											queryTimeout = delegate (Object o)
+											{
+												if (gn.Contains(cm))
+												{
+													gn.Remove(cm);
+													PeerQueryCompleted completed = fq;
+													Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+													if (cm.PeerQueryCompleted != null)
+													{
+														cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+													}
+													Logger.WriteLogEntry(this, Const.cref18);
+												}
+											};
+											Helper.Delay(17500, queryTimeout, queryTimeout);
+										}
+									}
+								}
+							}
+							break;
+						#region PeerAcceptRequest
+						case CheckPointMessage.CheckPointMessageType.PeerAcceptRequest: // peerB
+							{
+								if (message.MeID.Equals(LocalPeer.UID)) // this is target peer
+								{
+									Logger.WriteLogEntry(this, Const.cref25 + message.Peers[0].UID.ToString());
+									int result = 0;
+									if (AcceptPeerConnectionReslover(message.Peers[0], message.ConnectionType.Value))
+									{
+										Logger.WriteLogEntry(this, Const.cref21);
+										result = 1;
+										if (gt.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).Count() == 0)
+										{
+											LocalPeer.HasNUPnP = gf || gg;
+											PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Accept, PeerAccepted);
+											cml.PeerStateChanged += hp;
+											gt.Add(cml);
+										}
+									}
+									else
+									{
+										Logger.WriteLogEntry(this, Const.cref26);
+									}
+									CheckPointMessage response = new CheckPointMessage();
+									response.TransactionUid = message.TransactionUid;
+									response.Type = CheckPointMessage.CheckPointMessageType.PeerAcceptResponse;
+									response.Outcome = result;
+									response.HandshakeCard = message.HandshakeCard;
+									response.HandshakeEP = message.HandshakeEP;
+									response.ConnectionType = message.ConnectionType;
+									response.Peers = new List<Peer>();
+									response.Peers.Add(message.Peers[0]);
+									response.MeID = LocalPeer.UID;
+									response.Me = LocalPeer;
+									gj.Send(response, gr, gx, null, -1, false);
+									Logger.WriteLogEntry(this, Const.cref27);
+								}
+							}
+							break;
+						#endregion
+						case CheckPointMessage.CheckPointMessageType.PeerStateChanged:
+							try
+							{
+								PeerStateChanged @event = fr;
+								Helper.Raise(@event, new object[] { message.Peers[0], message.Peers[0].State });
+								Logger.WriteLogEntry(this, Const.cref05);
+							}
+							catch { }
+							break;
+						case CheckPointMessage.CheckPointMessageType.NotFound:
+							Logger.WriteLogEntry(this, Const.cref16 + message.TransactionUid.ToString());
+							var cm1 = gm.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+							if (cm1 != null)
+							{
+								gm.Remove(cm1);
+								if (cm1.Message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
+								{
+									PeerConnectFailure failure = fv;
+									Helper.Raise(failure, new object[] { cm1.Message.ConnectCheckPoint, cm1.Message.Connect, message.TransactionUid, PeerConnectFailureReason.PEER_NOT_FOUND });
+									if (cm1.PeerConnectCallback != null)
+									{
+										(cm1.PeerConnectCallback as PeerConnectCallback)(null, cm1.Message.ConnectCheckPoint, cm1.Message.Connect, message.TransactionUid, false, PeerConnectFailureReason.PEER_NOT_FOUND);
+									}
+								}
+							}
+							else
+							{
+								if (gy != null && gy.TransactionUid.Equals(message.TransactionUid) && gp == ConnectionManagerStatus.CONNECTED)
+								{
+									SessionDrop sessionClosed = fo;
+									Helper.Raise(sessionClosed, new object[] { this });
+									hp(ConnectionManagerStatus.DOWN);
+									aha();
+								}
+							}
+							break;
+						case CheckPointMessage.CheckPointMessageType.CheckPointDown:
+							if (message.RedirectCheckPoint != null)
+							{
+								if (gp == ConnectionManagerStatus.CONNECTED)
+								{
+									SessionDrop sessionClosed = fo;
+									Helper.Raise(sessionClosed, new object[] { this });
+									hp(ConnectionManagerStatus.DOWN);
+									gr = message.RedirectCheckPoint;
+									Logger.WriteLogEntry(this, Const.cref28 + gr.ToString());
+									aha();
+								}
+							}
+							else
+							{
+								if (gp == ConnectionManagerStatus.CONNECTED)
+								{
+									SessionDrop sessionClosed = fo;
+									Helper.Raise(sessionClosed, new object[] { this });
+									hp(ConnectionManagerStatus.DOWN);
+									if (!MaintainSession)
+									{
+										hu();
+									}
+									Logger.WriteLogEntry(this, Const.cref14);
+								}
+							}
+							break;
+						case CheckPointMessage.CheckPointMessageType.InstantMessage:
+							byte[] part = BitConverter.GetBytes(message.Outcome);
+							UInt16 currentPart = BitConverter.ToUInt16(part, 0);
+							UInt16 totalParts = BitConverter.ToUInt16(part, 2);
+							if (totalParts == 1)
+							{
+								ReceiveInstantMessage reiv = fs;
+								Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, message.Data });
+							}
+							else
+							{
+								if (currentPart == 0 || currentPart > totalParts)
+								{
+									Logger.WriteLogEntry(this, Const.cref19 + message.TransactionUid.ToString());
+									break;
+								}
+								InstantMessageDescription id = null;
+								bool isNewItem = false;
+								lock (go)
+								{
+									id = go.FirstOrDefault(item => item.TransactionUid.Equals(message.TransactionUid));
+									if (id == null)
+									{
+										id = new InstantMessageDescription() { LastAccess = DateTime.Now, TransactionUid = message.TransactionUid, Parts = (int)totalParts, Sum = 0, Data = new byte[(int)totalParts][] };
+										go.Add(id);
+										isNewItem = true;
+									}
+								}
+								if (currentPart > id.Data.Length)
+								{
+									Logger.WriteLogEntry(this, Const.cref19 + message.TransactionUid.ToString());
+									break;
+								}
+								bool isNewPart = id.Data[currentPart - 1] == null;
+								id.Data[currentPart - 1] = message.Data;
+								if (isNewPart)
+								{
+									id.Sum++;
+								}
+								id.LastAccess = DateTime.Now;
+								if (id.Parts == id.Sum)
+								{
+									go.Remove(id);
+									ReceiveInstantMessage reiv = fs;
+									Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, Helper.Combine(id.Data) });
+								}
+								if (isNewItem)
+								{
+									Helper.stateArgCallbackFunctionWithArg messageTimeout = null;
+									messageTimeout = delegate (Object o)
+									{
+										if (go.Contains(id))
+										{
+											go.Remove(id);
+											Logger.WriteLogEntry(this, Const.cref30);
+										}
+									};
+									Helper.Delay(CheckPointTimeout + 1000, messageTimeout, messageTimeout);
+								}
+							}
+							break;
+					}
+				}
+			}
+			catch (Exception err)
+			{
+				Logger.WriteLogEntry(this, Const.cref19 + err.Message);
+			}
+		}
+		private void hp(CPMessageDispatcher dispatcher, CheckPointMessage message)
+		{
+			if (fz)
+			{
+				return;
+			}
+			try
+			{
+				if (Status == ConnectionManagerStatus.CONNECTING && gc.Equals(message.TransactionUid))
+				{
+					if (message.Type == CheckPointMessage.CheckPointMessageType.AuthenticateRequest)
+					{
+						if (gp == ConnectionManagerStatus.CONNECTING)
+						{
+							hp(ConnectionManagerStatus.DOWN);
+							SessionOpenFailure ssf = fn;
+							Helper.Raise(ssf, new object[] { this, SessionFailReason.TIMEOUT_EXPIRED });
+							Logger.WriteLogEntry(this, Const.cref22 + SessionFailReason.TIMEOUT_EXPIRED.ToString());
+							if (gb != null)
+							{
+								gb(this, false, SessionFailReason.TIMEOUT_EXPIRED);
+								gb = null;
+							}
+							if (gy == null && MaintainSession)
+							{
+								hr();
+							}
+						}
+					}
+				}
+				else
+				{
+					if (message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
+					{
+						var cm = (from itm in gm
+								  where itm.TransactionUid.Equals(message.TransactionUid)
+								  select itm).FirstOrDefault();
+						if (cm != null)
+						{
+							gm.Remove(cm);
+							PeerConnectFailure failure = fv;
+							Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, PeerConnectFailureReason.TIMEOUT_EXPIRED });
+							if (cm.PeerConnectCallback != null)
+							{
+								(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, false, PeerConnectFailureReason.TIMEOUT_EXPIRED);
+							}
+							Logger.WriteLogEntry(this, Const.cref11 + cm.Message.TransactionUid.ToString() + Const.cref17);
+						}
+					}
+					else
+					{
+						if (message.Type == CheckPointMessage.CheckPointMessageType.QueryPeersRequest)
+						{
+							var cm = (from itm in gn
+									  where itm.TransactionUid.Equals(message.TransactionUid)
+									  select itm).FirstOrDefault();
+							if (cm != null)
+							{
+								if (cm.AvailableData.Count() == 0)
+								{
+									gn.Remove(cm);
+									PeerQueryCompleted completed = fq;
+									Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+									if (cm.PeerQueryCompleted != null)
+									{
+										cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+									}
+									Logger.WriteLogEntry(this, Const.cref23);
+								}
+							}
+						}
+						else
+						{
+							if (message.Type == CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack)
+							{
+								Logger.WriteLogEntry(this, Const.cref29);
+								fw(message.TransactionUid);
+							}
+							else
+							{
+								if (message.Type == CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack)
+								{
+									Logger.WriteLogEntry(this, Const.cref31);
+									fw(message.TransactionUid);
+								}
+								else
+								{
+									if (message.Type == CheckPointMessage.CheckPointMessageType.PeerStateChanged)
+									{
+										Logger.WriteLogEntry(this, Const.cref32);
+										fw(message.TransactionUid);
+									}
+								}
+							}
+						}
+					}
+				}
+			}
+			catch (Exception err)
+			{
+				Logger.WriteLogEntry(this, Const.cref15 + err.Message);
+			}
+		}
+		private void hp(CPMessageDispatcher dispatcher)
+		{
+			agz();
+		}
+		private void hs()
+		{
+			if (gk != null)
+			{
+				try
+				{
+					gk.Change(-1, -1);
+					gk.Dispose();
+					gk = null;
+				}
+				catch
+				{
+					gk = null;
+				}
+			}
+			gy = null; // Clear last message!
+		}
+		public void Close()
+		{
+			if (fz)
+			{
+				throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
+			}
+			gw = true; // Disable restart.
+			if (Status == ConnectionManagerStatus.CONNECTED)
+			{
+				ht();
+			}
+			else
+			{
+				hu();
+			}
+			Logger.WriteLogEntry(this, Const.cref03);
+		}
+	}
+}

@@ -1,0 +1,12 @@
+using Branevan.Localization;
+
+namespace Branevan.Dialogs
+{
+    class NextButton : OkButton
+    {
+        public NextButton()
+        {
+            _buttonText.Content = (string)FindResource(LocalMessages.Next);
+        }
+    }
+}
