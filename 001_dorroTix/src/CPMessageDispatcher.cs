@@ -123,11 +123,13 @@ namespace dorroTix
             //if this is an acknowledgement
             if (msg.Type == CheckPointMessage.CheckPointMessageType.ACK)
             {
-                if (SendingMessages.ContainsKey(msg.Acknowledgment))
+                sending_structure SendingMessage = null;
+                lock (SendingMessages)
+                    if (SendingMessages.TryGetValue(msg.Acknowledgment, out SendingMessage))
+                        SendingMessages.Remove(msg.Acknowledgment);
+                if (SendingMessage != null)
                 {
                     Logger.WriteLogEntry(this, "ACK received for: " + msg.Acknowledgment.ToString()+". Removing.");
-                    var SendingMessage = SendingMessages[msg.Acknowledgment];
-                    SendingMessages.Remove(msg.Acknowledgment);
 
                     if (onSendMessageSuccess != null)
                         onSendMessageSuccess(SendingMessage.Message);
@@ -331,6 +333,8 @@ namespace dorroTix
 
 
             Message.Service = ServiceIdentificator;
+            lastEndPoint = ToEndPoint;
+            lastService = ServiceIdentificator;
             if (!DoNotCountAsSendOpertion)
                 lastSend = DateTime.Now;
 
@@ -403,7 +407,8 @@ namespace dorroTix
                     tran.Callback = Callback;
                     tran.Data = data;
                     Logger.WriteLogEntry(this, "Message (" + Message.Type + ", " + Message.TransactionUid.ToString() + ") saved for ACK. ID: " + Message.ID.ToString());
-                    SendingMessages.Add(Message.ID, tran);
+                    lock (SendingMessages)
+                        SendingMessages.Add(Message.ID, tran);
 
                     if (messageTimer == null)
                         messageTimer = new Timer(new TimerCallback(TimerCallback), null, 0, CheckPeriod);

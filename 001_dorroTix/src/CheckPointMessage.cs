@@ -451,7 +451,7 @@ namespace dorroTix
             catch (Exception e)
             {
                 Logger.WriteLogEntry("CheckPointMessage - Parse", "Coulnd't convert Typ one to constant: " + e.Message);
-                return 0;
+                return -1;
             }
             return len + 3;          //gebe die TLV-Gesamtlänge zurück
         }

@@ -19,15 +19,28 @@ namespace dorroTix
         private void ProbeCheckPoint()
         {
             Socket socket;
-            gr = null;
+            bool timedOut = false;
+            alternateEndPoint = null;
+
+            void unreachable()
+            {
+                Logger.WriteLogEntry(this, e.da(16401173));
+                onSessionOpenFailure(this, SessionFailReason.SERVER_UNREACHABLE);
+                if (sessionOpenCallback != null)
+                {
+                    sessionOpenCallback(this, false, SessionFailReason.SERVER_UNREACHABLE);
+                    sessionOpenCallback = null;
+                }
+            }
+
             socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
-            IAsyncResult connectResult = socket.BeginConnect(gq, a =>
+            IAsyncResult connectResult = socket.BeginConnect(supernodeEndPoint, a =>
             {
                 try
                 {
                     socket.EndConnect(a);
+                    alternateEndPoint = (System.Net.IPEndPoint)socket.RemoteEndPoint;
                     socket.Disconnect(false);
-                    gr = (System.Net.IPEndPoint)socket.RemoteEndPoint;
                 }
                 catch
                 {
@@ -43,7 +56,14 @@ namespace dorroTix
                 {
                 }
 
-                Authenticate();
+                if (alternateEndPoint != null)
+                {
+                    Authenticate();
+                }
+                else if (!timedOut)
+                {
+                    unreachable();
+                }
 
             }, null);
             connectResult.AsyncWaitHandle.WaitOne(7000);
@@ -51,13 +71,8 @@ namespace dorroTix
 
             if (connectResult.IsCompleted == false && socket != null)
             {
-                Logger.WriteLogEntry(this, e.da(16401173));
-                fn(this, SessionFailReason.SERVER_UNREACHABLE);
-                if (gb != null)
-                {
-                    gb(this, false, SessionFailReason.SERVER_UNREACHABLE);
-                    gb = null;
-                }
+                timedOut = true;
+                unreachable();
 
                 try
                 {
@@ -74,57 +89,57 @@ namespace dorroTix
 
         private void Authenticate()
         {
-            if (fz)
+            if (disposed)
             {
                 return;
             }
 
-            if (gw)
-            {
-                return;
-            }
-
-
-            if (gp == ConnectionManagerStatus.CONNECTING)
+            if (closing)
             {
                 return;
             }
 
 
-            gx = 0;
+            if (status == ConnectionManagerStatus.CONNECTING)
+            {
+                return;
+            }
 
-            if (gr == null)
+
+            service = 0;
+
+            if (alternateEndPoint == null)
             {
                 ProbeCheckPoint();
                 return;
             }
 
 
-            hp(ConnectionManagerStatus.CONNECTING);
-            Logger.WriteLogEntry(this, e.da(16406501) + gr.ToString());
+            setStatus(ConnectionManagerStatus.CONNECTING);
+            Logger.WriteLogEntry(this, e.da(16406501) + alternateEndPoint.ToString());
 
-            gi.HostName = Dns.GetHostName();
-            gi.LocalEP = (IPEndPoint)gj.OperatingSocket.socket.LocalEndPoint;
-            gi.CanTCPAccept = NetworkHelper.getInterfaceCanTcpAccept(gi.LocalEP.Address);
+            localPeer.HostName = Dns.GetHostName();
+            localPeer.LocalEP = (IPEndPoint)dispatcher.OperatingSocket.socket.LocalEndPoint;
+            localPeer.CanTCPAccept = NetworkHelper.getInterfaceCanTcpAccept(localPeer.LocalEP.Address);
 
-            gi.Socket = gj.OperatingSocket.socket;
-            gi.CheckPointEP = gr;
-            gi.State = 0;
-            gi.NatType = Stun.NAT_Type.Unknown;
+            localPeer.Socket = dispatcher.OperatingSocket.socket;
+            localPeer.CheckPointEP = alternateEndPoint;
+            localPeer.State = 0;
+            localPeer.NatType = Stun.NAT_Type.Unknown;
             var request = new CheckPointMessage();
             request.Type = CheckPointMessage.CheckPointMessageType.AuthenticateRequest;
-            request.ProviderToken = hp();
-            request.ApplicationToken = hq();
-            request.Me = gi;
-            request.MeID = gi.UID;
+            request.ProviderToken = getProviderUID();
+            request.ApplicationToken = getApplicationUID();
+            request.Me = localPeer;
+            request.MeID = localPeer.UID;
             request.TransactionUid = Guid.NewGuid();
 
-            hp(Helper.EmptyIfNull(agx()));
-            if (agx() != string.Empty)
+            setAccessKey(Helper.EmptyIfNull(getAccessKey()));
+            if (getAccessKey() != string.Empty)
             {
                 var key = new byte[32];
 
-                var accessCode = agx().ToCharArray();
+                var accessCode = getAccessKey().ToCharArray();
 
                 for (var i = 0; i < 32; i++)
                 {
@@ -140,7 +155,7 @@ namespace dorroTix
                 var aes = new Security.AES(Security.AES.KeySize.Bits256, key, Security.AES.Padding.None, Security.AES.Mode.CBC);
                 aes.CBCInitialVector = request.TransactionUid.ToByteArray();
                 var encryptedSeed = new byte[32];
-                aes.Crypt(Helper.Combine(hp().ToByteArray(), hq().ToByteArray()), encryptedSeed);
+                aes.Crypt(Helper.CombineByteArrays(getProviderUID().ToByteArray(), getApplicationUID().ToByteArray()), encryptedSeed);
 
 
                 request.AccessSeed = string.Join("", encryptedSeed.Select(x => ((byte)x).ToString("X2")).ToArray());
@@ -149,16 +164,16 @@ namespace dorroTix
                 request.AccessSeed = string.Empty;
             }
 
-            gc = request.TransactionUid;
-            if (gj.Send(request, gr, gx, null, -1, false) == false)
+            authenticationTransactionUid = request.TransactionUid;
+            if (dispatcher.Send(request, alternateEndPoint, service, null, -1, false) == false)
             {
-                gc = Guid.Empty;
-                fn(this, SessionFailReason.CLIENT_ERROR);
-                if (gb != null)
+                authenticationTransactionUid = Guid.Empty;
+                onSessionOpenFailure(this, SessionFailReason.CLIENT_ERROR);
+                if (sessionOpenCallback != null)
                 {
-                    gb(this, false, SessionFailReason.CLIENT_ERROR);
+                    sessionOpenCallback(this, false, SessionFailReason.CLIENT_ERROR);
                 }
-                gb = null;
+                sessionOpenCallback = null;
                 Logger.WriteLogEntry(this, e.da(16406476));
             }
         }
@@ -166,13 +181,13 @@ namespace dorroTix
 
         public Guid Query(Guid PeerUID, PeerQueryCompleted Callback = null)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
 
             var q = new XElement(e.da(16406076));
-            q.SetAttributeValue(e.da(16406068), hq());
+            q.SetAttributeValue(e.da(16406068), getApplicationUID());
 
             var handle = VNManager.IndexHandleFromGuid(PeerUID);
             q.Value = e.da(16406047) + handle + e.da(16406113);
@@ -182,7 +197,7 @@ namespace dorroTix
 
         public Guid Query(string QueryText, PeerQueryCompleted Callback = null, int page = 0, int pageLimit = 64)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -199,7 +214,7 @@ namespace dorroTix
 
 
             var q = new XElement(e.da(16406076));
-            q.SetAttributeValue(e.da(16406068), hq());
+            q.SetAttributeValue(e.da(16406068), getApplicationUID());
             q.Value = QueryText;
 
             return SendQuery(q, Callback, page, pageLimit);
@@ -215,37 +230,37 @@ namespace dorroTix
             cPMsg.MeID = LocalPeer.UID;
             cPMsg.Query = query;
 
-            var q = new av();
-            q.os(callback);
-            q.os(new List<Peer>());
-            q.os(cPMsg.TransactionUid);
-            q.os(DateTime.MinValue);
-            q.os(page);
-            q.ot(pageLimit);
+            var q = new PendingRequest();
+            q.PeerQueryCompleted = callback;
+            q.AvailableData = new List<Peer>();
+            q.TransactionUid = cPMsg.TransactionUid;
+            q.StartDateTime = DateTime.MinValue;
+            q.PartDataCurrent = page;
+            q.PartDataCount = pageLimit;
 
-            this.gn.Add(q);
-            gj.Send(cPMsg, gr, gx, null, -1, false);
+            this.pendingRequests.Add(q);
+            dispatcher.Send(cPMsg, alternateEndPoint, service, null, -1, false);
 
             Helper.Delay(16500, () =>
             {
-                if (!q.ru())
+                if (q.StartDateTime != DateTime.MinValue)
                 {
                     return;
                 }
 
-                q.ov(true);
+                q.Expired = true;
                 Logger.WriteLogEntry(this, e.da(16405981));
             });
 
 
-            return q.os();
+            return q.TransactionUid;
         }
 
         #region State Tracking
 
         public Guid RegisterStateTracking(Guid PeerUID)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -256,7 +271,7 @@ namespace dorroTix
 
         public Guid UnregisterStateTracking(Guid PeerUID)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -267,7 +282,7 @@ namespace dorroTix
 
         public Guid RegisterStateTracking(List<Guid> PeerUIDList)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -277,7 +292,7 @@ namespace dorroTix
                 s.Type = CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack;
                 s.MeID = LocalPeer.UID;
                 s.PeerUIDS = PeerUIDList;
-                gj.Send(s, gr, gx, null, -1, false);
+                dispatcher.Send(s, alternateEndPoint, service, null, -1, false);
                 return s.TransactionUid;
             }
             return Guid.Empty;
@@ -285,7 +300,7 @@ namespace dorroTix
 
         public Guid UnregisterStateTracking(List<Guid> PeerUIDList)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -296,7 +311,7 @@ namespace dorroTix
                 s.Type = CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack;
                 s.MeID = LocalPeer.UID;
                 s.PeerUIDS = PeerUIDList;
-                gj.Send(s, gr, gx, null, -1, false);
+                dispatcher.Send(s, alternateEndPoint, service, null, -1, false);
                 return s.TransactionUid;
             }
             return Guid.Empty;
@@ -312,7 +327,7 @@ namespace dorroTix
 
         public Guid SendInstantMessage(Guid RemotePeerCheckpointUID, Guid RemotePeerUID, byte[] messageBytes, int InstantMessageType = 0, SendInstantMessageComplete Callback = null)
         {
-            if (fz)
+            if (disposed)
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
@@ -325,7 +340,7 @@ namespace dorroTix
 
             int ChunkSize = 1300;
 
-            var total_messages = (ushort)Math.Ceiling((double)messageBytes.Length / (double)ChunkSize);
+            var total_messages = (ushort)Math.Max(1, Math.Ceiling((double)messageBytes.Length / (double)ChunkSize));
 
             int executionCount = 0;
 
@@ -345,14 +360,14 @@ namespace dorroTix
 
                         if (i + 1 == total_messages)
                         {
-                            gj.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, g =>
+                            dispatcher.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, g =>
                             {
 
-                                if ((g.sn() - g.sq()) != g.so.Length && g.sz())
+                                if ((g.End() - g.Start()) != g.Data.Length && g.Failed())
                                 {
                                     try
                                     {
-                                        g.si -= 1;
+                                        g.Retries -= 1;
                                     }
                                     catch
                                     {
@@ -370,14 +385,14 @@ namespace dorroTix
                             }, InstantMessageType, cDeliveryGUID);
                         } else
                         {
-                            gj.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, (g) =>
+                            dispatcher.WriteInstantMessageToSocket(RemotePeerCheckpointUID, RemotePeerUID, messageBytes, ChunkSize, total_messages, i, (g) =>
                             {
 
-                                if ((g.sn() - g.sq()) != g.so.Length && g.sz())
+                                if ((g.End() - g.Start()) != g.Data.Length && g.Failed())
                                 {
                                     try
                                     {
-                                        g.si -= 1;
+                                        g.Retries -= 1;
                                     }
                                     catch
                                     {
@@ -403,7 +418,7 @@ namespace dorroTix
 
                     if (Callback != null)
                     {
-                        Callback(this, true);
+                        Callback(cDeliveryGUID, true);
                     }
 
                 }
@@ -411,7 +426,7 @@ namespace dorroTix
                 {
                     if (Callback != null)
                     {
-                        Callback(this, false);
+                        Callback(cDeliveryGUID, false);
                     }
 
 
@@ -448,9 +463,9 @@ namespace dorroTix
 
         private void StartKeepAliveTimer()
         {
-            hs();
-            gk = new Timer(hp, this, Timeout.Infinite, Timeout.Infinite);
-            gk.Change(25000, 25000);
+            StopKeepAliveTimer();
+            networkCheckTimer = new Timer(networkCheckTimer_Callback, this, Timeout.Infinite, Timeout.Infinite);
+            networkCheckTimer.Change(25000, 25000);
         }
 
         #endregion

@@ -10,9 +10,9 @@ namespace dorroTix
 {
 	public partial class ConnectionManager : IDisposable
 	{
-		private void hp(CPMessageDispatcher dispatcher, CheckPointMessage message, IPEndPoint checkPointEP)
+		private void dispatcher_onReceiveMessage(CPMessageDispatcher dispatcher, CheckPointMessage message, IPEndPoint checkPointEP)
 		{
-			if (fz)
+			if (disposed)
 			{
 				return;
 			}
@@ -25,17 +25,17 @@ namespace dorroTix
 						case CheckPointMessage.CheckPointMessageType.AuthenticateResponse:
 							if (message.Outcome > 0)
 							{
-								if (gc.Equals(message.TransactionUid))
+								if (authenticationTransactionUid.Equals(message.TransactionUid))
 								{
-									Peer oldPeer = gi;
-									gi = message.Me;
-									gi.HasNUPnP = gf || gg;
-									gi.LocalEP = dispatcher.OperatingSocket.socket.LocalEndPoint as IPEndPoint;
-									gi.CheckPointEP = checkPointEP;
-									gr = checkPointEP;
+									Peer oldPeer = localPeer;
+									localPeer = message.Me;
+									localPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
+									localPeer.LocalEP = dispatcher.OperatingSocket.socket.LocalEndPoint as IPEndPoint;
+									localPeer.CheckPointEP = checkPointEP;
+									alternateEndPoint = checkPointEP;
 									IndexServers = message.IndexServers;
 									StunServers = message.StunServers;
-									gx = message.Service;
+									service = message.Service;
 									IPEndPoint ipVnius = null;
 									if (IndexServers != null && IndexServers.Count() > 0)
 									{
@@ -46,17 +46,17 @@ namespace dorroTix
 											index = new Random((int)(t.ToFileTimeUtc() & 0x3D0900)).Next(0, IndexServers.Count());
 										}
 										ipVnius = IndexServers.Keys.ElementAt(index);
-										if (gu == null)
+										if (vnManager == null)
 										{
-											gu = new VNManager(gi, ipVnius, IndexServers[ipVnius]);
+											vnManager = new VNManager(localPeer, ipVnius, IndexServers[ipVnius]);
 										}
 										else
 										{
-											gu.Open(gi, ipVnius, IndexServers[ipVnius]);
+											vnManager.Open(localPeer, ipVnius, IndexServers[ipVnius]);
 										}
 									}
-									hp(ConnectionManagerStatus.CONNECTED);
-									Helper.Delay(10, hw);
+									setStatus(ConnectionManagerStatus.CONNECTED);
+									Helper.Delay(10, setupGateway);
 									bool verified = false;
 									if (oldPeer.PublicEP == null)
 									{
@@ -71,33 +71,33 @@ namespace dorroTix
 									}
 									if (verified)
 									{
-										Helper.Delay(5, hx);
+										Helper.Delay(5, broadcastLocalPeer);
 									}
-									SessionOpenSuccess oss = fm;
+									SessionOpenSuccess oss = onSessionOpenSuccess;
 									Helper.Raise(oss, new object[] { this });
-									if (gb != null)
+									if (sessionOpenCallback != null)
 									{
-										gb(this, true, SessionFailReason.NONE);
-										gb = null;
+										sessionOpenCallback(this, true, SessionFailReason.NONE);
+										sessionOpenCallback = null;
 									}
-									Logger.WriteLogEntry(this, "[C-715]: Handshake success. Session open with UID = " + gi.UID.ToString());
-									hr();
+									Logger.WriteLogEntry(this, "[C-715]: Handshake success. Session open with UID = " + localPeer.UID.ToString());
+									StartKeepAliveTimer();
 								}
 							}
 							else
 							{
-								hp(ConnectionManagerStatus.DOWN);
+								setStatus(ConnectionManagerStatus.DOWN);
 								SessionFailReason reason = SessionFailReason.AUTHENTFICATION_FAILURE;
 								if (message.Outcome == -5) // API version unsupported.
 								{
 									reason = SessionFailReason.API_VERSION_UNSUPPORTED;
 								}
-								SessionOpenFailure fail = fn;
+								SessionOpenFailure fail = onSessionOpenFailure;
 								Helper.Raise(fail, new object[] { this, reason });
-								if (gb != null)
+								if (sessionOpenCallback != null)
 								{
-									gb(this, false, reason);
-									gb = null;
+									sessionOpenCallback(this, false, reason);
+									sessionOpenCallback = null;
 								}
 								string additionalInfo = string.Empty;
 								if (message.Data != null && message.Data.Length > 0)
@@ -109,31 +109,31 @@ namespace dorroTix
 							break;
 						case CheckPointMessage.CheckPointMessageType.RedirectCheckPoint:
 							Logger.WriteLogEntry(this, Const.cref06);
-							gr = message.RedirectCheckPoint;
-							aha();
+							alternateEndPoint = message.RedirectCheckPoint;
+							startSessionOpen();
 							break;
 						case CheckPointMessage.CheckPointMessageType.NotFound:
 							{
-								if (gy.TransactionUid.Equals(message.TransactionUid))
+								if (lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
 								{
-									aha();
+									startSessionOpen();
 								}
 							}
 							break;
 						default:
 							{
-								if (gp == ConnectionManagerStatus.DOWN)
+								if (status == ConnectionManagerStatus.DOWN)
 								{
-									if (gy.TransactionUid.Equals(message.TransactionUid))
+									if (lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
 									{
-										aha();
+										startSessionOpen();
 									}
 								}
 							}
 							break;
 					}
 				}
-				else if (Status == ConnectionManager.ConnectionManagerStatus.CONNECTED)
+				else if (Status == ConnectionManagerStatus.CONNECTED)
 				{
 					Logger.WriteLogEntry(this, Const.cref07 + message.Type.ToString() + Const.cref04 + message.TransactionUid.ToString() + Const.cref05 + message.ID.ToString());
 					switch (message.Type)
@@ -142,21 +142,21 @@ namespace dorroTix
 							{
 								if (message.MeID.Equals(LocalPeer.UID))
 								{
-									var cm = gm.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+									var cm = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
 									if (cm != null)
 									{
-										gm.Remove(cm);
-										List<PeerConnectionManager> availableConnectionManagers = gt.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).ToList();
+										pendingConnections.Remove(cm);
+										List<PeerConnectionManager> availableConnectionManagers = activeConnections.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).ToList();
 										if (availableConnectionManagers.Count == 0)
 										{
 											if (message.Outcome > 0)
 											{
 												Logger.WriteLogEntry(this, Const.cref09 + message.Peers[0].UID.ToString() + Const.cref12);
-												LocalPeer.HasNUPnP = gf || gg;
+												LocalPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
 												PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Connect, (PeerConnectCallback)cm.PeerConnectCallback);
 												cml.PeerStateChanged += cm.PeerStateChangedHandler;
-												cml.PeerStateChanged += hp;
-												gt.Add(cml);
+												cml.PeerStateChanged += peerConnectionManager_PeerStateChanged;
+												activeConnections.Add(cml);
 											}
 											else
 											{
@@ -173,7 +173,7 @@ namespace dorroTix
 												{
 													reason = PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK;
 												}
-												PeerConnectFailure failure = fv;
+												PeerConnectFailure failure = onPeerConnectFailure;
 												Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, reason });
 												if (cm.PeerConnectCallback != null)
 												{
@@ -189,7 +189,7 @@ namespace dorroTix
 							break;
 						case CheckPointMessage.CheckPointMessageType.QueryPeersResponse:
 							{
-								var cm = (from itm in gn
+								var cm = (from itm in pendingRequests
 										  where itm.TransactionUid.Equals(message.TransactionUid)
 										  select itm).FirstOrDefault();
 								if (cm != null)
@@ -216,24 +216,24 @@ namespace dorroTix
 									}
 									if (cm.AvailableData.Count() == message.Outcome || (cm.PartDataCount != 0 && (cm.AvailableData.Count() == cm.PartDataCount || lastRequestSubPart)))
 									{
-										gn.Remove(cm);
-										PeerQueryCompleted completed = fq;
-										Helper.Raise(completed, new object[] { cm.AvailableData, true, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, message.Outcome });
+										pendingRequests.Remove(cm);
+										PeerQueryCompleted completed = onPeerQueryResponse;
+										Helper.Raise(completed, new object[] { cm.AvailableData, true, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, message.Outcome });
 										if (cm.PeerQueryCompleted != null)
 										{
-											cm.PeerQueryCompleted(cm.AvailableData, true, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount,
+											cm.PeerQueryCompleted(cm.AvailableData, true, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount,
 												message.Outcome);
 										}
 										Logger.WriteLogEntry(this, Const.cref24);
 									}
 									else if (message.Outcome < 0)
 									{
-										gn.Remove(cm);
-										PeerQueryCompleted completed = fq;
-										Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+										pendingRequests.Remove(cm);
+										PeerQueryCompleted completed = onPeerQueryResponse;
+										Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
 										if (cm.PeerQueryCompleted != null)
 										{
-											cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+											cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 										}
 										Logger.WriteLogEntry(this, Const.cref20);
 									}
@@ -244,14 +244,14 @@ namespace dorroTix
 											Helper.stateArgCallbackFunctionWithArg queryTimeout = null;
 											queryTimeout = delegate (Object o)
 											{
-												if (gn.Contains(cm))
+												if (pendingRequests.Contains(cm))
 												{
-													gn.Remove(cm);
-													PeerQueryCompleted completed = fq;
-													Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+													pendingRequests.Remove(cm);
+													PeerQueryCompleted completed = onPeerQueryResponse;
+													Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
 													if (cm.PeerQueryCompleted != null)
 													{
-														cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+														cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 													}
 													Logger.WriteLogEntry(this, Const.cref18);
 												}
@@ -273,12 +273,12 @@ namespace dorroTix
 									{
 										Logger.WriteLogEntry(this, Const.cref21);
 										result = 1;
-										if (gt.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).Count() == 0)
+										if (activeConnections.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).Count() == 0)
 										{
-											LocalPeer.HasNUPnP = gf || gg;
+											LocalPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
 											PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Accept, PeerAccepted);
-											cml.PeerStateChanged += hp;
-											gt.Add(cml);
+											cml.PeerStateChanged += peerConnectionManager_PeerStateChanged;
+											activeConnections.Add(cml);
 										}
 									}
 									else
@@ -296,7 +296,7 @@ namespace dorroTix
 									response.Peers.Add(message.Peers[0]);
 									response.MeID = LocalPeer.UID;
 									response.Me = LocalPeer;
-									gj.Send(response, gr, gx, null, -1, false);
+									dispatcher.Send(response, alternateEndPoint, service, null, -1, false);
 									Logger.WriteLogEntry(this, Const.cref27);
 								}
 							}
@@ -305,7 +305,7 @@ namespace dorroTix
 						case CheckPointMessage.CheckPointMessageType.PeerStateChanged:
 							try
 							{
-								PeerStateChanged @event = fr;
+								PeerStateChanged @event = onPeerStateChanged;
 								Helper.Raise(@event, new object[] { message.Peers[0], message.Peers[0].State });
 								Logger.WriteLogEntry(this, Const.cref05);
 							}
@@ -313,13 +313,13 @@ namespace dorroTix
 							break;
 						case CheckPointMessage.CheckPointMessageType.NotFound:
 							Logger.WriteLogEntry(this, Const.cref16 + message.TransactionUid.ToString());
-							var cm1 = gm.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+							var cm1 = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
 							if (cm1 != null)
 							{
-								gm.Remove(cm1);
+								pendingConnections.Remove(cm1);
 								if (cm1.Message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
 								{
-									PeerConnectFailure failure = fv;
+									PeerConnectFailure failure = onPeerConnectFailure;
 									Helper.Raise(failure, new object[] { cm1.Message.ConnectCheckPoint, cm1.Message.Connect, message.TransactionUid, PeerConnectFailureReason.PEER_NOT_FOUND });
 									if (cm1.PeerConnectCallback != null)
 									{
@@ -329,38 +329,38 @@ namespace dorroTix
 							}
 							else
 							{
-								if (gy != null && gy.TransactionUid.Equals(message.TransactionUid) && gp == ConnectionManagerStatus.CONNECTED)
+								if (lastCheckPoint != null && lastCheckPoint.TransactionUid.Equals(message.TransactionUid) && status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = fo;
+									SessionDrop sessionClosed = onSessionDrop;
 									Helper.Raise(sessionClosed, new object[] { this });
-									hp(ConnectionManagerStatus.DOWN);
-									aha();
+									setStatus(ConnectionManagerStatus.DOWN);
+									startSessionOpen();
 								}
 							}
 							break;
 						case CheckPointMessage.CheckPointMessageType.CheckPointDown:
 							if (message.RedirectCheckPoint != null)
 							{
-								if (gp == ConnectionManagerStatus.CONNECTED)
+								if (status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = fo;
+									SessionDrop sessionClosed = onSessionDrop;
 									Helper.Raise(sessionClosed, new object[] { this });
-									hp(ConnectionManagerStatus.DOWN);
-									gr = message.RedirectCheckPoint;
-									Logger.WriteLogEntry(this, Const.cref28 + gr.ToString());
-									aha();
+									setStatus(ConnectionManagerStatus.DOWN);
+									alternateEndPoint = message.RedirectCheckPoint;
+									Logger.WriteLogEntry(this, Const.cref28 + alternateEndPoint.ToString());
+									startSessionOpen();
 								}
 							}
 							else
 							{
-								if (gp == ConnectionManagerStatus.CONNECTED)
+								if (status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = fo;
+									SessionDrop sessionClosed = onSessionDrop;
 									Helper.Raise(sessionClosed, new object[] { this });
-									hp(ConnectionManagerStatus.DOWN);
+									setStatus(ConnectionManagerStatus.DOWN);
 									if (!MaintainSession)
 									{
-										hu();
+										teardown();
 									}
 									Logger.WriteLogEntry(this, Const.cref14);
 								}
@@ -372,7 +372,7 @@ namespace dorroTix
 							UInt16 totalParts = BitConverter.ToUInt16(part, 2);
 							if (totalParts == 1)
 							{
-								ReceiveInstantMessage reiv = fs;
+								ReceiveInstantMessage reiv = onReceiveInstantMessage;
 								Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, message.Data });
 							}
 							else
@@ -384,13 +384,13 @@ namespace dorroTix
 								}
 								InstantMessageDescription id = null;
 								bool isNewItem = false;
-								lock (go)
+								lock (instantMessageParts)
 								{
-									id = go.FirstOrDefault(item => item.TransactionUid.Equals(message.TransactionUid));
+									id = instantMessageParts.FirstOrDefault(item => item.TransactionUid.Equals(message.TransactionUid));
 									if (id == null)
 									{
 										id = new InstantMessageDescription() { LastAccess = DateTime.Now, TransactionUid = message.TransactionUid, Parts = (int)totalParts, Sum = 0, Data = new byte[(int)totalParts][] };
-										go.Add(id);
+										instantMessageParts.Add(id);
 										isNewItem = true;
 									}
 								}
@@ -408,8 +408,8 @@ namespace dorroTix
 								id.LastAccess = DateTime.Now;
 								if (id.Parts == id.Sum)
 								{
-									go.Remove(id);
-									ReceiveInstantMessage reiv = fs;
+									instantMessageParts.Remove(id);
+									ReceiveInstantMessage reiv = onReceiveInstantMessage;
 									Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, Helper.Combine(id.Data) });
 								}
 								if (isNewItem)
@@ -417,9 +417,9 @@ namespace dorroTix
 									Helper.stateArgCallbackFunctionWithArg messageTimeout = null;
 									messageTimeout = delegate (Object o)
 									{
-										if (go.Contains(id))
+										if (instantMessageParts.Contains(id))
 										{
-											go.Remove(id);
+											instantMessageParts.Remove(id);
 											Logger.WriteLogEntry(this, Const.cref30);
 										}
 									};
@@ -435,32 +435,32 @@ namespace dorroTix
 				Logger.WriteLogEntry(this, Const.cref19 + err.Message);
 			}
 		}
-		private void hp(CPMessageDispatcher dispatcher, CheckPointMessage message)
+		private void dispatcher_onMessageTimeout(CPMessageDispatcher dispatcher, CheckPointMessage message)
 		{
-			if (fz)
+			if (disposed)
 			{
 				return;
 			}
 			try
 			{
-				if (Status == ConnectionManagerStatus.CONNECTING && gc.Equals(message.TransactionUid))
+				if (Status == ConnectionManagerStatus.CONNECTING && authenticationTransactionUid.Equals(message.TransactionUid))
 				{
 					if (message.Type == CheckPointMessage.CheckPointMessageType.AuthenticateRequest)
 					{
-						if (gp == ConnectionManagerStatus.CONNECTING)
+						if (status == ConnectionManagerStatus.CONNECTING)
 						{
-							hp(ConnectionManagerStatus.DOWN);
-							SessionOpenFailure ssf = fn;
+							setStatus(ConnectionManagerStatus.DOWN);
+							SessionOpenFailure ssf = onSessionOpenFailure;
 							Helper.Raise(ssf, new object[] { this, SessionFailReason.TIMEOUT_EXPIRED });
 							Logger.WriteLogEntry(this, Const.cref22 + SessionFailReason.TIMEOUT_EXPIRED.ToString());
-							if (gb != null)
+							if (sessionOpenCallback != null)
 							{
-								gb(this, false, SessionFailReason.TIMEOUT_EXPIRED);
-								gb = null;
+								sessionOpenCallback(this, false, SessionFailReason.TIMEOUT_EXPIRED);
+								sessionOpenCallback = null;
 							}
-							if (gy == null && MaintainSession)
+							if (lastCheckPoint == null && MaintainSession)
 							{
-								hr();
+								StartKeepAliveTimer();
 							}
 						}
 					}
@@ -469,13 +469,13 @@ namespace dorroTix
 				{
 					if (message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
 					{
-						var cm = (from itm in gm
+						var cm = (from itm in pendingConnections
 								  where itm.TransactionUid.Equals(message.TransactionUid)
 								  select itm).FirstOrDefault();
 						if (cm != null)
 						{
-							gm.Remove(cm);
-							PeerConnectFailure failure = fv;
+							pendingConnections.Remove(cm);
+							PeerConnectFailure failure = onPeerConnectFailure;
 							Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, PeerConnectFailureReason.TIMEOUT_EXPIRED });
 							if (cm.PeerConnectCallback != null)
 							{
@@ -488,19 +488,19 @@ namespace dorroTix
 					{
 						if (message.Type == CheckPointMessage.CheckPointMessageType.QueryPeersRequest)
 						{
-							var cm = (from itm in gn
+							var cm = (from itm in pendingRequests
 									  where itm.TransactionUid.Equals(message.TransactionUid)
 									  select itm).FirstOrDefault();
 							if (cm != null)
 							{
 								if (cm.AvailableData.Count() == 0)
 								{
-									gn.Remove(cm);
-									PeerQueryCompleted completed = fq;
-									Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0 });
+									pendingRequests.Remove(cm);
+									PeerQueryCompleted completed = onPeerQueryResponse;
+									Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
 									if (cm.PeerQueryCompleted != null)
 									{
-										cm.PeerQueryCompleted(cm.AvailableData, false, cm.StartDateTime, cm.PartDataCurrent, cm.PartDataCount, 0);
+										cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 									}
 									Logger.WriteLogEntry(this, Const.cref23);
 								}
@@ -511,21 +511,21 @@ namespace dorroTix
 							if (message.Type == CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack)
 							{
 								Logger.WriteLogEntry(this, Const.cref29);
-								fw(message.TransactionUid);
+								onStateTractActionFailed(message.TransactionUid);
 							}
 							else
 							{
 								if (message.Type == CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack)
 								{
 									Logger.WriteLogEntry(this, Const.cref31);
-									fw(message.TransactionUid);
+									onStateTractActionFailed(message.TransactionUid);
 								}
 								else
 								{
 									if (message.Type == CheckPointMessage.CheckPointMessageType.PeerStateChanged)
 									{
 										Logger.WriteLogEntry(this, Const.cref32);
-										fw(message.TransactionUid);
+										onStateTractActionFailed(message.TransactionUid);
 									}
 								}
 							}
@@ -538,41 +538,41 @@ namespace dorroTix
 				Logger.WriteLogEntry(this, Const.cref15 + err.Message);
 			}
 		}
-		private void hp(CPMessageDispatcher dispatcher)
+		private void dispatcher_onSocketError(CPMessageDispatcher dispatcher)
 		{
-			agz();
+			recoverFromSocketError();
 		}
-		private void hs()
+		private void StopKeepAliveTimer()
 		{
-			if (gk != null)
+			if (networkCheckTimer != null)
 			{
 				try
 				{
-					gk.Change(-1, -1);
-					gk.Dispose();
-					gk = null;
+					networkCheckTimer.Change(-1, -1);
+					networkCheckTimer.Dispose();
+					networkCheckTimer = null;
 				}
 				catch
 				{
-					gk = null;
+					networkCheckTimer = null;
 				}
 			}
-			gy = null; // Clear last message!
+			lastCheckPoint = null; // Clear last message!
 		}
 		public void Close()
 		{
-			if (fz)
+			if (disposed)
 			{
 				throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
 			}
-			gw = true; // Disable restart.
+			closing = true; // Disable restart.
 			if (Status == ConnectionManagerStatus.CONNECTED)
 			{
-				ht();
+				closeSession();
 			}
 			else
 			{
-				hu();
+				teardown();
 			}
 			Logger.WriteLogEntry(this, Const.cref03);
 		}

@@ -9,12 +9,8 @@ using System.Security;
 using System.Threading;
 using dorroTix.Stun;
 using dorroTix.UPnP;
-using dorroTix.Stun.Messages;
 using System.Collections;
-using dorroTix.Data;
 using System.Globalization;
-using dorroTix.Messages;
-using dorroTix.Messages.STRACT;
 
 namespace dorroTix
 {
@@ -293,7 +289,7 @@ namespace dorroTix
         private byte[] receiveBuffer = new byte[65507];
         private short natProbeCommand = 52;
 
-        private List<ActiveConnection> activeConnections = new List<ActiveConnection>();
+        private List<PeerConnectionManager> activeConnections = new List<PeerConnectionManager>();
         private List<PendingConnection> pendingConnections = new List<PendingConnection>();
         private List<PendingRequest> pendingRequests = new List<PendingRequest>();
         private List<RequestState> requestStates = new List<RequestState>();

@@ -63,9 +63,9 @@ namespace dorroTix
             
             if (HandshakeCard != Guid.Empty) SerializationLength += 19;
             
-            if (TunnelOpenMethod != TunnelOpenMethod.Unknown) SerializationLength += 4;
+            if (TunnelOpenMethod != TunnelOpenMethod.None) SerializationLength += 4;
             
-            if (TunnelOpenSide != TunnelOpenSide.Uknown) SerializationLength += 4;            
+            if (TunnelOpenSide != TunnelOpenSide.None) SerializationLength += 4;            
 
             if (Address != null) SerializationLength += 7;
 
@@ -77,7 +77,7 @@ namespace dorroTix
                  
             if (Repeat != 0) SerializationLength += 4;
 
-            if (ConnectRole != ConnectRole.Unknown) SerializationLength += 4;
+            if (ConnectRole != ConnectRole.None) SerializationLength += 4;
             
             if (RelayIdentificator != 0) SerializationLength += 7;
 
@@ -122,14 +122,14 @@ namespace dorroTix
 
                 
 
-                if (TunnelOpenMethod != TunnelOpenMethod.Unknown)
+                if (TunnelOpenMethod != TunnelOpenMethod.None)
                 {
                     buffer[Index] = 5; Index++;
                     Buffer.BlockCopy(BitConverter.GetBytes((ushort)1), 0, buffer, Index, 2); Index += 2;
                     buffer[Index] = (byte)TunnelOpenMethod; Index++;
                 }
 
-                if (TunnelOpenSide != TunnelOpenSide.Uknown)
+                if (TunnelOpenSide != TunnelOpenSide.None)
                 {
                     buffer[Index] = 6; Index++;
                     Buffer.BlockCopy(BitConverter.GetBytes((ushort)1), 0, buffer, Index, 2); Index += 2;
@@ -174,7 +174,7 @@ namespace dorroTix
                     buffer[Index] = (byte)Repeat; Index++;
                 }
 
-                if (ConnectRole != ConnectRole.Unknown)
+                if (ConnectRole != ConnectRole.None)
                 {
                     buffer[Index] = 12; Index++;
                     Buffer.BlockCopy(BitConverter.GetBytes((ushort)1), 0, buffer, Index, 2); Index += 2;
@@ -323,7 +323,7 @@ namespace dorroTix
             catch(Exception ex)
             {
                 Logger.WriteLogEntry(this, "Invalid data: " + ex.Message);
-                return 0;               
+                return -1;               
             }
 
             return Length + 3; //Skip AttribType (1 byte) + Length (2 bytes)

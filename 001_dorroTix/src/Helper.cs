@@ -5,6 +5,9 @@ using System.Text;
 using System.Net;
 using System.Threading;
 using System.ComponentModel;
+using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
+using System.Net.Sockets;
 
 namespace dorroTix
 {
@@ -121,7 +124,7 @@ namespace dorroTix
 
         
 
-        public static object Raise(this MulticastDelegate multicastDelegate, object[] args)
+        public static object Raise(this MulticastDelegate multicastDelegate, params object[] args)
         {
             object returnValue = null;
             if (multicastDelegate != null)

@@ -101,6 +101,21 @@ namespace dorroTix
             }
         }
 
+        /// <summary>
+        /// Completes GetAddressTTLDistance: a host that answered is measured, an error calls back -1.
+        /// </summary>
+        private static void PingCompleted(object sender, PingCompletedEventArgs e)
+        {
+            object[] state = (object[])e.UserState;
+            GetAddressTTLDistance_CompletionCallback callback = (GetAddressTTLDistance_CompletionCallback)state[2];
+            ((Ping)state[0]).Dispose();
+
+            if (e.Error != null || e.Cancelled)
+                callback(-1);
+            else
+                callback(GetAddressTTLDistanceSync((string)state[1]));
+        }
+
         public static IPAddress getBindAddressForRemoteAddress(IPAddress RemoteAddress)
         {
             try

@@ -638,6 +638,27 @@ namespace dorroTix
         }
 
         
+        public static class ParserEntry
+        {
+            public enum Type : byte
+            {
+                ClientGUID = 1,
+                LocalEndPoint = 2,
+                PublicEndPoint = 3,
+                NATType_1 = 4,
+                HasNUPnP = 5,
+                CanTCPAccept = 6,
+                NATCheckPoint = 7,
+                NATCheckPointUID = 8,
+                ConnectionState = 9,
+                HostName = 10,
+                OS = 11,
+                ApplicationUID = 12,
+                APIVersion = 13,
+                LocalCustomProperties = 14
+            }
+        }
+
         public Peer()
         {
             this.NatType = Stun.NAT_Type.Unknown;

@@ -60,6 +60,9 @@ namespace dorroTix
            PEER_BUFFER_CON_NOT_BE_NULL = 9926,  
            PEER_CAN_NOT_PARSE_OBJECT = 9927,
 
+           // Parser exceptions
+           MISC_PARSER_EXCEPTION = 9949,
+
            // AES exceptions
            AES_INVALID_KEY_BUFFER_LENGTH = 9928,
 
@@ -221,6 +224,9 @@ namespace dorroTix
                    break;
                case (Code.PEER_CAN_NOT_PARSE_OBJECT):
                    message = zalveTor.MESSAGE_PEER_CAN_NOT_PARSE_OBJECT;
+                   break;
+               case (Code.MISC_PARSER_EXCEPTION):
+                   message = zalveTor.MESSAGE_MISC_PARSER_EXCEPTION;
                    break;
 
                case (Code.AES_INVALID_KEY_BUFFER_LENGTH):

@@ -91,7 +91,7 @@ namespace dorroTix
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.VUSER_PROPERTY_NAME_EXCIDES_MAX_LENGHT);
 
             if (value != null && value.Length > Int32.MaxValue)
-                throw SP2PEXCREG.exc(SP2PEXCREG.Code.VUSER_PROPERTY_VALUE_EXCEEDS_MAX_LENGTH, Int32.MaxValue);
+                throw SP2PEXCREG.exc(SP2PEXCREG.Code.VUSER_VALUE_EXCIDES_MAX_LENGTH, Int32.MaxValue);
 
             if (!this._Properties.ContainsKey(name))
             {
