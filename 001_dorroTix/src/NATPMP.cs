@@ -48,7 +48,7 @@ namespace dorroTix
                             {
                                 if (BitConverter.ToUInt16(buf, 2) == 0)
                                 {
-                                    result = new IPAddress(BitConverter.GetBytes(System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(buf, 8))));
+                                    result = new IPAddress(new byte[] { buf[8], buf[9], buf[10], buf[11] });
                                     GatewayAddress = (senderep as IPEndPoint).Address;
                                 }
                                 break;

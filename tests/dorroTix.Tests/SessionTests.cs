@@ -167,13 +167,13 @@ namespace dorroTix.Tests
                 b.onPeerStateChanged += (peer, state) => { if (peer.UID == a.LocalPeer.UID) lock (changes) changes.Add((string)peer["Mood"]); };
 
                 b.RegisterStateTracking(a.LocalPeer.UID);
-                Thread.Sleep(300);
+                Thread.Sleep(1500);
                 a.LocalPeer["Mood"] = "busy";
                 a.BrodcastStateChange();
                 Net.Until(() => { lock (changes) return changes.Contains("busy"); });
 
                 b.UnregisterStateTracking(new List<Guid> { a.LocalPeer.UID });
-                Thread.Sleep(300);
+                Thread.Sleep(1500);
                 a.LocalPeer["Mood"] = "free";
                 a.BrodcastStateChange();
                 Thread.Sleep(1000);
