@@ -17,13 +17,15 @@ namespace Branevan
         public static App Instance;
         public static string BaseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private System.Threading.Mutex m;
-        string logPath = "";
+        string logPath = Path.Combine(UserSettingsManager.AppDataFolder, "Branevan.log");
         
         object LoggerLock = new object();
         protected override void OnStartup(StartupEventArgs e)
         {
             DispatcherUnhandledException += App_DispatcherUnhandledException;
             Instance = this;
+            Directory.CreateDirectory(UserSettingsManager.AppDataFolder);
+            dorroTix.Logger.onLoggerWrite += Logger_onLoggerWrite;
             base.OnStartup(e);
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
@@ -185,6 +187,7 @@ namespace Branevan
                         Global.CurrentPath = Path.GetDirectoryName(pathOrFile);
                         var pw = new PresentationWindow(pathOrFile, FileManager.GetFileManager().GetPhotos() );
                         pw.ShowDialog();
+                        Shutdown();
                         return;
                     }
                 }

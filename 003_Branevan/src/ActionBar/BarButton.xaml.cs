@@ -5,7 +5,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using Branevan.Utils;
 using System.Windows.Controls.Primitives;
-using Branevan.MVVM.ViewModel;
 using Branevan.Localization;
 using Branevan.Dialogs;
 using Branevan.Extensions;

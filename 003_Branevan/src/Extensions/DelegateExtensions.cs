@@ -5,7 +5,7 @@ namespace Branevan.Extensions
 {
     public static class DelegateExtensions
     {
-        public static Object RaiseEvent(this MulticastDelegate multicastDelegate, object[] args)
+        public static Object RaiseEvent(this MulticastDelegate multicastDelegate, params object[] args)
         {
             Object obj = null;
             if (multicastDelegate != null)

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using StrangeWebProtocol.Tools;
 using Branevan.Utils;
 using Branevan.Localization;
 using Branevan.Managers;
@@ -12,7 +11,6 @@ using Branevan.Dialogs;
 using System.Windows.Controls;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using Branevan.MVVM.ViewModel;
 using EventManager = Branevan.Managers.EventManager;
 
 

@@ -1,0 +1,106 @@
+namespace Branevan.Localization
+{
+    /// <summary>
+    /// Keys of the texts in Localization/Messages.xaml and its translations.
+    /// </summary>
+    public static class LocalMessages
+    {
+        public const string API_VERSION_UNSUPPORTED = "API_VERSION_UNSUPPORTED";
+        public const string Back = "Back";
+        public const string Browse = "Browse";
+        public const string CANCEL_SENDING = "CANCEL_SENDING";
+        public const string CLIENT_ERROR = "CLIENT_ERROR";
+        public const string CODE_IS_INVALID = "CODE_IS_INVALID";
+        public const string CONNECT = "CONNECT";
+        public const string CONNECTED = "CONNECTED";
+        public const string CONNECTING = "CONNECTING";
+        public const string CONNECTION_LOST = "CONNECTION_LOST";
+        public const string CONNECT_FIRST = "CONNECT_FIRST";
+        public const string COULD_NOT_AUTHENTICATE = "COULD_NOT_AUTHENTICATE";
+        public const string COULD_NOT_CONNECT_TO_PEER = "COULD_NOT_CONNECT_TO_PEER";
+        public const string COULD_NOT_ESTABLISH_CONNECTION = "COULD_NOT_ESTABLISH_CONNECTION";
+        public const string COULD_NOT_GENERATE_UNIQUE_CODE = "COULD_NOT_GENERATE_UNIQUE_CODE";
+        public const string Cancel = "Cancel";
+        public const string CannotResetPassword = "CannotResetPassword";
+        public const string CheckingUpdate = "CheckingUpdate";
+        public const string CheckingUpdater = "CheckingUpdater";
+        public const string Close = "Close";
+        public const string CloseBranevanTour = "CloseBranevanTour";
+        public const string CloseTour = "CloseTour";
+        public const string Copy = "Copy";
+        public const string CopyInProgress = "CopyInProgress";
+        public const string Create = "Create";
+        public const string Cut = "Cut";
+        public const string DONE = "DONE";
+        public const string DecryptSelection = "DecryptSelection";
+        public const string Delete = "Delete";
+        public const string DeleteFile = "DeleteFile";
+        public const string DeleteFilesTitle = "DeleteFilesTitle";
+        public const string DeleteInProgress = "DeleteInProgress";
+        public const string DirectoryNotFound = "DirectoryNotFound";
+        public const string DirectoryNotFoundTitle = "DirectoryNotFoundTitle";
+        public const string DirectoryRenameError = "DirectoryRenameError";
+        public const string DownloadingUpdate = "DownloadingUpdate";
+        public const string DownloadingUpdater = "DownloadingUpdater";
+        public const string ENTER_FRIENDS_CODE = "ENTER_FRIENDS_CODE";
+        public const string EXIT = "EXIT";
+        public const string EXIT_QUESTION = "EXIT_QUESTION";
+        public const string EmailIncorrect = "EmailIncorrect";
+        public const string EmailIncorrectTitle = "EmailIncorrectTitle";
+        public const string EncryptSelection = "EncryptSelection";
+        public const string Error = "Error";
+        public const string ErrorSend = "ErrorSend";
+        public const string FILE_EXISTS = "FILE_EXISTS";
+        public const string FILE_EXISTS_OVERWRITE_QUESTION = "FILE_EXISTS_OVERWRITE_QUESTION";
+        public const string FolderName = "FolderName";
+        public const string GENERATING = "GENERATING";
+        public const string Hide = "Hide";
+        public const string InputFolderName = "InputFolderName";
+        public const string MoveInProgress = "MoveInProgress";
+        public const string NewFileName = "NewFileName";
+        public const string NewFolder = "NewFolder";
+        public const string NewFolderName = "NewFolderName";
+        public const string Next = "Next";
+        public const string No = "No";
+        public const string NoFilesHere = "NoFilesHere";
+        public const string NoPhotosInSelection = "NoPhotosInSelection";
+        public const string OK = "OK";
+        public const string Overwrite = "Overwrite";
+        public const string PLEASE_ENTER_A_CODE = "PLEASE_ENTER_A_CODE";
+        public const string PasswordIsEmpty = "PasswordIsEmpty";
+        public const string PasswordIsEmptyTitle = "PasswordIsEmptyTitle";
+        public const string PasswordsDoNotMatch = "PasswordsDoNotMatch";
+        public const string PasswordsDoNotMatchTitle = "PasswordsDoNotMatchTitle";
+        public const string Paste = "Paste";
+        public const string Pause = "Pause";
+        public const string Play = "Play";
+        public const string PleaseRestart = "PleaseRestart";
+        public const string PleaseRestartToUpdate = "PleaseRestartToUpdate";
+        public const string REALLY_CANCEL_SENDING_TO = "REALLY_CANCEL_SENDING_TO";
+        public const string RECEIVE_FROM_QUESTION = "RECEIVE_FROM_QUESTION";
+        public const string RECEIVE_FROM_QUESTION_TITLE = "RECEIVE_FROM_QUESTION_TITLE";
+        public const string RETRY = "RETRY";
+        public const string Rename = "Rename";
+        public const string RenameFile = "RenameFile";
+        public const string RenameFolder = "RenameFolder";
+        public const string SENDING_FILES = "SENDING_FILES";
+        public const string SENDING_TO = "SENDING_TO";
+        public const string SERVER_UNREACHABLE = "SERVER_UNREACHABLE";
+        public const string Save = "Save";
+        public const string SignIn = "SignIn";
+        public const string StartPresentation = "StartPresentation";
+        public const string Support = "Support";
+        public const string UNABLE_TO_REACH_SUPERNODE = "UNABLE_TO_REACH_SUPERNODE";
+        public const string USER_COULD_NOT_BE_FOUND = "USER_COULD_NOT_BE_FOUND";
+        public const string UpdateIncorrect = "UpdateIncorrect";
+        public const string UpdaterIncorrect = "UpdaterIncorrect";
+        public const string UserNotFoundTitle = "UserNotFoundTitle";
+        public const string ValidationCodeIncorrect = "ValidationCodeIncorrect";
+        public const string X_TO_CLOSE_AND_TRY_AGAIN = "X_TO_CLOSE_AND_TRY_AGAIN";
+        public const string YOU_CANNOT_SEND_FILES_TO_YOURSELF = "YOU_CANNOT_SEND_FILES_TO_YOURSELF";
+        public const string YOU_CANNOT_SEND_FILES_WITHOUT_CODE = "YOU_CANNOT_SEND_FILES_WITHOUT_CODE";
+        public const string YOU_CAN_CONTACT_US_AT = "YOU_CAN_CONTACT_US_AT";
+        public const string YOU_NEED_TO_BE_CONNECTED_TO_SEND_FILES = "YOU_NEED_TO_BE_CONNECTED_TO_SEND_FILES";
+        public const string Yes = "Yes";
+    }
+}

@@ -1,0 +1,9 @@
+namespace Branevan.Models
+{
+    public enum DeviceState
+    {
+        ONLINE,
+        OFFLINE,
+        TRANSFERRING
+    }
+}
