@@ -119,7 +119,7 @@ namespace Branevan
             RedrawPhotosGrid();
             if (!UserSettingsManager.Instance.TutorialCompleted)
                 new WelcomeTour.WelcomeTour().ShowDialog();
-            ZALVETORManager.Open();
+            System.Threading.ThreadPool.QueueUserWorkItem(x => ZALVETORManager.Open());
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

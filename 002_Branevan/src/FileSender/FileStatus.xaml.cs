@@ -9,6 +9,7 @@ using System.Timers;
 using Branevan.Managers;
 using System.Diagnostics;
 using dorroTix;
+using EventManager = Branevan.Managers.EventManager;
 
 namespace Branevan.FileSender
 {

@@ -154,7 +154,7 @@ namespace Branevan.FileSender {
             IPAddress supernodeIP = null;
             
                 try {
-                    string supernode = "203.0.113.10:80";
+                    string supernode = UserSettingsManager.Instance.Supernode;
                     IPAddress[] IPs = Dns.GetHostAddresses(supernode.Split(':').First());
                     supernodeIP = IPs.Where(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).FirstOrDefault();
                 } catch { }
@@ -166,10 +166,10 @@ namespace Branevan.FileSender {
                 }
 
                 int port = 80;
-                if ("203.0.113.10:80".Split(':').Count() > 1) {
+                if (UserSettingsManager.Instance.Supernode.Split(':').Count() > 1) {
                     //NO IPV6 SUPPORT
                     try {
-                        port = int.Parse("203.0.113.10:80".Split(':').Last());
+                        port = int.Parse(UserSettingsManager.Instance.Supernode.Split(':').Last());
                     } catch { }
                 }
 
@@ -324,7 +324,7 @@ namespace Branevan.FileSender {
 
         void ConnectionManager_onPeerConnectFailure(Guid PeerCheckpointUID, Guid PeerUID, Guid TransactionUID, ConnectionManager.PeerConnectFailureReason Reason) {
 
-            if (Reason == ConnectionManager.PeerConnectFailureReason.Indeterminsate)
+            if (Reason == ConnectionManager.PeerConnectFailureReason.UNKNOWN)
                 return;
 
             try {
@@ -335,7 +335,7 @@ namespace Branevan.FileSender {
             this.Dispatcher.Invoke(new Action(() => {
                 EventManager.Instance.HandshakeError(((int)Reason).ToString());
                 var transfer = this.OpenTransfers.Where(p => p.Value.Peer.UID == PeerUID).FirstOrDefault();
-                if (Reason == ConnectionManager.PeerConnectFailureReason.Indeterminsate)
+                if (Reason == ConnectionManager.PeerConnectFailureReason.UNKNOWN)
                     return;
                 if (transfer.Value != null) {
                     transfer.Value.SetError(this.FindString(LocalMessages.COULD_NOT_CONNECT_TO_PEER).FormatWith(Reason));
@@ -445,19 +445,19 @@ namespace Branevan.FileSender {
         void ConnectionManager_onSessionOpenFailure(ConnectionManager ConnectionManager, ConnectionManager.SessionFailReason Reason) {
             string error = "";
             switch(Reason) {
-                case ConnectionManager.SessionFailReason.APIUnsupported:
+                case ConnectionManager.SessionFailReason.API_VERSION_UNSUPPORTED:
                         error = this.FindString(LocalMessages.API_VERSION_UNSUPPORTED);
                     break;
-                case ConnectionManager.SessionFailReason.ServerReject_AuthenticationFailure:
+                case ConnectionManager.SessionFailReason.AUTHENTFICATION_FAILURE:
                         error = this.FindString(LocalMessages.COULD_NOT_AUTHENTICATE);
                     break;
-                case ConnectionManager.SessionFailReason.ServerReject_ClientSideError:
+                case ConnectionManager.SessionFailReason.CLIENT_ERROR:
                     error = this.FindString(LocalMessages.CLIENT_ERROR);
                     break;
-                case ConnectionManager.SessionFailReason.ServerReject_Undisclosed:
+                case ConnectionManager.SessionFailReason.SERVER_UNREACHABLE:
                     error = this.FindString(LocalMessages.SERVER_UNREACHABLE);
                     break;
-                case ConnectionManager.SessionFailReason.Indeterminate:
+                case ConnectionManager.SessionFailReason.NONE:
                     return;
                 default:
                     error = this.FindString(LocalMessages.COULD_NOT_ESTABLISH_CONNECTION);

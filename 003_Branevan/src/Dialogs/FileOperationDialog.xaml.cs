@@ -242,8 +242,11 @@ namespace Branevan.Dialogs
             var dialog = new FileOperationDialog(operation);
             dialog.ShowDialog();
 
-            Global.MainWindow.ForceRedraw = true;
-            Global.MainWindow.RedrawPhotosGrid();
+            if (Global.MainWindow != null)
+            {
+                Global.MainWindow.ForceRedraw = true;
+                Global.MainWindow.RedrawPhotosGrid();
+            }
 
             return dialog.Result;
         }

@@ -11,14 +11,9 @@ using Branevan.Managers;
 using System.Net.Sockets;
 using Branevan.Extensions;
 using Branevan.Utils;
-using Branevan.Writer;
 using System.Runtime.Serialization.Json;
 using dorroTix.Security;
-using dorroTix.Security.Ciphers;
 using Branevan.Notifications;
-using dorroTix.ConnectionManager;
-using Branevan.Interfaces;
-using Branevan.Providers;
 using System.Drawing;
 using System.Threading;
 using System.Net.NetworkInformation;
@@ -1117,7 +1112,7 @@ namespace Branevan.Models
         {
             data.Peer.Socket.Blocking = true;
 
-            data.Settings.UseEncryption = ((object)data.Peer["encryption"]).ToString() != "0";
+            data.Settings.UseEncryption = Convert.ToString(data.Peer["encryption"]) != "0";
 
             data.Settings.AESStream
                 = new AESNetworkStream(
@@ -1215,7 +1210,7 @@ namespace Branevan.Models
             String extension = Path.GetExtension(header.filename);
             if (MediaUtils.IsMediaExtension(extension))
             {
-                DateTime timestamp    = DateTime.ParseExact(header.created, "yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
+                DateTime timestamp    = header.created.ParseExactOrDefault("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, DateTime.Now);
                 folderName  = timestamp.ToString(FOLDER_NAME_FORMAT);
             }
             else
@@ -1455,7 +1450,7 @@ namespace Branevan.Models
             //Fixes the date
             try
             {
-                File.SetCreationTime(fileData.FilePath, header.created.ParseExactOrDefault("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, File.GetCreationTime(fileData.FilePath)));
+                File.SetCreationTime(fileData.FilePath, header.created.ParseExactOrDefault("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, File.GetCreationTime(fileData.FilePath)));
             }
             catch
             {
@@ -1463,7 +1458,7 @@ namespace Branevan.Models
 
                 try
                 {
-                    File.SetCreationTime(fileData.FilePath, header.created.ParseExactOrDefault("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, File.GetCreationTime(fileData.FilePath)));
+                    File.SetCreationTime(fileData.FilePath, header.created.ParseExactOrDefault("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture, File.GetCreationTime(fileData.FilePath)));
                 }
                 catch
                 {
@@ -1542,6 +1537,33 @@ namespace Branevan.Models
             if (m_OnWallpaperChanged != null)
             {
                 m_OnWallpaperChanged(this, new WallpaperChangedArgs() { WallpaperPath = WallpaperPath });
+            }
+        }
+
+        /// <summary>
+        /// A control message from this device's peer: a present or logged-off device changes its state, a changed
+        /// record is read again, the wallpaper is saved where WallpaperPath reads it.
+        /// </summary>
+        public void ReceiveControlMessage(Peer peer, ControlMessages message, byte[] data)
+        {
+            switch (message)
+            {
+                case ControlMessages.PEER_PRESENT:
+                    Peer = peer;
+                    break;
+                case ControlMessages.USER_LOGOFF:
+                    DestroyDevicePeer();
+                    break;
+                case ControlMessages.USER_SAVED:
+                case ControlMessages.DEVICE_CHANGED:
+                    Device stored = FindDeviceByUID(UID);
+                    if (stored != null)
+                        SetObject(stored.VObject);
+                    break;
+                case ControlMessages.USER_BACKGROUND:
+                    File.WriteAllBytes(WallpaperPath, data);
+                    RefreshWallpaper();
+                    break;
             }
         }
 

@@ -39,10 +39,13 @@ namespace Branevan.Utils
         }
 
         /// <summary>
-        /// Rewrites the photo turned by a quarter, in its own format.
+        /// Rewrites the photo turned by a quarter, in its own format; a protected photo stays as it is.
         /// </summary>
         private static void Rotate(string path, RotateFlipType rotation)
         {
+            if (ProtectedFile.IsProtected(path))
+                return;
+
             byte[] data = File.ReadAllBytes(path);
             using (Image image = Image.FromStream(new MemoryStream(data)))
             {
