@@ -160,6 +160,12 @@ namespace Branevan
             RedrawPhotosGrid();
         }
 
+        private void SettingsButton_Click(object sender, RoutedEventArgs e)
+        {
+            Managers.EventManager.Instance.Settings();
+            SettingsDialog.Show();
+        }
+
         private void Grid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             SelectionManager.Instance.Clear();
