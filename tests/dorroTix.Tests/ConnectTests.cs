@@ -52,7 +52,7 @@ namespace dorroTix.Tests
         {
             Pair pair = new Pair();
             Guid transaction = pair.Connect();
-            Net.Until(() => pair.Connected != null && pair.Accepted != null);
+            Net.Until(() => pair.Connected != null && pair.Accepted != null && pair.CallbackSuccess != null);
             Assert.Equal(transaction, pair.ConnectTransaction);
             Assert.Equal(true, pair.CallbackSuccess);
             return pair;
