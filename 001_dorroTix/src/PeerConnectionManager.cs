@@ -109,7 +109,7 @@ namespace dorroTix
             {
                 Logger.WriteLogEntry(this, "handshake failed: " + e.Message);
                 bool timedOut = e is TimeoutException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.TimedOut);
-                Finish(false, timedOut ? ConnectionManager.PeerConnectFailureReason.TIMEOUT_EXPIRED : ConnectionManager.PeerConnectFailureReason.UNKNOWN);
+                Finish(false, timedOut ? ConnectionManager.PeerConnectFailureReason.TIMEOUT_EXPIRED : ConnectionManager.PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK);
             }
             finally
             {

@@ -16,8 +16,14 @@ namespace Branevan.FileSender
             Directory.CreateDirectory(UserSettingsManager.AppDataFolder);
             dorroTix.Logger.onLoggerWrite += entry =>
             {
-                lock (logPath)
-                    File.AppendAllText(logPath, entry);
+                try
+                {
+                    lock (logPath)
+                        File.AppendAllText(logPath, entry);
+                }
+                catch
+                {
+                }
             };
             base.OnStartup(e);
         }

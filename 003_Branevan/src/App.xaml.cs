@@ -33,11 +33,11 @@ namespace Branevan
                 return;
             CheckUpdateLeftovers();
 
+            SetLanguageDictionary();
+
             //Only one istance
             if (e.Args.Length == 0 && !CheckForSingleInstance())
                 return;
-
-            SetLanguageDictionary();
 
             
             RunApp(e);

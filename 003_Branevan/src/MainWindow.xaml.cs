@@ -75,12 +75,13 @@ namespace Branevan
         }
 
         /// <summary>
-        /// Opens the presentation on the photos and videos of the selection, or of the folder when the selection has none.
+        /// Opens the presentation on the photos and videos of the selection, or of the folder when the selection has none;
+        /// from a start photo, on those of the folder at that photo.
         /// </summary>
         public void ShowSelectedPhotos(bool presenting, FileData start)
         {
-            List<FileData> media = FileManager.Instance.GetMediaFromSelection(SelectionManager.Instance.GetAll());
-            if (media.Count == 0 || start != null && !media.Any(x => x.Path == start.Path))
+            List<FileData> media = start != null ? new List<FileData>() : FileManager.Instance.GetMediaFromSelection(SelectionManager.Instance.GetAll());
+            if (media.Count == 0)
                 media = PhotosGrid.Children.OfType<ThumbControl>().Select(x => x.MediaData).ToList();
             if (media.Count == 0)
             {
@@ -119,7 +120,17 @@ namespace Branevan
             RedrawPhotosGrid();
             if (!UserSettingsManager.Instance.TutorialCompleted)
                 new WelcomeTour.WelcomeTour().ShowDialog();
-            System.Threading.ThreadPool.QueueUserWorkItem(x => ZALVETORManager.Open());
+            System.Threading.ThreadPool.QueueUserWorkItem(x =>
+            {
+                try
+                {
+                    ZALVETORManager.Open();
+                }
+                catch (Exception ex)
+                {
+                    Managers.EventManager.Instance.Error("Session", ex);
+                }
+            });
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using dorroTix.Security;
@@ -120,6 +121,17 @@ namespace dorroTix.Tests
                 pair.A.Connect(new Peer { UID = Guid.NewGuid() });
                 Net.Until(() => pair.Failure != null);
                 Assert.Equal(ConnectionManager.PeerConnectFailureReason.PEER_NOT_FOUND, pair.Failure);
+
+                // A tunnel that can't be opened (nothing listens at the handshake endpoint) is no timeout.
+                Socket closed = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                closed.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                IPEndPoint nobody = (IPEndPoint)closed.LocalEndPoint;
+                closed.Close();
+                ConnectionManager.PeerConnectFailureReason? reason = null;
+                new PeerConnectionManager(pair.A, nobody, Guid.NewGuid(), 0, Guid.NewGuid(), new Peer { UID = Guid.NewGuid() },
+                    ConnectionType.TCP, ConnectRole.Connect, (peer, cp, uid, tx, success, failure) => reason = failure);
+                Net.Until(() => reason != null);
+                Assert.Equal(ConnectionManager.PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK, reason);
             }
         }
     }

@@ -260,6 +260,7 @@ namespace Branevan.FileSender {
                                 EventManager.Instance.ReceivingFile(Peer["PeerCode"].ToString(), fileLen);
 
                                 string path = UserSettingsManager.Instance.StoreFolder;
+                                Directory.CreateDirectory(path);
                                 string finalPath = ResolveInsideFolder(path, fileName);
                                 if (File.Exists(finalPath) && MessageBox.Show(this.FindString(LocalMessages.FILE_EXISTS_OVERWRITE_QUESTION).FormatWith(fileName), this.FindString(LocalMessages.FILE_EXISTS), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No) {
                                     finalPath = ResolveInsideFolder(path, FileManager.Instance.FindNextAvaiableFileName(fileName, path));
