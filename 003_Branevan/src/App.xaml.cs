@@ -144,7 +144,7 @@ namespace Branevan
                             }
                             if (failed)
                             {
-                                Global.MainWindow.Dispatcher.Invoke(new Action(() =>
+                                Dispatcher.Invoke(new Action(() =>
                                 {
                                     MessageDialog.Show("Error updating", "We were unable to finilize update. If this problem occurs more than once, please contact support.");
                                 }));

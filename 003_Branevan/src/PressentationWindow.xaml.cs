@@ -70,7 +70,7 @@ namespace Branevan
 
 				Counter.Text = (_currentId + 1) + " / " + Pictures.Count;
 
-				if (CurrentPicture == null)
+				if (CurrentPicture == FileData.NullFileData)
 				{
 					Name.Text	= "";
 					Album.Text = this.FindString(LocalMessages.NoFilesHere);
@@ -397,6 +397,11 @@ namespace Branevan
 			{
 				Global.MainWindow.ShowInTaskbar = true;
 			}
+
+			MediaContainer.PasswordError      -= MediaContainer_PasswordError;
+			MediaContainer.VideoLoaded        -= MediaContainer_VideoLoaded;
+			MediaContainer.VideoEnded         -= MediaContainer_VideoEnded;
+			MediaContainer.VideoPositionChanged -= MediaContainer_VideoPositionChanged;
 		}
 
 		#endregion

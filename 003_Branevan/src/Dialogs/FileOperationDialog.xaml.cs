@@ -241,6 +241,8 @@ namespace Branevan.Dialogs
         {
             var dialog = new FileOperationDialog(operation);
             dialog.ShowDialog();
+            FileManager.Instance.onProgressChanged -= dialog.FileManager_onProgressChanged;
+            FileManager.Instance.onProgressCompleted -= dialog.FileManager_onProgressCompleted;
 
             if (Global.MainWindow != null)
             {

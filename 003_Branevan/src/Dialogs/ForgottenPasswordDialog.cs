@@ -4,6 +4,7 @@ namespace Branevan.Dialogs
 	using System.Linq;
 	using System.Net;
 	using System.Reflection;
+	using System.Text.RegularExpressions;
 	using System.Threading;
 	using System.Windows;
 	using System.Windows.Controls;
@@ -58,9 +59,9 @@ namespace Branevan.Dialogs
 		{
 			switch (e.Key)
 			{
-				case Key.Return: NextButton_MouseLeftButtonUp(this, null); break;
-				case Key.Escape: CancelButton_MouseLeftButtonUp(this, null); break;
-				case Key.Back: BackButton_MouseLeftButtonUp(this, null); break;
+				case Key.Return: if (NextButton.IsEnabled) NextButton_MouseLeftButtonUp(this, null); break;
+				case Key.Escape: if (CancelButton.IsEnabled) CancelButton_MouseLeftButtonUp(this, null); break;
+				case Key.Back: if (BackButton.IsEnabled && !(e.OriginalSource is TextBox || e.OriginalSource is PasswordBox)) BackButton_MouseLeftButtonUp(this, null); break;
 			}
 		}
 
@@ -148,20 +149,22 @@ namespace Branevan.Dialogs
 				ShowError(this.FindString(LocalMessages.EmailIncorrect));
 				return;
 			}
-			user = ZALVETORManager.Instance.VNIndexManager.QueryUsers("\"Properties.Username\":/^" + d.Email + "$/i", 0, 0, null, null).FirstOrDefault();
+			user = ZALVETORManager.Instance.VNIndexManager.QueryUsers("\"Properties.Username\":/^" + Regex.Escape(d.Email).Replace("/", "\\/") + "$/i", 0, 0, null, null).FirstOrDefault();
 			if (user == null)
 			{
 				ShowError(this.FindString(LocalMessages.UserNotFoundTitle));
 				return;
 			}
 
-			VObject deviceO = ZALVETORManager.Instance.VNIndexManager.QueryObjects("\"Properties.device_uuid\":\"" + Device.HostUID + "\",\"Properties.Username\":/^" + d.Email + "$/i", 0, 0, null, null).FirstOrDefault();
+			VObject deviceO = ZALVETORManager.Instance.VNIndexManager.QueryObjects("\"Properties.device_uuid\":\"" + Device.HostUID + "\",\"Properties.Username\":/^" + Regex.Escape(d.Email).Replace("/", "\\/") + "$/i", 0, 0, null, null).FirstOrDefault();
+
+			bool codeSent = deviceO == null && SendCodeToEmail(d);
 
 			Dispatcher.Invoke(new Action(() =>
 			{
 				if (deviceO == null)
 				{
-					if (!SendCodeToEmail(d))
+					if (!codeSent)
 					{
 						ShowError(this.FindString(LocalMessages.CannotResetPassword));
 						return;
@@ -227,6 +230,9 @@ namespace Branevan.Dialogs
 					case "-2":
 						ShowError(this.FindString(LocalMessages.CannotResetPassword));
 						completed = true;
+						badChecking = true;
+						break;
+					default:
 						badChecking = true;
 						break;
 				}
@@ -314,6 +320,9 @@ namespace Branevan.Dialogs
 						completed = true;
 						badChecking = true;
 						break;
+					default:
+						badChecking = true;
+						break;
 				}
 
 				ud++;
@@ -323,7 +332,7 @@ namespace Branevan.Dialogs
 
 			if (!badChecking)
 				CheckPasswords(obj);
-			else
+			else if (res != "-4")
 				ShowError(this.FindString(LocalMessages.CannotResetPassword));
 		}
 

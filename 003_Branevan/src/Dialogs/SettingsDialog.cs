@@ -74,6 +74,7 @@ namespace Branevan.Dialogs
         [Obfuscation(Feature = "renaming")]
         private void _browseButton_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            dialog.SelectedPath = (string)_selectedFolder.Content;
             if (dialog.SelectedPath == "")
                 dialog.SelectedPath = Global.CurrentPath;
             DialogResult result = dialog.ShowDialog();
@@ -123,6 +124,7 @@ namespace Branevan.Dialogs
         [Obfuscation(Feature = "renaming")]
         private void _browseHomeButton_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
+            dialog.SelectedPath = (string)_homeFolder.Content;
             if (dialog.SelectedPath == "")
                 dialog.SelectedPath = UserSettingsManager.Instance.HomeFolder;
             DialogResult result = dialog.ShowDialog();
@@ -136,10 +138,12 @@ namespace Branevan.Dialogs
 
         public static ResultType Show()
         {
-            SettingsDialog settings = new SettingsDialog();
-            settings.ShowDialog();
+            using (SettingsDialog settings = new SettingsDialog())
+            {
+                settings.ShowDialog();
 
-            return settings.Result;
+                return settings.Result;
+            }
         }
 
         // Protected Methods (1) 

@@ -145,6 +145,7 @@ namespace Branevan.Dialogs
                 {
                     Username = signup.Username,
                     Password = signup.Password,
+                    RememberMe = signup._autoSignIn.IsChecked.Value,
                     Result = signup.Result,
                 };
             }

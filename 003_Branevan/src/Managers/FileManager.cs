@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using Branevan.Localization;
@@ -260,7 +261,8 @@ namespace Branevan.Managers
             string replacePathStr = sourceDirectory + '\\';
             List<FileData> files = null;
 
-            files = GetFiles("*.*", sourceDirectory, SearchOption.AllDirectories);
+            // a move takes every file, hidden ones too, or none: its source folder is deleted after it
+            files = data.Mode == FileOperationMode.MOVE ? Directory.EnumerateFiles(sourceDirectory, "*", SearchOption.AllDirectories).Select(f => new FileData(f)).ToList() : GetFiles("*.*", sourceDirectory, SearchOption.AllDirectories);
 
             string targetDir = copyDirectoryTree(sourceDirectory, destination, overwrite, data);
             foreach (FileData file in files)
@@ -310,6 +312,7 @@ namespace Branevan.Managers
                 target = FindNextAvaiableDirectoryName(dir.Name, destination);
 
             //Create!
+            Directory.CreateDirectory(target);
             foreach (string dirPath in Directory.EnumerateDirectories(sourceDirectory, "*.*", SearchOption.AllDirectories))
             {
                 string newDirPath = Path.Combine(target, dirPath.Replace(sourceDirectory + '\\', ""));
@@ -412,7 +415,7 @@ namespace Branevan.Managers
         {
             List<FileData> files = null;
             files = GetFiles("*.*", dirPath, SearchOption.AllDirectories);
-            data.TotalFiles = files.Count;
+            data.TotalFiles = Math.Max(data.TotalFiles, data.ProcessedFiles + files.Count);
 
             foreach (FileData file in files)
                 if (File.Exists(file.Path))
@@ -445,7 +448,7 @@ namespace Branevan.Managers
         private int CountFilesInDirectory(string p)
         {
             int counter = 0;
-            foreach (String file in Directory.EnumerateFiles(p))
+            foreach (String file in Directory.EnumerateFiles(p, "*", SearchOption.AllDirectories))
                 counter++;
             return counter;
         }
@@ -746,7 +749,7 @@ namespace Branevan.Managers
         /// <returns></returns>
         public List<DirectoryData> GetDirectories(string query, SearchOption searchOption)
         {
-            return GetDirectories(query, Global.CurrentPath, SearchOption.TopDirectoryOnly);
+            return GetDirectories(query, Global.CurrentPath, searchOption);
         }
 
         /// <summary>
@@ -959,7 +962,7 @@ namespace Branevan.Managers
 
         public void GetDirectoriesAsync(string query, SearchOption searchOption, object objectId)
         {
-            GetDirectoriesAsync(query, Global.CurrentPath, SearchOption.TopDirectoryOnly, objectId);
+            GetDirectoriesAsync(query, Global.CurrentPath, searchOption, objectId);
         }
 
         public void GetDirectoriesAsync(string query, string path, object objectId)

@@ -11,6 +11,7 @@ using Branevan.Managers;
 using System.Net.Sockets;
 using Branevan.Extensions;
 using Branevan.Utils;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using dorroTix.Security;
 using Branevan.Notifications;
@@ -75,11 +76,12 @@ namespace Branevan.Models
                 // http://stackoverflow.com/questions/1620013/c-sharp-get-desktop-wallpaper-from-a-remote-desktop-session
                 // http://pinvoke.net/default.aspx/user32/SystemParametersInfo.html#comments 
                 string currentWallpaperPath = Registry.GetValue(@"HKEY_CURRENT_USER\Control Panel\Desktop", "Wallpaper", "") as string;
-                Image wallpaperImage = Image.FromFile(currentWallpaperPath);
-                Image wallpaperThumbnail = wallpaperImage.GetThumbnailImage(334, 189, null, new IntPtr());
-                File.Delete(wallpaper);
-                ImageUtils.SaveJpeg(wallpaper, wallpaperThumbnail, 85);
-                wallpaperThumbnail.Dispose();
+                using (Image wallpaperImage = Image.FromFile(currentWallpaperPath))
+                using (Image wallpaperThumbnail = wallpaperImage.GetThumbnailImage(334, 189, null, new IntPtr()))
+                {
+                    File.Delete(wallpaper);
+                    ImageUtils.SaveJpeg(wallpaper, wallpaperThumbnail, 85);
+                }
             }
             catch (Exception)
             {
@@ -723,7 +725,7 @@ namespace Branevan.Models
                 {
                 }
 
-                Peer = null;
+                _peer = null;
                 Helper.Raise(m_OnStateChanged, this, new StateChangedArgs() { DeviceState = this.State});
                 if (this != Device.LocalDevice)
                 {
@@ -993,11 +995,10 @@ namespace Branevan.Models
 
                 transferring = true;
 
-                if (TransferringCounter.GetValue() == 0)
+                if (TransferringCounter.Add() == 1)
                 {
                     Helper.Raise(m_OnTransferingStateChanged, this, new TransferringStateChangedArgs() {ClientState = ClientState.RECEIVING});
                 }
-                TransferringCounter.Add();
 
                 Helper.Raise(m_OnStateChanged, this, new StateChangedArgs() { DeviceState = this.State });
 
@@ -1034,8 +1035,7 @@ namespace Branevan.Models
 
                     transferring = false;
 
-                    TransferringCounter.Sub();
-                    if (TransferringCounter.GetValue() == 0)
+                    if (TransferringCounter.Sub() == 0)
                     {
                         Helper.Raise(m_OnTransferingStateChanged, this, new TransferringStateChangedArgs() { ClientState = ClientState.ONLINE });
                     }
@@ -1163,7 +1163,7 @@ namespace Branevan.Models
                         }
                     }
                 }
-                while (data.Buffer[count - 1] != '\n');
+                while (count == 0 || data.Buffer[count - 1] != '\n');
 
                 if (data.CloseSocket)
                 {
@@ -1268,7 +1268,15 @@ namespace Branevan.Models
                 if (File.Exists(fileData.InTransferPath))
                 {
                     //Gets an "InTransfer" header and that will let me know if I can use this file
-                    FileTransferHeader inTransferHeader = this.getHeaderFromInTransferFile(data, fileData);
+                    FileTransferHeader inTransferHeader;
+                    try
+                    {
+                        inTransferHeader = this.getHeaderFromInTransferFile(data, fileData);
+                    }
+                    catch (SerializationException)
+                    {
+                        inTransferHeader = new FileTransferHeader(); //A damaged header matches no file: the next name is used
+                    }
                     
                     //Same header?
                     if (inTransferHeader.crc == header.crc && inTransferHeader.filesize == header.filesize)
@@ -1308,7 +1316,7 @@ namespace Branevan.Models
                     b = (byte)inTransferReadStream.ReadByte();
                     memStreamHeader.WriteByte(b);
                 }
-                while (b != '\n' || inTransferReadStream.Length < inTransferReadStream.Position);
+                while (b != '\n' && inTransferReadStream.Position < inTransferReadStream.Length);
 
                 long memHeaderLength = memStreamHeader.Length;
 

@@ -12,9 +12,8 @@ namespace Branevan.Utils
     {
         private int value;
 
-        public void Add() { Interlocked.Increment(ref value); }
-        public void Sub() { Interlocked.Decrement(ref value); }
-        public int GetValue() { return Volatile.Read(ref value); }
+        public int Add() { return Interlocked.Increment(ref value); }
+        public int Sub() { return Interlocked.Decrement(ref value); }
     }
 
     public class RegistryChangeEventArgs : EventArgs

@@ -951,8 +951,9 @@ namespace Branevan.Utils
 				}
 			}
 			
-			if (count >= 10)
+			if (!MediaOpened)
 			{
+				mplayer.Close();
 				throw new Exception("Video could not be opened");
 			}
 			
@@ -972,12 +973,17 @@ namespace Branevan.Utils
 			bmp.Render(dv);
 			
 			BitmapFrame frame = BitmapFrame.Create(bmp).GetCurrentValueAsFrozen() as BitmapFrame;
+			mplayer.Close();
 			
 			return frame;
 		}
 		
 		private static RenderTargetBitmap GetRenderTargetBitmap(int video_w, int video_h, int width, int height)
 		{
+			//No video track: a blank picture of the size asked
+			if (video_w == 0 || video_h == 0)
+				return new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+
 			//Tells us whether or not we are landscape or portrait
 			if(width >= height)
 			{
