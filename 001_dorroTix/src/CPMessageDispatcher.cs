@@ -12,11 +12,13 @@ namespace dorroTix
     public partial class CPMessageDispatcher : IDisposable
     {
         private AsyncCallback ReceiveCallback;
+        private volatile object listeningState; // the state of the one receive that may go on; Recover replaces it
         private Queue<AsyncCallback> CallbackSocketMessage = new Queue<AsyncCallback>();
         private Queue<Guid> clearSendingQueue = new Queue<Guid>();
         public void ClearTransactionFromSendQueue(Guid TransactionUID)
         {
-            clearSendingQueue.Enqueue(TransactionUID);
+            lock (SendingMessages)
+                clearSendingQueue.Enqueue(TransactionUID);
         }
         bool IsDisposing;
         private System.Threading.Timer messageTimer;
@@ -216,6 +218,8 @@ namespace dorroTix
         }
         private void OnSocketMessage(IAsyncResult ar)
         {
+            if (ar.AsyncState != listeningState)
+                return; // a receive on a socket that Recover has replaced
             try
             {
 
@@ -255,7 +259,8 @@ namespace dorroTix
                 EndPoint senderRepf = (IPEndPoint)ar.AsyncState;
                 try
                 {
-                    StartListening(OperatingSocket.socket, OperatingBuffer, ref senderRepf, ReceiveCallback, senderRepf);
+                    if (senderRepf == listeningState)
+                        StartListening(OperatingSocket.socket, OperatingBuffer, ref senderRepf, ReceiveCallback, senderRepf);
                 }
                 catch(Exception e)
                 {
@@ -276,7 +281,15 @@ namespace dorroTix
 
             ReceiveCallback = new AsyncCallback(OnSocketMessage);
             OperatingSocket = new SocketPtr(new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp));
-            OperatingSocket.socket.Bind(bindEndPoint);
+            try
+            {
+                OperatingSocket.socket.Bind(bindEndPoint);
+            }
+            catch
+            {
+                OperatingSocket.socket.Close();
+                throw;
+            }
             OperatingSocket.socket.Ttl = Ttl;
             OperatingBuffer = operatingBuffer;
             
@@ -286,6 +299,7 @@ namespace dorroTix
 
             //start listening
             EndPoint senderRep = new IPEndPoint(IPAddress.Any, 0);
+            listeningState = senderRep;
             StartListening(OperatingSocket.socket, OperatingBuffer, ref senderRep, ReceiveCallback, senderRep);
         }
         public CPMessageDispatcher(SocketPtr op_socket)
@@ -352,8 +366,8 @@ namespace dorroTix
                 else
                 {
                     bool exit = false;
-                    //we will wait 4000 ms for a connection
-                    if (lastLostConnectionTime.AddMilliseconds(4000) > DateTime.Now)
+                    //we try to recover the connection at most every 4000 ms
+                    if (lastLostConnectionTime.AddMilliseconds(4000) <= DateTime.Now)
                     {
                         try
                         {
@@ -450,11 +464,13 @@ namespace dorroTix
                     {
                         InitBindEndpoint.Port = 0;
                     }
-                    InternalClose();
                     EndPoint senderRep = new IPEndPoint(IPAddress.Any, 0);
+                    listeningState = senderRep;
+                    InternalClose();
                     ReceiveCallback = new AsyncCallback(OnSocketMessage);
 
-                    StartListening(OperatingSocket.socket, OperatingBuffer, ref senderRep, ReceiveCallback, senderRep);
+                    if (StartListening(OperatingSocket.socket, OperatingBuffer, ref senderRep, ReceiveCallback, senderRep) == null)
+                        throw new SocketException();
                     IsDown = false;
                     ManagedRetries = 0;
                     if (withNewBindAddress == null)
@@ -521,7 +537,8 @@ namespace dorroTix
         public void Dispose()
         {
             IsDisposing = true;
-            SendingMessages.Clear();
+            lock (SendingMessages)
+                SendingMessages.Clear();
             receiveHistoryTimerStart = DateTime.MinValue;
             ReceivingMessages.Clear();
             ReceivingOrder.Clear();
@@ -565,10 +582,11 @@ namespace dorroTix
                         AsyncCallback cbb;
                         if (cb == null)
                         {
-                            if (CallbackSocketMessage.Count() > 0)
-                                cbb = CallbackSocketMessage.Dequeue();
-                            else
-                                cbb = new AsyncCallback(FinishedSocketWork);
+                            lock (CallbackSocketMessage)
+                                if (CallbackSocketMessage.Count() > 0)
+                                    cbb = CallbackSocketMessage.Dequeue();
+                                else
+                                    cbb = new AsyncCallback(FinishedSocketWork);
                         }
                         else
                             cbb = cb;
@@ -597,7 +615,8 @@ namespace dorroTix
             try
             {
                 OperatingSocket.socket.EndSendTo(ar);
-                CallbackSocketMessage.Enqueue((AsyncCallback)ar.AsyncState);
+                lock (CallbackSocketMessage)
+                    CallbackSocketMessage.Enqueue((AsyncCallback)ar.AsyncState);
             }
             catch
             {

@@ -332,7 +332,7 @@ namespace dorroTix
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
 
-            if (messageBytes.Length > 85196800)
+            if (messageBytes.Length > 85195500) // 65535 parts of 1300 bytes
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_INSTANT_MESSAGE_SIZE_EXCIDED);
             }

@@ -64,7 +64,7 @@ namespace dorroTix
 									}
 									else
 									{
-										if (oldPeer.PublicEP.Address != LocalPeer.PublicEP.Address)
+										if (!oldPeer.PublicEP.Address.Equals(LocalPeer.PublicEP.Address))
 										{
 											verified = true;
 										}
@@ -114,7 +114,7 @@ namespace dorroTix
 							break;
 						case CheckPointMessage.CheckPointMessageType.NotFound:
 							{
-								if (lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
+								if (lastCheckPoint != null && lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
 								{
 									startSessionOpen();
 								}
@@ -124,7 +124,7 @@ namespace dorroTix
 							{
 								if (status == ConnectionManagerStatus.DOWN)
 								{
-									if (lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
+									if (lastCheckPoint != null && lastCheckPoint.TransactionUid.Equals(message.TransactionUid))
 									{
 										startSessionOpen();
 									}
@@ -408,7 +408,8 @@ namespace dorroTix
 								id.LastAccess = DateTime.Now;
 								if (id.Parts == id.Sum)
 								{
-									instantMessageParts.Remove(id);
+									lock (instantMessageParts)
+										instantMessageParts.Remove(id);
 									ReceiveInstantMessage reiv = onReceiveInstantMessage;
 									Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, Helper.Combine(id.Data) });
 								}
@@ -417,11 +418,12 @@ namespace dorroTix
 									Helper.stateArgCallbackFunctionWithArg messageTimeout = null;
 									messageTimeout = delegate (Object o)
 									{
-										if (instantMessageParts.Contains(id))
-										{
-											instantMessageParts.Remove(id);
-											Logger.WriteLogEntry(this, Const.cref30);
-										}
+										lock (instantMessageParts)
+											if (instantMessageParts.Contains(id))
+											{
+												instantMessageParts.Remove(id);
+												Logger.WriteLogEntry(this, Const.cref30);
+											}
 									};
 									Helper.Delay(CheckPointTimeout + 1000, messageTimeout, messageTimeout);
 								}

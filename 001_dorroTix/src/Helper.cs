@@ -108,8 +108,10 @@ namespace dorroTix
             timer = new Timer(
                 arg =>
                     {
+                        timer.Dispose();
                         function();
-                    }, null, milliseconds, -1);
+                    }, null, Timeout.Infinite, -1);
+            timer.Change(milliseconds, -1);
         }
 
         public static void Delay(int milliseconds, stateArgCallbackFunctionWithArg function, object Arg)
@@ -118,8 +120,10 @@ namespace dorroTix
             timer = new Timer(
                 arg =>
                 {
+                    timer.Dispose();
                     function(arg);
-                }, Arg, milliseconds, -1);
+                }, Arg, Timeout.Infinite, -1);
+            timer.Change(milliseconds, -1);
         }
 
         
@@ -145,7 +149,8 @@ namespace dorroTix
                     }
                     catch (System.Exception e)
                     {
-                        Logger.WriteLogEntry("Helper.Raise", e.Message);
+                        if (!(multicastDelegate is Logger.LoggerWrite))
+                            Logger.WriteLogEntry("Helper.Raise", e.Message);
                     }
                 }
             }

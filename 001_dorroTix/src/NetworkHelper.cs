@@ -74,6 +74,10 @@ namespace dorroTix
             {
                 return -1;
             }
+            finally
+            {
+                pping.Dispose();
+            }
         }
 
         public delegate void GetAddressTTLDistance_CompletionCallback(Int16 TTL);
@@ -118,29 +122,42 @@ namespace dorroTix
 
         public static IPAddress getBindAddressForRemoteAddress(IPAddress RemoteAddress)
         {
+            Socket s = null;
             try
             {
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 s.Connect(new IPEndPoint(RemoteAddress, 0));
                 IPAddress addr = (s.LocalEndPoint as IPEndPoint).Address;
                 s.Close();
                 s.Dispose();
                 return addr;
             }
-            catch { }
+            catch
+            {
+                if (s != null)
+                    s.Close();
+            }
             return null;
         }
 
         public static IPAddress getBindAddressForRemoteHost(string Host)
         {
-            return NetworkHelper.getBindAddressForRemoteAddress(Dns.GetHostEntry(Host).AddressList.First());
+            return NetworkHelper.getBindAddressForRemoteAddress(Dns.GetHostEntry(Host).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork));
         }
 
         public static Boolean getInterfaceCanTcpAccept(IPAddress localInterfaceAddress)
         {
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Bind(new IPEndPoint(localInterfaceAddress, 0));
-            s.Listen(5);
+            try
+            {
+                s.Bind(new IPEndPoint(localInterfaceAddress, 0));
+                s.Listen(5);
+            }
+            catch
+            {
+                s.Close();
+                throw;
+            }
             Socket c = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             IAsyncResult ar = c.BeginConnect(s.LocalEndPoint, new AsyncCallback(
                    (result) =>

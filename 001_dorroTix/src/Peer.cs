@@ -212,7 +212,7 @@ namespace dorroTix
                         {
                             length += 3;
                             length += name.Length;
-                            length += Helper.EmptyIfNull(LocalProperties[name].ToString()).Length;
+                            length += Helper.EmptyIfNull(Convert.ToString(LocalProperties[name])).Length;
                         }
                     }
                 }
@@ -421,7 +421,7 @@ namespace dorroTix
                         foreach (string name in LocalProperties.Keys)
                         {
                             keyName = name.ToCharArray().Select((s) => (byte)s).ToArray();
-                            value = LocalProperties[name].ToString().ToCharArray().Select((s) => (byte)s).ToArray();
+                            value = Convert.ToString(LocalProperties[name]).ToCharArray().Select((s) => (byte)s).ToArray();
                             buffer[workingStartIndex] = (byte)keyName.Length;
                             workingStartIndex++;
                             Buffer.BlockCopy(BitConverter.GetBytes((short)value.Length), 0, buffer, workingStartIndex, 2);

@@ -103,13 +103,13 @@ namespace dorroTix
                 Peer.TunnelSecretData = Helper.CombineByteArrays(connectorSecret.ToByteArray(), acceptorSecret.ToByteArray());
                 Peer.NATTravMethodsUsed = new List<TunnelOpenMethod> { method };
                 Peer.Socket = tunnel;
-                Finish(true, ConnectionManager.PeerConnectFailureReason.UNKNOWN);
             }
             catch (Exception e)
             {
                 Logger.WriteLogEntry(this, "handshake failed: " + e.Message);
                 bool timedOut = e is TimeoutException || (e is SocketException && ((SocketException)e).SocketErrorCode == SocketError.TimedOut);
                 Finish(false, timedOut ? ConnectionManager.PeerConnectFailureReason.TIMEOUT_EXPIRED : ConnectionManager.PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK);
+                return;
             }
             finally
             {
@@ -118,6 +118,7 @@ namespace dorroTix
                 if (rendezvous != null)
                     rendezvous.Close();
             }
+            Finish(true, ConnectionManager.PeerConnectFailureReason.UNKNOWN);
         }
 
         private void Finish(bool success, ConnectionManager.PeerConnectFailureReason reason)
@@ -135,7 +136,15 @@ namespace dorroTix
                 socket.Close();
                 throw new TimeoutException();
             }
-            socket.EndConnect(connect);
+            try
+            {
+                socket.EndConnect(connect);
+            }
+            catch
+            {
+                socket.Close();
+                throw;
+            }
         }
 
         /// <summary>

@@ -64,6 +64,8 @@ namespace dorroTix
 
         int serviceIdentificator;
 
+        System.Net.IPEndPoint remoteEndPoint;
+
         int recoverAttempts;
 
         /// <summary>
@@ -86,7 +88,15 @@ namespace dorroTix
 
             this.receiveCallback = new AsyncCallback(OnReceive);
             this.OperatingSocket = new SocketPtr(new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp));
-            this.OperatingSocket.socket.Bind(bindEndPoint);
+            try
+            {
+                this.OperatingSocket.socket.Bind(bindEndPoint);
+            }
+            catch
+            {
+                this.OperatingSocket.socket.Close();
+                throw;
+            }
             this.OperatingSocket.socket.Ttl = Ttl;
             this.OperatingBuffer = operatingBuffer;
 
@@ -201,8 +211,11 @@ namespace dorroTix
         {
             try
             {
-                int matches = this.pendingMessages.Values.Where(pending => pending.Message.TransactionUid.Equals(TransactionUID)).Count();
-                return matches > 0 ? true : false;
+                lock (this.pendingMessages)
+                {
+                    int matches = this.pendingMessages.Values.Where(pending => pending.Message.TransactionUid.Equals(TransactionUID)).Count();
+                    return matches > 0 ? true : false;
+                }
             }
             catch
             {
@@ -228,11 +241,13 @@ namespace dorroTix
             if (CpmMessage.Type == CheckPointMessage.CheckPointMessageType.ACK)
             {
                 //Got an ACK for a message that we sent, 
-                if (this.pendingMessages.ContainsKey(CpmMessage.Acknowledgment) == true)
+                PendingMessage acknowledged = null;
+                lock (this.pendingMessages)
+                    if (this.pendingMessages.TryGetValue(CpmMessage.Acknowledgment, out acknowledged))
+                        this.pendingMessages.Remove(CpmMessage.Acknowledgment);
+                if (acknowledged != null)
                 {
                     Logger.WriteLogEntry(this, "Got an ACK response for a sent message whose UID is: " + CpmMessage.Acknowledgment.ToString());
-                    PendingMessage acknowledged = this.pendingMessages[CpmMessage.Acknowledgment];
-                    this.pendingMessages.Remove(CpmMessage.Acknowledgment);
                     
                     //Invoke the delegates
                     if (this.onSendMessageSuccess != null)
@@ -389,7 +404,7 @@ namespace dorroTix
         /// <param name="Callback">A callback for the event of having received a message</param>
         public override bool Send(CheckPointMessage Message, MessageSent Callback = null)
         {
-            return this.SendTo(Message, (System.Net.IPEndPoint)this.OperatingSocket.socket.RemoteEndPoint, this.serviceIdentificator, Callback);
+            return this.SendTo(Message, (System.Net.IPEndPoint)this.OperatingSocket.socket.RemoteEndPoint ?? this.remoteEndPoint, this.serviceIdentificator, Callback);
         }
 
 
@@ -412,6 +427,7 @@ namespace dorroTix
             }
             
             this.serviceIdentificator = ServiceIdentificator;
+            this.remoteEndPoint = ToEndPoint;
             //Fill up the service class to allow the routing of the message
             Message.Service = ServiceIdentificator;
 
@@ -425,7 +441,7 @@ namespace dorroTix
             if ((this.IsDown == true) && (this.ownsSocket == true))
             {
                 bool failed = false;
-                if (this.LastRecoverTime.AddMilliseconds(4000) > System.DateTime.Now)
+                if (this.LastRecoverTime.AddMilliseconds(4000) <= System.DateTime.Now)
                 {
                     try
                     {
@@ -500,7 +516,8 @@ namespace dorroTix
                     Logger.WriteLogEntry(this, "Pending message for send and wait for remote station service class " + Message.Type.ToString() +
                         " in already open channel to " + Message.TransactionUid.ToString() + " and UID: " + Message.ID.ToString());
 
-                    this.pendingMessages.Add(Message.ID, pending);
+                    lock (this.pendingMessages)
+                        this.pendingMessages.Add(Message.ID, pending);
 
                     if (this.checkTimer == null)
                     {
@@ -628,7 +645,8 @@ namespace dorroTix
             this.isDisposed = true;
 
             //Clear the queue of messages waiting for an ACK
-            this.pendingMessages.Clear();
+            lock (this.pendingMessages)
+                this.pendingMessages.Clear();
 
             //Clear the message reception cache
             this.historyStartTime = System.DateTime.MinValue;
@@ -721,10 +739,11 @@ namespace dorroTix
                         AsyncCallback sendCallback = callback;
                         if ( sendCallback == null )
                         {
-                            if ( this.recycledSendCallbacks.Count() > 0 )
-                                sendCallback = this.recycledSendCallbacks.Dequeue(); 
-                            else
-                                sendCallback = new AsyncCallback(OnSendComplete);
+                            lock (this.recycledSendCallbacks)
+                                if ( this.recycledSendCallbacks.Count() > 0 )
+                                    sendCallback = this.recycledSendCallbacks.Dequeue(); 
+                                else
+                                    sendCallback = new AsyncCallback(OnSendComplete);
                         }
                         socketPtr.socket.BeginSendTo(buffer, offset, size, SocketFlags.None, toEndPoint, sendCallback ,sendCallback);
                     }
@@ -753,7 +772,8 @@ namespace dorroTix
             try
             {
                 this.OperatingSocket.socket.EndSendTo(s);
-                this.recycledSendCallbacks.Enqueue((System.AsyncCallback)s.AsyncState);
+                lock (this.recycledSendCallbacks)
+                    this.recycledSendCallbacks.Enqueue((System.AsyncCallback)s.AsyncState);
             }
             catch
             {

@@ -94,7 +94,7 @@ namespace dorroTix
 
             MultiplexSockets = new List<Socket>();
             buffer = new byte[s];
-            tempbuf = new byte[s];
+            tempbuf = new byte[s + 1];
             LocalPortMap = new Dictionary<short, IPEndPoint>();
             RemotePortMap = new Dictionary<int, short>();
             callback = new AsyncCallback(recvFrom);
@@ -139,7 +139,7 @@ namespace dorroTix
                     //converts other data source into our container. This ensures our UDP data containers are strictly peer to peer protocol
                     int port = realIP.Port;
 
-                    if (RemotePortMap.ContainsKey(port))
+                    if (RemotePortMap.ContainsKey(port) && realIP.Equals(LocalPortMap[RemotePortMap[port]]))
                     {
 
                         tempbuf[0] = (byte)RemotePortMap[port];
@@ -156,9 +156,14 @@ namespace dorroTix
             }
 
            
-            IAR = CarrierSocket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref RecvFromEP, callback, null);
-                
-            
+            try
+            {
+                IAR = CarrierSocket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref RecvFromEP, callback, null);
+            }
+            catch
+            {
+                ;
+            }
         }
 
         
@@ -281,15 +286,16 @@ namespace dorroTix
 
         private void keepAlive(object s)
         {
-            if (keepAliveTimer == null)
+            Timer timer = keepAliveTimer;
+            if (timer == null)
             {
                 return;
             }
                
 
-            keepAliveTimer.Change(-1, -1);
             try
             {
+                timer.Change(-1, -1);
                 if (lastActive.AddMilliseconds(keepaliveInterval) <= DateTime.Now)
                 {
                     CarrierSocket.SendTo(keepaliveFormat, 0, keepaliveFormat.Length, SocketFlags.None, RemoteEndPoint);
@@ -302,7 +308,14 @@ namespace dorroTix
                 ;
             }
 
-            keepAliveTimer.Change(keepaliveInterval, keepaliveInterval);
+            try
+            {
+                timer.Change(keepaliveInterval, keepaliveInterval);
+            }
+            catch (ObjectDisposedException)
+            {
+                ;
+            }
         }
     }
 }

@@ -47,6 +47,25 @@ namespace dorroTix.Tests
         }
 
         [Fact]
+        public void CryptedReadTakesOnlyWholeBlocksThatFit()
+        {
+            byte[] data = Enumerable.Range(0, 600).Select(i => (byte)i).ToArray();
+            AESNetworkStream sender = new AESNetworkStream(AES.KeySize.b128, new byte[16], AES.Mode.ECB, new byte[16]);
+            sender.WriteForCrypt(data);
+
+            byte[] small = new byte[300];
+            byte[] wire = new byte[0];
+            for (int read; (read = sender.ReadCrypted(small, 0, small.Length)) > 0; )
+                wire = wire.Concat(small.Take(read)).ToArray();
+
+            AESNetworkStream receiver = new AESNetworkStream(AES.KeySize.b128, new byte[16], AES.Mode.ECB, new byte[16]);
+            receiver.WriteForDeCrypt(wire);
+            byte[] result = new byte[data.Length];
+            Assert.Equal(data.Length, receiver.ReadDeCrypted(result));
+            Assert.Equal(data, result);
+        }
+
+        [Fact]
         public void ShortKeyIsRefused()
         {
             zalveTorException error = Assert.Throws<zalveTorException>(() => new AES(AES.KeySize.Bits256, new byte[16], AES.Padding.None, AES.Mode.CBC));

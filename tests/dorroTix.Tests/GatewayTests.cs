@@ -104,3 +104,41 @@ namespace dorroTix.Tests
         }
     }
 }
+
+namespace dorroTix.Tests
+{
+    public class MultiplexerTests
+    {
+        private static Socket Udp(string address, int port = 0)
+        {
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.Bind(new IPEndPoint(IPAddress.Parse(address), port));
+            return socket;
+        }
+
+        [Fact]
+        public void MultiplexerCarriesOnlyItsOwnSocketsDatagrams()
+        {
+            using (Socket carrier = Udp("127.0.0.1"))
+            using (Socket counterpart = Udp("127.0.0.3"))
+            {
+                counterpart.ReceiveTimeout = 2000;
+                UDPSocketMultiplexer multiplexer = new UDPSocketMultiplexer(carrier, (IPEndPoint)counterpart.LocalEndPoint);
+                Socket channel = multiplexer.createMultiplexedSocket(1);
+                channel.Send(new byte[] { 7, 8 });
+                byte[] buffer = new byte[100];
+                Assert.Equal(3, counterpart.Receive(buffer));
+                Assert.Equal(new byte[] { 1, 7, 8 }, buffer.Take(3));
+
+                using (Socket stranger = Udp("127.0.0.2", ((IPEndPoint)channel.LocalEndPoint).Port))
+                    stranger.SendTo(new byte[] { 9 }, carrier.LocalEndPoint);
+                Thread.Sleep(300);
+                Assert.Equal(0, counterpart.Available);
+
+                multiplexer.Dispose();
+                carrier.Close();
+                Thread.Sleep(300);
+            }
+        }
+    }
+}

@@ -214,6 +214,22 @@ namespace dorroTix.Tests
         }
 
         [Fact]
+        public void DownSocketRecoversOnALaterSend()
+        {
+            using (CPMessageDispatcher a = Dispatcher())
+            using (Socket peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                peer.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                peer.ReceiveTimeout = 2000;
+
+                a.IsDown = true;
+                Thread.Sleep(4100);
+                Assert.True(a.Send(new CheckPointMessage { Type = CheckPointMessage.CheckPointMessageType.KeepAlive, DoesNotRequireACK = true }, (IPEndPoint)peer.LocalEndPoint, 1));
+                Assert.True(peer.Receive(new byte[65507]) > 0);
+            }
+        }
+
+        [Fact]
         public void UnansweredMessageTimesOut()
         {
             using (CPMessageDispatcher a = Dispatcher())
@@ -240,6 +256,47 @@ namespace dorroTix.Tests
                 Thread.Sleep(100);
                 Assert.True(silent.Available > 0, "the message is resent until it times out");
             }
+        }
+    }
+}
+
+namespace dorroTix.Tests
+{
+    public class HelperTests
+    {
+        [Fact]
+        public void DelayedCallRunsAfterAGarbageCollection()
+        {
+            ManualResetEvent ran = new ManualResetEvent(false);
+            Helper.Delay(300, () => ran.Set());
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.True(ran.WaitOne(3000));
+        }
+
+        [Fact]
+        public void FailingLogListenerIsNotCalledForItsOwnFailure()
+        {
+            int thread = Environment.CurrentManagedThreadId;
+            int calls = 0;
+            Logger.LoggerWrite failing = entry =>
+            {
+                if (Environment.CurrentManagedThreadId != thread)
+                    return;
+                calls++;
+                throw new InvalidOperationException();
+            };
+            Logger.onLoggerWrite += failing;
+            try
+            {
+                Logger.WriteLogEntry("test", "entry");
+            }
+            finally
+            {
+                Logger.onLoggerWrite -= failing;
+            }
+            Assert.Equal(1, calls);
         }
     }
 }

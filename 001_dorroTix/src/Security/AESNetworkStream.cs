@@ -145,6 +145,7 @@ namespace dorroTix.Security
             while (Eqs.Count() > 0 && (sp - offset)  < desired_length)
             {  //切れ目は暗号化TypeとL。
                 var Eq = Eqs.First();
+                if (sp - offset + 1 + (Eq.isCrypted ? Eq.leng : Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16)) > desired_length) break; // only whole blocks that fit
                 if (Eq.isCrypted)
                 {
                     buff[sp] = (byte)(Eq.leng - 1);
