@@ -161,7 +161,7 @@ namespace Branevan.FileSender {
 
                 if (supernodeIP == null) {
 
-                    MessageBox.Show(this.FindString(LocalMessages.UNABLE_TO_REACH_SUPERNODE));
+                    this.ShowErrorConnecting(this.FindString(LocalMessages.UNABLE_TO_REACH_SUPERNODE));
                     return;
                 }
 
@@ -219,12 +219,11 @@ namespace Branevan.FileSender {
                     }
                 }
                 Thread S = new Thread(new ParameterizedThreadStart((state) => {
-                    if (TotalTransfers == 0) {
+                    if (Interlocked.Increment(ref TotalTransfers) == 1) {
                         ShowSpeed();
                         speedTimer.Start();
-                        TransferSum = 0;
+                        Interlocked.Exchange(ref TransferSum, 0);
                     }
-                    TotalTransfers++;
 
                     byte[] buffer = new byte[65536];
 
@@ -244,15 +243,15 @@ namespace Branevan.FileSender {
                                 int fileLenLength = buffer[0];
 
 
-                                bytesReceived = Peer.Socket.Receive(buffer, 0, fileLenLength, SocketFlags.None);
-                                if (bytesReceived <= 0) {
+                                bytesReceived = ReceiveAll(Peer.Socket, buffer, fileLenLength);
+                                if (bytesReceived < fileLenLength) {
                                     MessageBox.Show(this.FindString(LocalMessages.CONNECTION_LOST));
                                     break;
                                 }
 
                                 string fileName = Encoding.UTF8.GetString(buffer, 0, fileLenLength);
-                                bytesReceived = Peer.Socket.Receive(buffer, 0, 8, SocketFlags.None);
-                                if (bytesReceived <= 0) {
+                                bytesReceived = ReceiveAll(Peer.Socket, buffer, 8);
+                                if (bytesReceived < 8) {
                                     MessageBox.Show(this.FindString(LocalMessages.CONNECTION_LOST));
                                     break;
                                 }
@@ -276,13 +275,15 @@ namespace Branevan.FileSender {
                                 long recLen = 0;
                                 while (recLen < fileLen && (bytesReceived = Peer.Socket.Receive(buffer)) > 0) {
                                     receivingFile.Write(buffer, 0, bytesReceived);
-                                    this.TransferSum += bytesReceived;
+                                    Interlocked.Add(ref this.TransferSum, bytesReceived);
                                     recLen += bytesReceived;
                                     if (fs != null)
                                         fs.SetProgress(recLen);
                                 }
 
                                 receivingFile.Close(); receivingFile = null;
+                                if (recLen < fileLen)
+                                    throw new IOException(this.FindString(LocalMessages.CONNECTION_LOST));
                                 EventManager.Instance.FileTransferCompleted();
                                 if (fs != null)
                                     fs.SetCompleted();
@@ -312,8 +313,7 @@ namespace Branevan.FileSender {
                             receivingFile.Close();
 
                         Peer.Socket.Close();
-                        TotalTransfers--;
-                        if (TotalTransfers == 0)
+                        if (Interlocked.Decrement(ref TotalTransfers) == 0)
                             HideSpeed();
                     }
                 }));
@@ -335,7 +335,7 @@ namespace Branevan.FileSender {
             } catch { }
             this.Dispatcher.Invoke(new Action(() => {
                 EventManager.Instance.HandshakeError(((int)Reason).ToString());
-                var transfer = this.OpenTransfers.Where(p => p.Value.Peer.UID == PeerUID).FirstOrDefault();
+                var transfer = this.OpenTransfers.Where(p => p.Value.Peer != null && p.Value.Peer.UID == PeerUID).FirstOrDefault();
                 if (Reason == ConnectionManager.PeerConnectFailureReason.UNKNOWN)
                     return;
                 if (transfer.Value != null) {
@@ -382,6 +382,7 @@ namespace Branevan.FileSender {
                 } else {
                     if (CodeTries > MAX_TRIES_FOR_CODE) {
                         this.ShowErrorMessage(this.FindString(LocalMessages.COULD_NOT_GENERATE_UNIQUE_CODE));
+                        return;
                     }
 
                     if (CodeTries >= 9) {
@@ -402,7 +403,7 @@ namespace Branevan.FileSender {
             if (FoundPeers.Count() == 0) {
                 EventManager.Instance.Error("PeerQueryResponse", new Exception("User could not be found"));
                 this.Dispatcher.Invoke(new Action(() => {
-                    var p = ToCode.Text;
+                    var p = ToCode.Text.Trim();
                     if (this.OpenTransfers.ContainsKey(p))
                         this.OpenTransfers[p].SetError(this.FindString(LocalMessages.USER_COULD_NOT_BE_FOUND));
                 }));
@@ -529,15 +530,25 @@ namespace Branevan.FileSender {
             if (!OpenTransfers.ContainsKey(code)) {
                 OpenTransfers.Add(code, new TransferWindow(code));
                 OpenTransfers[code].Closed += (s, ex) => { OpenTransfers.Remove(code); };
-                ConnectionManager.Query("\"Properties.PeerCode\":\"" + ToCode.Text + "\"");
+                ConnectionManager.Query("\"Properties.PeerCode\":\"" + code + "\"");
             }
             if (OpenTransfers[code].IsCompleted) {
                 OpenTransfers[code] = new TransferWindow(code);
                 OpenTransfers[code].Closed += (s, ex) => { OpenTransfers.Remove(code); };
-                ConnectionManager.Query("\"Properties.PeerCode\":\"" + ToCode.Text + "\"");
+                ConnectionManager.Query("\"Properties.PeerCode\":\"" + code + "\"");
             }
             OpenTransfers[code].AddFiles(files);
             OpenTransfers[code].Show();
+        }
+
+        /// <summary>
+        /// Receives count bytes into the start of buffer; fewer only when the connection ends.
+        /// </summary>
+        private static int ReceiveAll(Socket socket, byte[] buffer, int count) {
+            int received = 0, read;
+            while (received < count && (read = socket.Receive(buffer, received, count - received, SocketFlags.None)) > 0)
+                received += read;
+            return received;
         }
 
         private static string ResolveInsideFolder(string folder, string fileName) {
@@ -563,8 +574,7 @@ namespace Branevan.FileSender {
         }
 
         private void speedTimer_Elapsed(object sender, ElapsedEventArgs e) {
-            TransferAvarage.Add(TransferSum);
-            TransferSum = 0;
+            TransferAvarage.Add(Interlocked.Exchange(ref TransferSum, 0));
 
             double speed = (TransferAvarage.Avg / (speedTimer.Interval)) * 1000 / 1024;
 

@@ -171,6 +171,8 @@ namespace Branevan.FileSender
 
 						// send filename
 						var filenamebyte = Encoding.UTF8.GetBytes(filename);
+						while (filenamebyte.Length > 255) // its length goes in one byte: a longer name is shortened before its extension
+							filenamebyte = Encoding.UTF8.GetBytes(filename = filename.Remove(filename.Length - Path.GetExtension(filename).Length - 1, 1));
 						Peer.Socket.Send(new byte[] { (byte)filenamebyte.Length });
 						Peer.Socket.Send(filenamebyte);
 
@@ -190,7 +192,7 @@ namespace Branevan.FileSender
 							{
 								Peer.Socket.Send(buffer, 0, length, SocketFlags.None);
 
-								TransferSum += length;
+								Interlocked.Add(ref TransferSum, length);
 								progress += length;
 								fil.Key.SetProgress(progress);
 							}
@@ -200,6 +202,7 @@ namespace Branevan.FileSender
 							EventManager.Instance.Error("SendFilesForEach", ex);
 							SetStatus(ex.Message + " " + this.FindString(LocalMessages.X_TO_CLOSE_AND_TRY_AGAIN));
 							error = true;
+							break; // its name is sent already: the receiver would read what follows as this file
 						}
 						finally
 						{
@@ -262,8 +265,7 @@ namespace Branevan.FileSender
 
 		private void speedTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
-			TransferAvarage.Add(TransferSum);
-			TransferSum = 0;
+			TransferAvarage.Add(Interlocked.Exchange(ref TransferSum, 0));
 
 			double speed = TransferAvarage.Avg / (speedTimer.Interval / 1000) / 1024;
 

@@ -121,7 +121,7 @@ namespace Branevan.Update
 		/// </summary>
 		private bool NeedsUpdate(string currentVersion, string newVersion)
 		{
-			return currentVersion.CompareTo(newVersion) < 0;
+			return new Version(currentVersion).CompareTo(new Version(newVersion)) < 0;
 		}
 
 		/// <summary>
