@@ -145,7 +145,8 @@ namespace dorroTix.Security
             while (Eqs.Count() > 0 && (sp - offset)  < desired_length)
             {  //切れ目は暗号化TypeとL。
                 var Eq = Eqs.First();
-                if (sp - offset + 1 + (Eq.isCrypted ? Eq.leng : Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16)) > desired_length) break; // only whole blocks that fit
+                int crypted_length = Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16);
+                if (sp - offset + 1 + crypted_length > desired_length) break; // only whole blocks that fit (a crypted block is 256 bytes)
                 if (Eq.isCrypted)
                 {
                     buff[sp] = (byte)(Eq.leng - 1);
@@ -157,7 +158,6 @@ namespace dorroTix.Security
                 }
                 else
                 {
-                    int crypted_length = Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16);
                     buff[sp] = (byte)(Eq.leng - 1);
                     ++sp;
                     AESis.Crypt(Eq.buff, 0, Eq.leng, buff, sp);

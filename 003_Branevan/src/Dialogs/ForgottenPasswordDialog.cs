@@ -149,14 +149,15 @@ namespace Branevan.Dialogs
 				ShowError(this.FindString(LocalMessages.EmailIncorrect));
 				return;
 			}
-			user = ZALVETORManager.Instance.VNIndexManager.QueryUsers("\"Properties.Username\":/^" + Regex.Escape(d.Email).Replace("/", "\\/") + "$/i", 0, 0, null, null).FirstOrDefault();
+			string username = "\"Properties.Username\":/^" + Regex.Escape(d.Email).Replace("/", "\\/") + "$/i";
+			user = ZALVETORManager.Instance.VNIndexManager.QueryUsers(username, 0, 0, null, null).FirstOrDefault();
 			if (user == null)
 			{
 				ShowError(this.FindString(LocalMessages.UserNotFoundTitle));
 				return;
 			}
 
-			VObject deviceO = ZALVETORManager.Instance.VNIndexManager.QueryObjects("\"Properties.device_uuid\":\"" + Device.HostUID + "\",\"Properties.Username\":/^" + Regex.Escape(d.Email).Replace("/", "\\/") + "$/i", 0, 0, null, null).FirstOrDefault();
+			VObject deviceO = ZALVETORManager.Instance.VNIndexManager.QueryObjects("\"Properties.device_uuid\":\"" + Device.HostUID + "\"," + username, 0, 0, null, null).FirstOrDefault();
 
 			bool codeSent = deviceO == null && SendCodeToEmail(d);
 
