@@ -189,6 +189,7 @@ namespace Branevan
 			{
 				MessageDialog.ShowError(this.FindString(LocalMessages.Error), this.FindString(LocalMessages.NoPhotosInSelection));
 				Close();
+				return;
 			}
 			#endregion
 
@@ -215,6 +216,7 @@ namespace Branevan
 			{
 				MessageDialog.ShowError(this.FindString(LocalMessages.Error), this.FindString(LocalMessages.NoPhotosInSelection));
 				Close();
+				return;
 			}
 			#endregion
 
@@ -243,6 +245,7 @@ namespace Branevan
 			{
 				MessageDialog.ShowError(this.FindString(LocalMessages.Error), this.FindString(LocalMessages.NoPhotosInSelection));
 				Close();
+				return;
 			}
 			#endregion
 
@@ -260,6 +263,7 @@ namespace Branevan
 			{
 				MessageDialog.ShowError(this.FindString(LocalMessages.Error), this.FindString(LocalMessages.NoPhotosInSelection));
 				Close();
+				return;
 			}
 			#endregion
 
