@@ -109,18 +109,11 @@ namespace dorroTix.Tests
 {
     public class MultiplexerTests
     {
-        private static Socket Udp(string address, int port = 0)
-        {
-            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.Bind(new IPEndPoint(IPAddress.Parse(address), port));
-            return socket;
-        }
-
         [Fact]
         public void MultiplexerCarriesOnlyItsOwnSocketsDatagrams()
         {
-            using (Socket carrier = Udp("127.0.0.1"))
-            using (Socket counterpart = Udp("127.0.0.3"))
+            using (Socket carrier = Net.Udp("127.0.0.1"))
+            using (Socket counterpart = Net.Udp("127.0.0.3"))
             {
                 counterpart.ReceiveTimeout = 2000;
                 UDPSocketMultiplexer multiplexer = new UDPSocketMultiplexer(carrier, (IPEndPoint)counterpart.LocalEndPoint);
@@ -130,7 +123,7 @@ namespace dorroTix.Tests
                 Assert.Equal(3, counterpart.Receive(buffer));
                 Assert.Equal(new byte[] { 1, 7, 8 }, buffer.Take(3));
 
-                using (Socket stranger = Udp("127.0.0.2", ((IPEndPoint)channel.LocalEndPoint).Port))
+                using (Socket stranger = Net.Udp("127.0.0.2", ((IPEndPoint)channel.LocalEndPoint).Port))
                     stranger.SendTo(new byte[] { 9 }, carrier.LocalEndPoint);
                 Thread.Sleep(300);
                 Assert.Equal(0, counterpart.Available);

@@ -217,9 +217,8 @@ namespace dorroTix.Tests
         public void DownSocketRecoversOnALaterSend()
         {
             using (CPMessageDispatcher a = Dispatcher())
-            using (Socket peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            using (Socket peer = Net.Udp("127.0.0.1"))
             {
-                peer.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 peer.ReceiveTimeout = 2000;
 
                 a.IsDown = true;
@@ -233,9 +232,8 @@ namespace dorroTix.Tests
         public void UnansweredMessageTimesOut()
         {
             using (CPMessageDispatcher a = Dispatcher())
-            using (Socket silent = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            using (Socket silent = Net.Udp("127.0.0.1"))
             {
-                silent.Bind(new IPEndPoint(IPAddress.Loopback, 0));
                 a.MessageTimeOut = 1000;
                 a.MessageAckTimeout = 200;
                 CheckPointMessage timedOut = null;
