@@ -102,13 +102,13 @@ namespace dorroTix
 								string additionalInfo = string.Empty;
 								if (message.Data != null && message.Data.Length > 0)
 								{
-									additionalInfo = Const.cref08 + new string(message.Data.Select(b => (char)b).ToArray());
+									additionalInfo = LogTexts.ReasonLabel + new string(message.Data.Select(b => (char)b).ToArray());
 								}
-								Logger.WriteLogEntry(this, Const.cref13 + reason.ToString() + additionalInfo);
+								Logger.WriteLogEntry(this, LogTexts.SessionOpenFailed + reason.ToString() + additionalInfo);
 							}
 							break;
 						case CheckPointMessage.CheckPointMessageType.RedirectCheckPoint:
-							Logger.WriteLogEntry(this, Const.cref06);
+							Logger.WriteLogEntry(this, LogTexts.CheckPointRedirectReceived);
 							alternateEndPoint = message.RedirectCheckPoint;
 							startSessionOpen();
 							break;
@@ -135,7 +135,7 @@ namespace dorroTix
 				}
 				else if (Status == ConnectionManagerStatus.CONNECTED)
 				{
-					Logger.WriteLogEntry(this, Const.cref07 + message.Type.ToString() + Const.cref04 + message.TransactionUid.ToString() + Const.cref05 + message.ID.ToString());
+					Logger.WriteLogEntry(this, LogTexts.Received + message.Type.ToString() + LogTexts.TransactionLabel + message.TransactionUid.ToString() + LogTexts.MessageLabel + message.ID.ToString());
 					switch (message.Type)
 					{
 						case CheckPointMessage.CheckPointMessageType.PeerConnectResponse: // response for peerA
@@ -151,7 +151,7 @@ namespace dorroTix
 										{
 											if (message.Outcome > 0)
 											{
-												Logger.WriteLogEntry(this, Const.cref09 + message.Peers[0].UID.ToString() + Const.cref12);
+												Logger.WriteLogEntry(this, LogTexts.PeerConnectTo + message.Peers[0].UID.ToString() + LogTexts.AcceptedStartingHandshake);
 												LocalPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
 												PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Connect, (PeerConnectCallback)cm.PeerConnectCallback);
 												cml.PeerStateChanged += cm.PeerStateChangedHandler;
@@ -179,8 +179,8 @@ namespace dorroTix
 												{
 													(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, message.TransactionUid, false, reason);
 												}
-												Logger.WriteLogEntry(this, Const.cref09 + cm.Message.Connect.ToString() +
-													Const.cref10 + reason.ToString());
+												Logger.WriteLogEntry(this, LogTexts.PeerConnectTo + cm.Message.Connect.ToString() +
+													LogTexts.Failed + reason.ToString());
 											}
 										}
 									}
@@ -224,7 +224,7 @@ namespace dorroTix
 											cm.PeerQueryCompleted(cm.AvailableData, true, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount,
 												message.Outcome);
 										}
-										Logger.WriteLogEntry(this, Const.cref24);
+										Logger.WriteLogEntry(this, LogTexts.PeerQueryComplete);
 									}
 									else if (message.Outcome < 0)
 									{
@@ -235,7 +235,7 @@ namespace dorroTix
 										{
 											cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 										}
-										Logger.WriteLogEntry(this, Const.cref20);
+										Logger.WriteLogEntry(this, LogTexts.PeerQueryFailed);
 									}
 									else
 									{
@@ -253,7 +253,7 @@ namespace dorroTix
 													{
 														cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 													}
-													Logger.WriteLogEntry(this, Const.cref18);
+													Logger.WriteLogEntry(this, LogTexts.PeerQueryTimedOut);
 												}
 											};
 											Helper.Delay(17500, queryTimeout, queryTimeout);
@@ -267,11 +267,11 @@ namespace dorroTix
 							{
 								if (message.MeID.Equals(LocalPeer.UID)) // this is target peer
 								{
-									Logger.WriteLogEntry(this, Const.cref25 + message.Peers[0].UID.ToString());
+									Logger.WriteLogEntry(this, LogTexts.PeerAcceptRequestFrom + message.Peers[0].UID.ToString());
 									int result = 0;
 									if (AcceptPeerConnectionReslover(message.Peers[0], message.ConnectionType.Value))
 									{
-										Logger.WriteLogEntry(this, Const.cref21);
+										Logger.WriteLogEntry(this, LogTexts.PeerConnectionAccepted);
 										result = 1;
 										if (activeConnections.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).Count() == 0)
 										{
@@ -283,7 +283,7 @@ namespace dorroTix
 									}
 									else
 									{
-										Logger.WriteLogEntry(this, Const.cref26);
+										Logger.WriteLogEntry(this, LogTexts.PeerConnectionRefused);
 									}
 									CheckPointMessage response = new CheckPointMessage();
 									response.TransactionUid = message.TransactionUid;
@@ -297,7 +297,7 @@ namespace dorroTix
 									response.MeID = LocalPeer.UID;
 									response.Me = LocalPeer;
 									dispatcher.Send(response, alternateEndPoint, service, null, -1, false);
-									Logger.WriteLogEntry(this, Const.cref27);
+									Logger.WriteLogEntry(this, LogTexts.PeerAcceptResponseSent);
 								}
 							}
 							break;
@@ -307,12 +307,12 @@ namespace dorroTix
 							{
 								PeerStateChanged @event = onPeerStateChanged;
 								Helper.Raise(@event, new object[] { message.Peers[0], message.Peers[0].State });
-								Logger.WriteLogEntry(this, Const.cref05);
+								Logger.WriteLogEntry(this, LogTexts.MessageLabel);
 							}
 							catch { }
 							break;
 						case CheckPointMessage.CheckPointMessageType.NotFound:
-							Logger.WriteLogEntry(this, Const.cref16 + message.TransactionUid.ToString());
+							Logger.WriteLogEntry(this, LogTexts.NotFound + message.TransactionUid.ToString());
 							var cm1 = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
 							if (cm1 != null)
 							{
@@ -347,7 +347,7 @@ namespace dorroTix
 									Helper.Raise(sessionClosed, new object[] { this });
 									setStatus(ConnectionManagerStatus.DOWN);
 									alternateEndPoint = message.RedirectCheckPoint;
-									Logger.WriteLogEntry(this, Const.cref28 + alternateEndPoint.ToString());
+									Logger.WriteLogEntry(this, LogTexts.CheckPointDownRedirectedTo + alternateEndPoint.ToString());
 									startSessionOpen();
 								}
 							}
@@ -362,7 +362,7 @@ namespace dorroTix
 									{
 										teardown();
 									}
-									Logger.WriteLogEntry(this, Const.cref14);
+									Logger.WriteLogEntry(this, LogTexts.CheckPointDownSessionDropped);
 								}
 							}
 							break;
@@ -379,7 +379,7 @@ namespace dorroTix
 							{
 								if (currentPart == 0 || currentPart > totalParts)
 								{
-									Logger.WriteLogEntry(this, Const.cref19 + message.TransactionUid.ToString());
+									Logger.WriteLogEntry(this, LogTexts.InvalidInstantMessagePart + message.TransactionUid.ToString());
 									break;
 								}
 								InstantMessageDescription id = null;
@@ -396,7 +396,7 @@ namespace dorroTix
 								}
 								if (currentPart > id.Data.Length)
 								{
-									Logger.WriteLogEntry(this, Const.cref19 + message.TransactionUid.ToString());
+									Logger.WriteLogEntry(this, LogTexts.InvalidInstantMessagePart + message.TransactionUid.ToString());
 									break;
 								}
 								bool isNewPart = id.Data[currentPart - 1] == null;
@@ -422,7 +422,7 @@ namespace dorroTix
 											if (instantMessageParts.Contains(id))
 											{
 												instantMessageParts.Remove(id);
-												Logger.WriteLogEntry(this, Const.cref30);
+												Logger.WriteLogEntry(this, LogTexts.InstantMessagePartsExpired);
 											}
 									};
 									Helper.Delay(CheckPointTimeout + 1000, messageTimeout, messageTimeout);
@@ -434,7 +434,7 @@ namespace dorroTix
 			}
 			catch (Exception err)
 			{
-				Logger.WriteLogEntry(this, Const.cref19 + err.Message);
+				Logger.WriteLogEntry(this, LogTexts.InvalidInstantMessagePart + err.Message);
 			}
 		}
 		private void dispatcher_onMessageTimeout(CPMessageDispatcher dispatcher, CheckPointMessage message)
@@ -454,7 +454,7 @@ namespace dorroTix
 							setStatus(ConnectionManagerStatus.DOWN);
 							SessionOpenFailure ssf = onSessionOpenFailure;
 							Helper.Raise(ssf, new object[] { this, SessionFailReason.TIMEOUT_EXPIRED });
-							Logger.WriteLogEntry(this, Const.cref22 + SessionFailReason.TIMEOUT_EXPIRED.ToString());
+							Logger.WriteLogEntry(this, LogTexts.SessionOpenFailed + SessionFailReason.TIMEOUT_EXPIRED.ToString());
 							if (sessionOpenCallback != null)
 							{
 								sessionOpenCallback(this, false, SessionFailReason.TIMEOUT_EXPIRED);
@@ -483,7 +483,7 @@ namespace dorroTix
 							{
 								(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, false, PeerConnectFailureReason.TIMEOUT_EXPIRED);
 							}
-							Logger.WriteLogEntry(this, Const.cref11 + cm.Message.TransactionUid.ToString() + Const.cref17);
+							Logger.WriteLogEntry(this, LogTexts.PeerConnectRequest + cm.Message.TransactionUid.ToString() + LogTexts.TimedOut);
 						}
 					}
 					else
@@ -504,7 +504,7 @@ namespace dorroTix
 									{
 										cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
 									}
-									Logger.WriteLogEntry(this, Const.cref23);
+									Logger.WriteLogEntry(this, LogTexts.PeerQueryRequestTimedOut);
 								}
 							}
 						}
@@ -512,21 +512,21 @@ namespace dorroTix
 						{
 							if (message.Type == CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack)
 							{
-								Logger.WriteLogEntry(this, Const.cref29);
+								Logger.WriteLogEntry(this, LogTexts.RegisterStateTrackingFailed);
 								onStateTractActionFailed(message.TransactionUid);
 							}
 							else
 							{
 								if (message.Type == CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack)
 								{
-									Logger.WriteLogEntry(this, Const.cref31);
+									Logger.WriteLogEntry(this, LogTexts.UnregisterStateTrackingFailed);
 									onStateTractActionFailed(message.TransactionUid);
 								}
 								else
 								{
 									if (message.Type == CheckPointMessage.CheckPointMessageType.PeerStateChanged)
 									{
-										Logger.WriteLogEntry(this, Const.cref32);
+										Logger.WriteLogEntry(this, LogTexts.StateChangeBroadcastFailed);
 										onStateTractActionFailed(message.TransactionUid);
 									}
 								}
@@ -537,7 +537,7 @@ namespace dorroTix
 			}
 			catch (Exception err)
 			{
-				Logger.WriteLogEntry(this, Const.cref15 + err.Message);
+				Logger.WriteLogEntry(this, LogTexts.MessageTimeoutHandlingFailed + err.Message);
 			}
 		}
 		private void dispatcher_onSocketError(CPMessageDispatcher dispatcher)
@@ -576,7 +576,7 @@ namespace dorroTix
 			{
 				teardown();
 			}
-			Logger.WriteLogEntry(this, Const.cref03);
+			Logger.WriteLogEntry(this, LogTexts.SessionClosed);
 		}
 	}
 }

@@ -24,7 +24,7 @@ namespace dorroTix
 
             void unreachable()
             {
-                Logger.WriteLogEntry(this, e.da(16401173));
+                Logger.WriteLogEntry(this, StringTable.Get(16401173));
                 onSessionOpenFailure(this, SessionFailReason.SERVER_UNREACHABLE);
                 if (sessionOpenCallback != null)
                 {
@@ -116,7 +116,7 @@ namespace dorroTix
 
 
             setStatus(ConnectionManagerStatus.CONNECTING);
-            Logger.WriteLogEntry(this, e.da(16406501) + alternateEndPoint.ToString());
+            Logger.WriteLogEntry(this, StringTable.Get(16406501) + alternateEndPoint.ToString());
 
             localPeer.HostName = Dns.GetHostName();
             localPeer.LocalEP = (IPEndPoint)dispatcher.OperatingSocket.socket.LocalEndPoint;
@@ -174,7 +174,7 @@ namespace dorroTix
                     sessionOpenCallback(this, false, SessionFailReason.CLIENT_ERROR);
                 }
                 sessionOpenCallback = null;
-                Logger.WriteLogEntry(this, e.da(16406476));
+                Logger.WriteLogEntry(this, StringTable.Get(16406476));
             }
         }
 
@@ -186,11 +186,11 @@ namespace dorroTix
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
 
-            var q = new XElement(e.da(16406076));
-            q.SetAttributeValue(e.da(16406068), getApplicationUID());
+            var q = new XElement(StringTable.Get(16406076));
+            q.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
 
             var handle = VNManager.IndexHandleFromGuid(PeerUID);
-            q.Value = e.da(16406047) + handle + e.da(16406113);
+            q.Value = StringTable.Get(16406047) + handle + StringTable.Get(16406113);
 
             return SendQuery(q, Callback, 0, 0);
         }
@@ -213,8 +213,8 @@ namespace dorroTix
             }
 
 
-            var q = new XElement(e.da(16406076));
-            q.SetAttributeValue(e.da(16406068), getApplicationUID());
+            var q = new XElement(StringTable.Get(16406076));
+            q.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
             q.Value = QueryText;
 
             return SendQuery(q, Callback, page, pageLimit);
@@ -222,8 +222,8 @@ namespace dorroTix
 
         private Guid SendQuery(XElement query, PeerQueryCompleted callback, int page, int pageLimit)
         {
-            query.SetAttributeValue(e.da(16406136), page);
-            query.SetAttributeValue(e.da(16406133), pageLimit);
+            query.SetAttributeValue(StringTable.Get(16406136), page);
+            query.SetAttributeValue(StringTable.Get(16406133), pageLimit);
 
             var cPMsg = new CheckPointMessage();
             cPMsg.Type = CheckPointMessage.CheckPointMessageType.QueryPeersRequest;
@@ -249,7 +249,7 @@ namespace dorroTix
                 }
 
                 q.Expired = true;
-                Logger.WriteLogEntry(this, e.da(16405981));
+                Logger.WriteLogEntry(this, StringTable.Get(16405981));
             });
 
 
@@ -430,7 +430,7 @@ namespace dorroTix
                     }
 
 
-                    Logger.WriteLogEntry(this, e.da(16406102));
+                    Logger.WriteLogEntry(this, StringTable.Get(16406102));
 
                 }
 

@@ -67,46 +67,45 @@ namespace dorroTix
     /// <summary>
     /// Texts of the log entries written by ConnectionManager.
     /// </summary>
-    public static class Const
+    public static class LogTexts
     {
-        public const string cref03 = "session closed";
-        public const string cref04 = ", transaction ";
-        public const string cref05 = ", message ";
-        public const string cref06 = "checkpoint redirect received";
-        public const string cref07 = "received ";
-        public const string cref08 = ", reason: ";
-        public const string cref09 = "peer connect to ";
-        public const string cref10 = " failed: ";
-        public const string cref11 = "peer connect request ";
-        public const string cref12 = " accepted, starting handshake";
-        public const string cref13 = "session open failed: ";
-        public const string cref14 = "checkpoint down, session dropped";
-        public const string cref15 = "message timeout handling failed: ";
-        public const string cref16 = "not found: ";
-        public const string cref17 = " timed out";
-        public const string cref18 = "peer query timed out";
-        public const string cref19 = "invalid instant message part: ";
-        public const string cref20 = "peer query failed";
-        public const string cref21 = "peer connection accepted";
-        public const string cref22 = "session open failed: ";
-        public const string cref23 = "peer query request timed out";
-        public const string cref24 = "peer query completed";
-        public const string cref25 = "peer accept request from ";
-        public const string cref26 = "peer connection refused";
-        public const string cref27 = "peer accept response sent";
-        public const string cref28 = "checkpoint down, redirected to ";
-        public const string cref29 = "register state tracking failed";
-        public const string cref30 = "instant message parts expired";
-        public const string cref31 = "unregister state tracking failed";
-        public const string cref32 = "state change broadcast failed";
+        public const string SessionClosed = "session closed";
+        public const string TransactionLabel = ", transaction ";
+        public const string MessageLabel = ", message ";
+        public const string CheckPointRedirectReceived = "checkpoint redirect received";
+        public const string Received = "received ";
+        public const string ReasonLabel = ", reason: ";
+        public const string PeerConnectTo = "peer connect to ";
+        public const string Failed = " failed: ";
+        public const string PeerConnectRequest = "peer connect request ";
+        public const string AcceptedStartingHandshake = " accepted, starting handshake";
+        public const string SessionOpenFailed = "session open failed: ";
+        public const string CheckPointDownSessionDropped = "checkpoint down, session dropped";
+        public const string MessageTimeoutHandlingFailed = "message timeout handling failed: ";
+        public const string NotFound = "not found: ";
+        public const string TimedOut = " timed out";
+        public const string PeerQueryTimedOut = "peer query timed out";
+        public const string InvalidInstantMessagePart = "invalid instant message part: ";
+        public const string PeerQueryFailed = "peer query failed";
+        public const string PeerConnectionAccepted = "peer connection accepted";
+        public const string PeerQueryRequestTimedOut = "peer query request timed out";
+        public const string PeerQueryComplete = "peer query completed";
+        public const string PeerAcceptRequestFrom = "peer accept request from ";
+        public const string PeerConnectionRefused = "peer connection refused";
+        public const string PeerAcceptResponseSent = "peer accept response sent";
+        public const string CheckPointDownRedirectedTo = "checkpoint down, redirected to ";
+        public const string RegisterStateTrackingFailed = "register state tracking failed";
+        public const string InstantMessagePartsExpired = "instant message parts expired";
+        public const string UnregisterStateTrackingFailed = "unregister state tracking failed";
+        public const string StateChangeBroadcastFailed = "state change broadcast failed";
     }
 
     /// <summary>
-    /// Texts by number: log entries and the XML names of a peer query.
+    /// Texts by number: log entries, the XML names of a peer query and property names.
     /// </summary>
-    public static class e
+    public static class StringTable
     {
-        public static string da(int id)
+        public static string Get(int id)
         {
             switch (id)
             {
@@ -121,19 +120,9 @@ namespace dorroTix
                 case 16406136: return "page";
                 case 16406476: return "authenticate request could not be sent";
                 case 16406501: return "authenticating at ";
+                case 16415000: return "Username";
                 default: return string.Empty;
             }
-        }
-    }
-
-    /// <summary>
-    /// Property names by number.
-    /// </summary>
-    public static class StringTable
-    {
-        public static string Get(int id)
-        {
-            return id == 16415000 ? "Username" : string.Empty;
         }
     }
 }

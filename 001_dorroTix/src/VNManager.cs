@@ -80,8 +80,8 @@ namespace dorroTix
         private static XElement QueryElement(string name, string text, int page, int pageLimit, string[] properties, string orderBy)
         {
             XElement query = new XElement(name, text);
-            query.SetAttributeValue(e.da(16406136), page);
-            query.SetAttributeValue(e.da(16406133), pageLimit);
+            query.SetAttributeValue(StringTable.Get(16406136), page);
+            query.SetAttributeValue(StringTable.Get(16406133), pageLimit);
             if (properties != null)
                 query.SetAttributeValue("properties", string.Join(",", properties));
             query.SetAttributeValue("orderBy", orderBy);

@@ -268,7 +268,7 @@ namespace Supernode
         private void QueryPeers(CheckPointMessage request, IPEndPoint from)
         {
             Guid application;
-            XAttribute app = request.Query.Attribute(dorroTix.e.da(16406068));
+            XAttribute app = request.Query.Attribute(dorroTix.StringTable.Get(16406068));
             IEnumerable<Peer> peers = sessions.Values.Select(x => x.Peer)
                 .Where(p => app == null || !Guid.TryParse(app.Value, out application) || p.ApplicationUID.Equals(application))
                 .Where(p => Matches(request.Query.Value, p.UID, name => p[name] == null ? null : p[name].ToString()));
@@ -283,8 +283,8 @@ namespace Supernode
         private static List<T> Page<T>(IEnumerable<T> items, XElement query, out int total)
         {
             List<T> all = items.ToList();
-            int page = (int?)query.Attribute(dorroTix.e.da(16406136)) ?? 0;
-            int pageLimit = (int?)query.Attribute(dorroTix.e.da(16406133)) ?? 0;
+            int page = (int?)query.Attribute(dorroTix.StringTable.Get(16406136)) ?? 0;
+            int pageLimit = (int?)query.Attribute(dorroTix.StringTable.Get(16406133)) ?? 0;
             total = all.Count;
             return pageLimit <= 0 ? all : all.Skip(page * pageLimit).Take(pageLimit).ToList();
         }
