@@ -36,7 +36,7 @@ namespace dorroTix
 									IndexServers = message.IndexServers;
 									StunServers = message.StunServers;
 									service = message.Service;
-									IPEndPoint ipVnius = null;
+									IPEndPoint indexServer = null;
 									if (IndexServers != null && IndexServers.Count() > 0)
 									{
 										int index = 0;
@@ -45,14 +45,14 @@ namespace dorroTix
 											DateTime t = DateTime.Now;
 											index = new Random((int)(t.ToFileTimeUtc() & 0x3D0900)).Next(0, IndexServers.Count());
 										}
-										ipVnius = IndexServers.Keys.ElementAt(index);
+										indexServer = IndexServers.Keys.ElementAt(index);
 										if (vnManager == null)
 										{
-											vnManager = new VNManager(localPeer, ipVnius, IndexServers[ipVnius]);
+											vnManager = new VNManager(localPeer, indexServer, IndexServers[indexServer]);
 										}
 										else
 										{
-											vnManager.Open(localPeer, ipVnius, IndexServers[ipVnius]);
+											vnManager.Open(localPeer, indexServer, IndexServers[indexServer]);
 										}
 									}
 									setStatus(ConnectionManagerStatus.CONNECTED);
@@ -73,8 +73,7 @@ namespace dorroTix
 									{
 										Helper.Delay(5, broadcastLocalPeer);
 									}
-									SessionOpenSuccess oss = onSessionOpenSuccess;
-									Helper.Raise(oss, new object[] { this });
+									Helper.Raise(onSessionOpenSuccess, this);
 									if (sessionOpenCallback != null)
 									{
 										sessionOpenCallback(this, true, SessionFailReason.NONE);
@@ -92,8 +91,7 @@ namespace dorroTix
 								{
 									reason = SessionFailReason.API_VERSION_UNSUPPORTED;
 								}
-								SessionOpenFailure fail = onSessionOpenFailure;
-								Helper.Raise(fail, new object[] { this, reason });
+								Helper.Raise(onSessionOpenFailure, this, reason);
 								if (sessionOpenCallback != null)
 								{
 									sessionOpenCallback(this, false, reason);
@@ -142,10 +140,10 @@ namespace dorroTix
 							{
 								if (message.MeID.Equals(LocalPeer.UID))
 								{
-									var cm = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
-									if (cm != null)
+									var pending = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+									if (pending != null)
 									{
-										pendingConnections.Remove(cm);
+										pendingConnections.Remove(pending);
 										List<PeerConnectionManager> availableConnectionManagers = activeConnections.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).ToList();
 										if (availableConnectionManagers.Count == 0)
 										{
@@ -153,10 +151,10 @@ namespace dorroTix
 											{
 												Logger.WriteLogEntry(this, LogTexts.PeerConnectTo + message.Peers[0].UID.ToString() + LogTexts.AcceptedStartingHandshake);
 												LocalPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
-												PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Connect, (PeerConnectCallback)cm.PeerConnectCallback);
-												cml.PeerStateChanged += cm.PeerStateChangedHandler;
-												cml.PeerStateChanged += peerConnectionManager_PeerStateChanged;
-												activeConnections.Add(cml);
+												PeerConnectionManager connection = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Connect, pending.PeerConnectCallback);
+												connection.PeerStateChanged += pending.PeerStateChangedHandler;
+												connection.PeerStateChanged += peerConnectionManager_PeerStateChanged;
+												activeConnections.Add(connection);
 											}
 											else
 											{
@@ -173,13 +171,12 @@ namespace dorroTix
 												{
 													reason = PeerConnectFailureReason.OPERATION_FORBIDEN_ON_NETWORK;
 												}
-												PeerConnectFailure failure = onPeerConnectFailure;
-												Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, reason });
-												if (cm.PeerConnectCallback != null)
+												Helper.Raise(onPeerConnectFailure, pending.Message.ConnectCheckPoint, pending.Message.Connect, pending.Message.TransactionUid, reason);
+												if (pending.PeerConnectCallback != null)
 												{
-													(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, message.TransactionUid, false, reason);
+													pending.PeerConnectCallback(null, pending.Message.ConnectCheckPoint, pending.Message.Connect, message.TransactionUid, false, reason);
 												}
-												Logger.WriteLogEntry(this, LogTexts.PeerConnectTo + cm.Message.Connect.ToString() +
+												Logger.WriteLogEntry(this, LogTexts.PeerConnectTo + pending.Message.Connect.ToString() +
 													LogTexts.Failed + reason.ToString());
 											}
 										}
@@ -189,51 +186,49 @@ namespace dorroTix
 							break;
 						case CheckPointMessage.CheckPointMessageType.QueryPeersResponse:
 							{
-								var cm = (from itm in pendingRequests
+								var request = (from itm in pendingRequests
 										  where itm.TransactionUid.Equals(message.TransactionUid)
 										  select itm).FirstOrDefault();
-								if (cm != null)
+								if (request != null)
 								{
-									bool isStartDateTimeMinValue = cm.StartDateTime == DateTime.MinValue;
-									cm.StartDateTime = DateTime.Now;
+									bool isStartDateTimeMinValue = request.StartDateTime == DateTime.MinValue;
+									request.StartDateTime = DateTime.Now;
 									bool lastRequestSubPart = false;
 									if (message.Outcome > 0)
 									{
-										cm.AvailableData.AddRange(message.Peers);
-										if (cm.PartDataCount > 0)
+										request.AvailableData.AddRange(message.Peers);
+										if (request.PartDataCount > 0)
 										{
-											int tqp = (int)Math.Ceiling((double)message.Outcome / (double)cm.PartDataCount);
-											if (cm.PartDataCurrent == tqp - 1)
+											int pages = (int)Math.Ceiling((double)message.Outcome / (double)request.PartDataCount);
+											if (request.PartDataCurrent == pages - 1)
 											{
-												int ltirs = message.Outcome - ((message.Outcome / cm.PartDataCount) * cm.PartDataCount);
-												if (ltirs == 0)
+												int lastPageCount = message.Outcome - ((message.Outcome / request.PartDataCount) * request.PartDataCount);
+												if (lastPageCount == 0)
 												{
-													ltirs = cm.PartDataCount;
+													lastPageCount = request.PartDataCount;
 												}
-												lastRequestSubPart = ltirs == message.Peers.Count();
+												lastRequestSubPart = lastPageCount == message.Peers.Count();
 											}
 										}
 									}
-									if (cm.AvailableData.Count() == message.Outcome || (cm.PartDataCount != 0 && (cm.AvailableData.Count() == cm.PartDataCount || lastRequestSubPart)))
+									if (request.AvailableData.Count() == message.Outcome || (request.PartDataCount != 0 && (request.AvailableData.Count() == request.PartDataCount || lastRequestSubPart)))
 									{
-										pendingRequests.Remove(cm);
-										PeerQueryCompleted completed = onPeerQueryResponse;
-										Helper.Raise(completed, new object[] { cm.AvailableData, true, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, message.Outcome });
-										if (cm.PeerQueryCompleted != null)
+										pendingRequests.Remove(request);
+										Helper.Raise(onPeerQueryResponse, request.AvailableData, true, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, message.Outcome);
+										if (request.PeerQueryCompleted != null)
 										{
-											cm.PeerQueryCompleted(cm.AvailableData, true, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount,
+											request.PeerQueryCompleted(request.AvailableData, true, request.TransactionUid, request.PartDataCurrent, request.PartDataCount,
 												message.Outcome);
 										}
 										Logger.WriteLogEntry(this, LogTexts.PeerQueryComplete);
 									}
 									else if (message.Outcome < 0)
 									{
-										pendingRequests.Remove(cm);
-										PeerQueryCompleted completed = onPeerQueryResponse;
-										Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
-										if (cm.PeerQueryCompleted != null)
+										pendingRequests.Remove(request);
+										Helper.Raise(onPeerQueryResponse, request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
+										if (request.PeerQueryCompleted != null)
 										{
-											cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
+											request.PeerQueryCompleted(request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
 										}
 										Logger.WriteLogEntry(this, LogTexts.PeerQueryFailed);
 									}
@@ -244,14 +239,13 @@ namespace dorroTix
 											Helper.stateArgCallbackFunctionWithArg queryTimeout = null;
 											queryTimeout = delegate (Object o)
 											{
-												if (pendingRequests.Contains(cm))
+												if (pendingRequests.Contains(request))
 												{
-													pendingRequests.Remove(cm);
-													PeerQueryCompleted completed = onPeerQueryResponse;
-													Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
-													if (cm.PeerQueryCompleted != null)
+													pendingRequests.Remove(request);
+													Helper.Raise(onPeerQueryResponse, request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
+													if (request.PeerQueryCompleted != null)
 													{
-														cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
+														request.PeerQueryCompleted(request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
 													}
 													Logger.WriteLogEntry(this, LogTexts.PeerQueryTimedOut);
 												}
@@ -276,9 +270,9 @@ namespace dorroTix
 										if (activeConnections.Where(item => item.Peer.UID.Equals(message.Peers[0].UID)).Count() == 0)
 										{
 											LocalPeer.HasNUPnP = upnpAvailable || natPmpAvailable;
-											PeerConnectionManager cml = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Accept, PeerAccepted);
-											cml.PeerStateChanged += peerConnectionManager_PeerStateChanged;
-											activeConnections.Add(cml);
+											PeerConnectionManager connection = new PeerConnectionManager(this, message.HandshakeEP, message.HandshakeCard, message.HandshakeIdentifikator, message.TransactionUid, message.Peers[0], message.ConnectionType.Value, ConnectRole.Accept, PeerAccepted);
+											connection.PeerStateChanged += peerConnectionManager_PeerStateChanged;
+											activeConnections.Add(connection);
 										}
 									}
 									else
@@ -305,25 +299,23 @@ namespace dorroTix
 						case CheckPointMessage.CheckPointMessageType.PeerStateChanged:
 							try
 							{
-								PeerStateChanged @event = onPeerStateChanged;
-								Helper.Raise(@event, new object[] { message.Peers[0], message.Peers[0].State });
+								Helper.Raise(onPeerStateChanged, message.Peers[0], message.Peers[0].State);
 								Logger.WriteLogEntry(this, LogTexts.MessageLabel);
 							}
 							catch { }
 							break;
 						case CheckPointMessage.CheckPointMessageType.NotFound:
 							Logger.WriteLogEntry(this, LogTexts.NotFound + message.TransactionUid.ToString());
-							var cm1 = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
-							if (cm1 != null)
+							var pendingConnection = pendingConnections.Where(itm => itm.TransactionUid.Equals(message.TransactionUid)).FirstOrDefault();
+							if (pendingConnection != null)
 							{
-								pendingConnections.Remove(cm1);
-								if (cm1.Message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
+								pendingConnections.Remove(pendingConnection);
+								if (pendingConnection.Message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
 								{
-									PeerConnectFailure failure = onPeerConnectFailure;
-									Helper.Raise(failure, new object[] { cm1.Message.ConnectCheckPoint, cm1.Message.Connect, message.TransactionUid, PeerConnectFailureReason.PEER_NOT_FOUND });
-									if (cm1.PeerConnectCallback != null)
+									Helper.Raise(onPeerConnectFailure, pendingConnection.Message.ConnectCheckPoint, pendingConnection.Message.Connect, message.TransactionUid, PeerConnectFailureReason.PEER_NOT_FOUND);
+									if (pendingConnection.PeerConnectCallback != null)
 									{
-										(cm1.PeerConnectCallback as PeerConnectCallback)(null, cm1.Message.ConnectCheckPoint, cm1.Message.Connect, message.TransactionUid, false, PeerConnectFailureReason.PEER_NOT_FOUND);
+										pendingConnection.PeerConnectCallback(null, pendingConnection.Message.ConnectCheckPoint, pendingConnection.Message.Connect, message.TransactionUid, false, PeerConnectFailureReason.PEER_NOT_FOUND);
 									}
 								}
 							}
@@ -331,8 +323,7 @@ namespace dorroTix
 							{
 								if (lastCheckPoint != null && lastCheckPoint.TransactionUid.Equals(message.TransactionUid) && status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = onSessionDrop;
-									Helper.Raise(sessionClosed, new object[] { this });
+									Helper.Raise(onSessionDrop, this);
 									setStatus(ConnectionManagerStatus.DOWN);
 									startSessionOpen();
 								}
@@ -343,8 +334,7 @@ namespace dorroTix
 							{
 								if (status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = onSessionDrop;
-									Helper.Raise(sessionClosed, new object[] { this });
+									Helper.Raise(onSessionDrop, this);
 									setStatus(ConnectionManagerStatus.DOWN);
 									alternateEndPoint = message.RedirectCheckPoint;
 									Logger.WriteLogEntry(this, LogTexts.CheckPointDownRedirectedTo + alternateEndPoint.ToString());
@@ -355,8 +345,7 @@ namespace dorroTix
 							{
 								if (status == ConnectionManagerStatus.CONNECTED)
 								{
-									SessionDrop sessionClosed = onSessionDrop;
-									Helper.Raise(sessionClosed, new object[] { this });
+									Helper.Raise(onSessionDrop, this);
 									setStatus(ConnectionManagerStatus.DOWN);
 									if (!MaintainSession)
 									{
@@ -372,8 +361,7 @@ namespace dorroTix
 							UInt16 totalParts = BitConverter.ToUInt16(part, 2);
 							if (totalParts == 1)
 							{
-								ReceiveInstantMessage reiv = onReceiveInstantMessage;
-								Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, message.Data });
+								Helper.Raise(onReceiveInstantMessage, message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, message.Data);
 							}
 							else
 							{
@@ -389,7 +377,7 @@ namespace dorroTix
 									id = instantMessageParts.FirstOrDefault(item => item.TransactionUid.Equals(message.TransactionUid));
 									if (id == null)
 									{
-										id = new InstantMessageDescription() { LastAccess = DateTime.Now, TransactionUid = message.TransactionUid, Parts = (int)totalParts, Sum = 0, Data = new byte[(int)totalParts][] };
+										id = new InstantMessageDescription() { LastAccess = DateTime.Now, TransactionUid = message.TransactionUid, Parts = totalParts, Sum = 0, Data = new byte[totalParts][] };
 										instantMessageParts.Add(id);
 										isNewItem = true;
 									}
@@ -410,8 +398,7 @@ namespace dorroTix
 								{
 									lock (instantMessageParts)
 										instantMessageParts.Remove(id);
-									ReceiveInstantMessage reiv = onReceiveInstantMessage;
-									Helper.Raise(reiv, new object[] { message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, Helper.Combine(id.Data) });
+									Helper.Raise(onReceiveInstantMessage, message.InstantMessagePeerUID, message.InstantMessageCPUID, message.TransactionUid, message.InstantMesageType, Helper.Combine(id.Data));
 								}
 								if (isNewItem)
 								{
@@ -452,8 +439,7 @@ namespace dorroTix
 						if (status == ConnectionManagerStatus.CONNECTING)
 						{
 							setStatus(ConnectionManagerStatus.DOWN);
-							SessionOpenFailure ssf = onSessionOpenFailure;
-							Helper.Raise(ssf, new object[] { this, SessionFailReason.TIMEOUT_EXPIRED });
+							Helper.Raise(onSessionOpenFailure, this, SessionFailReason.TIMEOUT_EXPIRED);
 							Logger.WriteLogEntry(this, LogTexts.SessionOpenFailed + SessionFailReason.TIMEOUT_EXPIRED.ToString());
 							if (sessionOpenCallback != null)
 							{
@@ -471,38 +457,36 @@ namespace dorroTix
 				{
 					if (message.Type == CheckPointMessage.CheckPointMessageType.PeerConnectRequest)
 					{
-						var cm = (from itm in pendingConnections
+						var pending = (from itm in pendingConnections
 								  where itm.TransactionUid.Equals(message.TransactionUid)
 								  select itm).FirstOrDefault();
-						if (cm != null)
+						if (pending != null)
 						{
-							pendingConnections.Remove(cm);
-							PeerConnectFailure failure = onPeerConnectFailure;
-							Helper.Raise(failure, new object[] { cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, PeerConnectFailureReason.TIMEOUT_EXPIRED });
-							if (cm.PeerConnectCallback != null)
+							pendingConnections.Remove(pending);
+							Helper.Raise(onPeerConnectFailure, pending.Message.ConnectCheckPoint, pending.Message.Connect, pending.Message.TransactionUid, PeerConnectFailureReason.TIMEOUT_EXPIRED);
+							if (pending.PeerConnectCallback != null)
 							{
-								(cm.PeerConnectCallback as PeerConnectCallback)(null, cm.Message.ConnectCheckPoint, cm.Message.Connect, cm.Message.TransactionUid, false, PeerConnectFailureReason.TIMEOUT_EXPIRED);
+								pending.PeerConnectCallback(null, pending.Message.ConnectCheckPoint, pending.Message.Connect, pending.Message.TransactionUid, false, PeerConnectFailureReason.TIMEOUT_EXPIRED);
 							}
-							Logger.WriteLogEntry(this, LogTexts.PeerConnectRequest + cm.Message.TransactionUid.ToString() + LogTexts.TimedOut);
+							Logger.WriteLogEntry(this, LogTexts.PeerConnectRequest + pending.Message.TransactionUid.ToString() + LogTexts.TimedOut);
 						}
 					}
 					else
 					{
 						if (message.Type == CheckPointMessage.CheckPointMessageType.QueryPeersRequest)
 						{
-							var cm = (from itm in pendingRequests
+							var request = (from itm in pendingRequests
 									  where itm.TransactionUid.Equals(message.TransactionUid)
 									  select itm).FirstOrDefault();
-							if (cm != null)
+							if (request != null)
 							{
-								if (cm.AvailableData.Count() == 0)
+								if (request.AvailableData.Count() == 0)
 								{
-									pendingRequests.Remove(cm);
-									PeerQueryCompleted completed = onPeerQueryResponse;
-									Helper.Raise(completed, new object[] { cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0 });
-									if (cm.PeerQueryCompleted != null)
+									pendingRequests.Remove(request);
+									Helper.Raise(onPeerQueryResponse, request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
+									if (request.PeerQueryCompleted != null)
 									{
-										cm.PeerQueryCompleted(cm.AvailableData, false, cm.TransactionUid, cm.PartDataCurrent, cm.PartDataCount, 0);
+										request.PeerQueryCompleted(request.AvailableData, false, request.TransactionUid, request.PartDataCurrent, request.PartDataCount, 0);
 									}
 									Logger.WriteLogEntry(this, LogTexts.PeerQueryRequestTimedOut);
 								}
