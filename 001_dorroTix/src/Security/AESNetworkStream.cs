@@ -6,49 +6,49 @@ namespace dorroTix.Security
 {
     public class AESNetworkStream
     {
-        private AES AESis;
+        private AES aes;
         //AES暗号化したデータは100～1000tick必要 暗号化したデータを多めにバッファして戻り値でリードしたデータ長を返す。
-        private sealed class ar
+        private sealed class Block
         {
             public byte[] buff = new byte[256];
-            public int leng;
+            public int dataLength;
             public bool isCrypted;
-            public int acc;
+            public int missing;
         }
-        private List<ar> Eqs = new List<ar>();
-        private List<ar> Dqs = new List<ar>();
-        private Queue<ar> ArQu = new Queue<ar>();
-        private ar ArNew()
+        private List<Block> cryptQueue = new List<Block>();
+        private List<Block> decryptQueue = new List<Block>();
+        private Queue<Block> freeBlocks = new Queue<Block>();
+        private Block NewBlock()
         {
-            ar q = null;
-            if (ArQu.Count() > 0)
+            Block q = null;
+            if (freeBlocks.Count() > 0)
             {
-                q = ArQu.Dequeue();
+                q = freeBlocks.Dequeue();
             }
             else
             {
-                q = new ar();
+                q = new Block();
             }
             q.isCrypted = false;
-            q.leng = 0;
-            q.acc = 0;
+            q.dataLength = 0;
+            q.missing = 0;
             return q;
         }
-        private byte[] pll = new byte[256];
+        private byte[] blockBuffer = new byte[256];
         public AESNetworkStream(AES.KeySize AESKeySize, byte[] AESKeyBytes, 
             AES.Mode AESChiperMode = AES.Mode.CBC, byte[] CBCInitialVector=null)
         {
-            AESis = new AES(AESKeySize, AESKeyBytes, AES.Padding.None, AESChiperMode, null);
+            aes = new AES(AESKeySize, AESKeyBytes, AES.Padding.None, AESChiperMode, null);
             if (CBCInitialVector != null)
             {
-                AESis.CBCInitialVector = CBCInitialVector;
+                aes.CBCInitialVector = CBCInitialVector;
             }
         }
         public void ResetKey(byte[] keyBytes)
         {
-            AESis.ResetKey(keyBytes);
+            aes.ResetKey(keyBytes);
         }
-        public byte[] CBCInitialVector { get { return AESis.CBCInitialVector; } }
+        public byte[] CBCInitialVector { get { return aes.CBCInitialVector; } }
 
         public int WriteForCrypt(byte[] buff, int offset = 0, int length = 0)
         {
@@ -58,81 +58,81 @@ namespace dorroTix.Security
                 if (sp + 256 <= offset + length)
                 {
                     bool last_full_isnull_flag = false;
-                    if (Eqs.Count() > 0)
+                    if (cryptQueue.Count() > 0)
                     {
-                        last_full_isnull_flag = !Eqs.Last().isCrypted;
+                        last_full_isnull_flag = !cryptQueue.Last().isCrypted;
                     }
                     if (last_full_isnull_flag)
                     {
                         //最後のが256未満なら 満たして暗号化 256バイトキューイング
-                        var s = Eqs.Last();
-                        int spa = 256 - s.leng;
-                        System.Buffer.BlockCopy(s.buff, 0, pll, 0, s.leng);
-                        System.Buffer.BlockCopy(buff, sp, pll, s.leng, spa);
-                        AESis.Crypt(pll, 0, 256, s.buff, 0);
-                        s.leng = 256;
+                        var s = cryptQueue.Last();
+                        int fill = 256 - s.dataLength;
+                        System.Buffer.BlockCopy(s.buff, 0, blockBuffer, 0, s.dataLength);
+                        System.Buffer.BlockCopy(buff, sp, blockBuffer, s.dataLength, fill);
+                        aes.Crypt(blockBuffer, 0, 256, s.buff, 0);
+                        s.dataLength = 256;
                         s.isCrypted = true;
-                        int sppp = 256 - spa;
-                        var n = ArNew();
-                        System.Buffer.BlockCopy(buff, sp + spa, n.buff, 0, sppp);
+                        int rest = 256 - fill;
+                        var n = NewBlock();
+                        System.Buffer.BlockCopy(buff, sp + fill, n.buff, 0, rest);
                         n.isCrypted = false;
-                        n.leng = sppp;
-                        Eqs.Add(n);
+                        n.dataLength = rest;
+                        cryptQueue.Add(n);
                     }
                     else
                     {
-                        var n = ArNew();
-                        AESis.Crypt(buff, sp, 256, n.buff, 0);
+                        var n = NewBlock();
+                        aes.Crypt(buff, sp, 256, n.buff, 0);
                         n.isCrypted = true;
-                        n.leng = 256;
-                        Eqs.Add(n);
+                        n.dataLength = 256;
+                        cryptQueue.Add(n);
                     }
                 }
                 else
                 {
                     int last_length = offset + length - sp;
                     bool last_not_full_flag = false;
-                    if (Eqs.Count() > 0)
+                    if (cryptQueue.Count() > 0)
                     {
-                        last_not_full_flag = !Eqs.Last().isCrypted;
+                        last_not_full_flag = !cryptQueue.Last().isCrypted;
                     }
                     if (last_not_full_flag)
                     {
-                        var s = Eqs.Last();
-                        if (last_length + s.leng >= 256)
+                        var s = cryptQueue.Last();
+                        if (last_length + s.dataLength >= 256)
                         {
                             //遡り256以上になったら、満たして暗号化 256バイトキューイング
-                            int sp256 = 256 - s.leng;
-                            System.Buffer.BlockCopy(s.buff, 0, pll, 0, s.leng);
-                            System.Buffer.BlockCopy(buff, sp, pll, s.leng, sp256);
-                            AESis.Crypt(pll, 0, 256, s.buff, 0);
-                            s.leng = 256;
+                            int fill = 256 - s.dataLength;
+                            System.Buffer.BlockCopy(s.buff, 0, blockBuffer, 0, s.dataLength);
+                            System.Buffer.BlockCopy(buff, sp, blockBuffer, s.dataLength, fill);
+                            aes.Crypt(blockBuffer, 0, 256, s.buff, 0);
+                            s.dataLength = 256;
                             s.isCrypted = true;
-                            int lce1 = last_length - sp256;
+                            int rest = last_length - fill;
                             //余りは new
-                            if (lce1 > 0)
+                            if (rest > 0)
                             {
-                                var n = ArNew();
-                                System.Buffer.BlockCopy(buff, sp + sp256, n.buff, 0, lce1);
+                                var n = NewBlock();
+                                System.Buffer.BlockCopy(buff, sp + fill, n.buff, 0, rest);
                                 n.isCrypted = false;
-                                n.leng = lce1;
-                                Eqs.Add(n);
+                                n.dataLength = rest;
+                                cryptQueue.Add(n);
                             }
                         }
                         else
                         {
-                            System.Buffer.BlockCopy(buff, sp, s.buff, s.leng, last_length);
-                            s.leng += last_length;
+                            System.Buffer.BlockCopy(buff, sp, s.buff, s.dataLength, last_length);
+                            s.dataLength += last_length;
                         }
                     }
                     else
                     {
                         //new
-                        var n = ArNew();
+                        var n = NewBlock();
                         System.Buffer.BlockCopy(buff, sp, n.buff, 0, last_length);
                         n.isCrypted = false;
-                        n.leng = last_length;
-                        Eqs.Add(n);
+                        n.dataLength = last_length;
+                        cryptQueue.Add(n);
                     }
                 }
             }
@@ -142,28 +142,28 @@ namespace dorroTix.Security
         {
             if (desired_length == 0) desired_length = buff.Count() - offset;
             int sp = offset;
-            while (Eqs.Count() > 0 && (sp - offset)  < desired_length)
+            while (cryptQueue.Count() > 0 && (sp - offset)  < desired_length)
             {  //切れ目は暗号化TypeとL。
-                var Eq = Eqs.First();
-                int crypted_length = Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16);
+                var block = cryptQueue.First();
+                int crypted_length = block.dataLength / 16 * 16 + ((block.dataLength % 16 == 0) ? 0 : 16);
                 if (sp - offset + 1 + crypted_length > desired_length) break; // only whole blocks that fit (a crypted block is 256 bytes)
-                if (Eq.isCrypted)
+                if (block.isCrypted)
                 {
-                    buff[sp] = (byte)(Eq.leng - 1);
+                    buff[sp] = (byte)(block.dataLength - 1);
                     ++sp;
-                    System.Buffer.BlockCopy(Eq.buff, 0, buff, sp, 256);
-                    sp += Eq.leng;
-                    Eqs.RemoveAt(0);
-                    ArQu.Enqueue(Eq);
+                    System.Buffer.BlockCopy(block.buff, 0, buff, sp, 256);
+                    sp += block.dataLength;
+                    cryptQueue.RemoveAt(0);
+                    freeBlocks.Enqueue(block);
                 }
                 else
                 {
-                    buff[sp] = (byte)(Eq.leng - 1);
+                    buff[sp] = (byte)(block.dataLength - 1);
                     ++sp;
-                    AESis.Crypt(Eq.buff, 0, Eq.leng, buff, sp);
+                    aes.Crypt(block.buff, 0, block.dataLength, buff, sp);
                     sp += crypted_length;
-                    Eqs.RemoveAt(0);
-                    ArQu.Enqueue(Eq);
+                    cryptQueue.RemoveAt(0);
+                    freeBlocks.Enqueue(block);
                     break; // 部分暗号化のばあいはこれ以上の暗号化の取り出しは エラーになるため抜ける
                 }
             }
@@ -174,71 +174,71 @@ namespace dorroTix.Security
         {
             if (length == 0) length  = buff.Count() - offset;
             int sp = offset;
-            int sw = 0;
-            if (Dqs.Count() > 0 && !Dqs.Last().isCrypted)
+            int decrypted = 0;
+            if (decryptQueue.Count() > 0 && !decryptQueue.Last().isCrypted)
             {
-                var Dq = Dqs.Last();
-                int sp256 = (Dq.leng / 16 * 16) + ((Dq.leng % 16 == 0) ? 0 : 16);
-                if (Dq.acc <= length)
+                var block = decryptQueue.Last();
+                int paddedLength = (block.dataLength / 16 * 16) + ((block.dataLength % 16 == 0) ? 0 : 16);
+                if (block.missing <= length)
                 {
-                    System.Buffer.BlockCopy(Dq.buff, 0, pll, 0, sp256 - Dq.acc);
-                    System.Buffer.BlockCopy(buff, sp, pll, sp256 - Dq.acc, Dq.acc);
-                    AESis.Decrypt(pll, 0, sp256, Dq.buff, 0);
-                    Dq.isCrypted = true;
-                    sp += Dq.acc;
-                    Dq.acc = 0;
-                    sw += Dq.leng;
+                    System.Buffer.BlockCopy(block.buff, 0, blockBuffer, 0, paddedLength - block.missing);
+                    System.Buffer.BlockCopy(buff, sp, blockBuffer, paddedLength - block.missing, block.missing);
+                    aes.Decrypt(blockBuffer, 0, paddedLength, block.buff, 0);
+                    block.isCrypted = true;
+                    sp += block.missing;
+                    block.missing = 0;
+                    decrypted += block.dataLength;
                 }
                 else
                 {
-                    System.Buffer.BlockCopy(buff, sp, Dq.buff, sp256 - Dq.acc, length);
-                    Dq.acc -= length;
+                    System.Buffer.BlockCopy(buff, sp, block.buff, paddedLength - block.missing, length);
+                    block.missing -= length;
                     sp += length;
                 }
             }
             while (sp < offset + length)
             {
-                int ppl = (int)buff[sp] + 1;
+                int plainLength = (int)buff[sp] + 1;
                 ++sp;
-                int sppl = ppl / 16 * 16 + ((ppl % 16 == 0) ? 0 : 16);
-                if (sppl > offset + length - sp)
+                int paddedLength = plainLength / 16 * 16 + ((plainLength % 16 == 0) ? 0 : 16);
+                if (paddedLength > offset + length - sp)
                 {
-                    int lp = offset + length - sp; //切れ目の部分暗号化バッファ作成　
-                    var n = ArNew();
-                    System.Buffer.BlockCopy(buff, sp, n.buff, 0, lp);
+                    int available = offset + length - sp; //切れ目の部分暗号化バッファ作成　
+                    var n = NewBlock();
+                    System.Buffer.BlockCopy(buff, sp, n.buff, 0, available);
                     n.isCrypted = false;
-                    n.leng = ppl;
-                    n.acc = sppl - lp; //acc 要求データ長に足りない分
-                    Dqs.Add(n);
-                    sp += lp;
+                    n.dataLength = plainLength;
+                    n.missing = paddedLength - available; //missing 要求データ長に足りない分
+                    decryptQueue.Add(n);
+                    sp += available;
                 }
                 else
                 {
-                    var n = ArNew();
-                    int codedLen = AESis.Decrypt(buff, sp, sppl, n.buff, 0);
+                    var n = NewBlock();
+                    int codedLen = aes.Decrypt(buff, sp, paddedLength, n.buff, 0);
                     n.isCrypted = true;
-                    n.leng = ppl;
+                    n.dataLength = plainLength;
                     sp += codedLen;
-                    Dqs.Add(n);
+                    decryptQueue.Add(n);
 
-                    sw += ppl;
+                    decrypted += plainLength;
                 }
             }
-            return sw;
+            return decrypted;
         }
         public int ReadDeCrypted(byte[] buff, int offset = 0, int desired_length = 0)
         {
-            if (Dqs.Count() == 0) return 0;
+            if (decryptQueue.Count() == 0) return 0;
             if (desired_length == 0) desired_length = buff.Count() - offset;
             int sp = offset;
-            while (sp < offset + desired_length && Dqs.Count() > 0)
+            while (sp < offset + desired_length && decryptQueue.Count() > 0)
             {
-                var Dq = Dqs.First();
-                if (!Dq.isCrypted || sp + Dq.leng > offset + desired_length) break;
-                System.Buffer.BlockCopy(Dq.buff, 0, buff, sp, Dq.leng);
-                sp += Dq.leng;
-                Dqs.RemoveAt(0);
-                ArQu.Enqueue(Dq);
+                var block = decryptQueue.First();
+                if (!block.isCrypted || sp + block.dataLength > offset + desired_length) break;
+                System.Buffer.BlockCopy(block.buff, 0, buff, sp, block.dataLength);
+                sp += block.dataLength;
+                decryptQueue.RemoveAt(0);
+                freeBlocks.Enqueue(block);
             }
             return sp - offset;
         }
@@ -248,17 +248,17 @@ namespace dorroTix.Security
             get
             {
                 int sp = 0;
-                foreach (var Eq in Eqs)
+                foreach (var block in cryptQueue)
                 {
-                    if (Eq.isCrypted)
+                    if (block.isCrypted)
                     {
                         ++sp;
-                        sp += Eq.leng;
+                        sp += block.dataLength;
                     }
                     else
                     {
                         ++sp;
-                        sp += Eq.leng / 16 * 16 + ((Eq.leng % 16 == 0) ? 0 : 16);
+                        sp += block.dataLength / 16 * 16 + ((block.dataLength % 16 == 0) ? 0 : 16);
                     }
                 }
                 return sp;
@@ -269,27 +269,27 @@ namespace dorroTix.Security
             get
             {
                 int sp = 0;
-                foreach (var Dq in Dqs)
+                foreach (var block in decryptQueue)
                 {
-                    if (!Dq.isCrypted) break;
-                    sp += Dq.leng;
+                    if (!block.isCrypted) break;
+                    sp += block.dataLength;
                 }
                 return sp;
             }
         }
         public void ClearCrypted()
         {
-            Eqs.Clear();
+            cryptQueue.Clear();
         }
         public void ClearDeCrypted()
         {
-            Dqs.Clear();
+            decryptQueue.Clear();
         }
         public void Clear()
         {
             ClearCrypted();
             ClearDeCrypted();
-            ArQu.Clear();
+            freeBlocks.Clear();
         }
         public void Dispose()
         {
