@@ -16,7 +16,7 @@ namespace Branevan
     {
         public static App Instance;
         public static string BaseDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        private System.Threading.Mutex m;
+        private System.Threading.Mutex instanceMutex;
         string logPath = Path.Combine(UserSettingsManager.AppDataFolder, "Branevan.log");
         
         object LoggerLock = new object();
@@ -204,7 +204,7 @@ namespace Branevan
         private bool CheckForSingleInstance()
         {
             bool createdNew = false;
-            m = new System.Threading.Mutex(true, "Branevan.Application", out createdNew);
+            instanceMutex = new System.Threading.Mutex(true, "Branevan.Application", out createdNew);
             if (!createdNew)
             {
                 MessageDialog.ShowError("Already running", "Another instance is already running!");
