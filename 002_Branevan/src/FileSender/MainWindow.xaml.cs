@@ -218,7 +218,7 @@ namespace Branevan.FileSender {
                         return;
                     }
                 }
-                Thread S = new Thread(new ParameterizedThreadStart((state) => {
+                Thread receiveThread = new Thread(new ParameterizedThreadStart((state) => {
                     if (Interlocked.Increment(ref TotalTransfers) == 1) {
                         ShowSpeed();
                         speedTimer.Start();
@@ -231,7 +231,7 @@ namespace Branevan.FileSender {
 
                     FileStream receivingFile = null;
 
-                    FileStatus fs = null;
+                    FileStatus fileStatus = null;
                     try {
                         do {
                             try {
@@ -266,8 +266,8 @@ namespace Branevan.FileSender {
                                 }
 
                                 this.Dispatcher.Invoke(new Action(() => {
-                                    fs = new FileStatus(System.IO.Path.GetFileName(finalPath), Peer["PeerCode"].ToString(), fileLen, true);
-                                    this.ReceivingFilesList.Children.Add(fs);
+                                    fileStatus = new FileStatus(System.IO.Path.GetFileName(finalPath), Peer["PeerCode"].ToString(), fileLen, true);
+                                    this.ReceivingFilesList.Children.Add(fileStatus);
                                 }));
 
                                 receivingFile = new FileStream(finalPath, FileMode.Create);
@@ -277,24 +277,24 @@ namespace Branevan.FileSender {
                                     receivingFile.Write(buffer, 0, bytesReceived);
                                     Interlocked.Add(ref this.TransferSum, bytesReceived);
                                     recLen += bytesReceived;
-                                    if (fs != null)
-                                        fs.SetProgress(recLen);
+                                    if (fileStatus != null)
+                                        fileStatus.SetProgress(recLen);
                                 }
 
                                 receivingFile.Close(); receivingFile = null;
                                 if (recLen < fileLen)
                                     throw new IOException(this.FindString(LocalMessages.CONNECTION_LOST));
                                 EventManager.Instance.FileTransferCompleted();
-                                if (fs != null)
-                                    fs.SetCompleted();
+                                if (fileStatus != null)
+                                    fileStatus.SetCompleted();
 
                                 //Send byte to sender end receiving which means that we received the file properly.
                                 Peer.Socket.Send(new byte[] { 1 });
 
                             } catch (Exception ex) {
                                 EventManager.Instance.Error("ReceiveWhile", ex);
-                                if (fs != null)
-                                    fs.SetError(ex);
+                                if (fileStatus != null)
+                                    fileStatus.SetError(ex);
                                 break;
                             } finally {
                                 if (receivingFile != null) {
@@ -306,8 +306,8 @@ namespace Branevan.FileSender {
                     } catch (Exception ex) {
                         EventManager.Instance.Error("Receive", ex);
                         MessageBox.Show(ex.Message);
-                        if (fs != null)
-                            fs.SetError(ex);
+                        if (fileStatus != null)
+                            fileStatus.SetError(ex);
                     } finally {
                         if (receivingFile != null)
                             receivingFile.Close();
@@ -317,8 +317,8 @@ namespace Branevan.FileSender {
                             HideSpeed();
                     }
                 }));
-                S.SetApartmentState(ApartmentState.STA);
-                S.Start();
+                receiveThread.SetApartmentState(ApartmentState.STA);
+                receiveThread.Start();
 
             }));
         }
