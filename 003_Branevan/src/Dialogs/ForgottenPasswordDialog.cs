@@ -197,10 +197,10 @@ namespace Branevan.Dialogs
 		private bool SendCodeToEmail(ThreadData d)
 		{
 			string res = "";
-			int ud = 0;
+			int attempts = 0;
 			bool completed = false;
 			bool badChecking = false;
-			while (!completed && ud < 5)
+			while (!completed && attempts < 5)
 			{
 				badChecking = false;
 				try
@@ -209,7 +209,7 @@ namespace Branevan.Dialogs
 					{
 						client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
 						String postData = "e={0}".FormatWith(d.Email);
-						res = (String)client.UploadString(SERVER_REQUEST_EMAIL, "POST", postData);
+						res = client.UploadString(SERVER_REQUEST_EMAIL, "POST", postData);
 					}
 				}
 				catch(Exception e)
@@ -237,7 +237,7 @@ namespace Branevan.Dialogs
 						badChecking = true;
 						break;
 				}
-				ud++;
+				attempts++;
 				if (!completed)
 					Thread.Sleep(2000);
 			}
@@ -282,10 +282,10 @@ namespace Branevan.Dialogs
 		{
 			ThreadData d = obj as ThreadData;
 			string res = "";
-			int ud = 0;
+			int attempts = 0;
 			bool completed = false;
 			bool badChecking = false;
-			while (!completed && ud < 5)
+			while (!completed && attempts < 5)
 			{
 				badChecking = false;
 				try
@@ -294,7 +294,7 @@ namespace Branevan.Dialogs
 					{
 						client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
 						String postData = "e={0}&a={1}".FormatWith(d.Email, d.Validation);
-						res = (String)client.UploadString(SERVER_CHECK_VALIDATION, "POST", postData);
+						res = client.UploadString(SERVER_CHECK_VALIDATION, "POST", postData);
 					}
 				}
 				catch (Exception e)
@@ -326,7 +326,7 @@ namespace Branevan.Dialogs
 						break;
 				}
 
-				ud++;
+				attempts++;
 				if (!completed)
 					Thread.Sleep(2000);
 			}
