@@ -186,13 +186,13 @@ namespace dorroTix
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
 
-            var q = new XElement(StringTable.Get(16406076));
-            q.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
+            var query = new XElement(StringTable.Get(16406076));
+            query.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
 
             var handle = VNManager.IndexHandleFromGuid(PeerUID);
-            q.Value = StringTable.Get(16406047) + handle + StringTable.Get(16406113);
+            query.Value = StringTable.Get(16406047) + handle + StringTable.Get(16406113);
 
-            return SendQuery(q, Callback, 0, 0);
+            return SendQuery(query, Callback, 0, 0);
         }
 
         public Guid Query(string QueryText, PeerQueryCompleted Callback = null, int page = 0, int pageLimit = 64)
@@ -213,11 +213,11 @@ namespace dorroTix
             }
 
 
-            var q = new XElement(StringTable.Get(16406076));
-            q.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
-            q.Value = QueryText;
+            var query = new XElement(StringTable.Get(16406076));
+            query.SetAttributeValue(StringTable.Get(16406068), getApplicationUID());
+            query.Value = QueryText;
 
-            return SendQuery(q, Callback, page, pageLimit);
+            return SendQuery(query, Callback, page, pageLimit);
         }
 
         private Guid SendQuery(XElement query, PeerQueryCompleted callback, int page, int pageLimit)
@@ -225,35 +225,35 @@ namespace dorroTix
             query.SetAttributeValue(StringTable.Get(16406136), page);
             query.SetAttributeValue(StringTable.Get(16406133), pageLimit);
 
-            var cPMsg = new CheckPointMessage();
-            cPMsg.Type = CheckPointMessage.CheckPointMessageType.QueryPeersRequest;
-            cPMsg.MeID = LocalPeer.UID;
-            cPMsg.Query = query;
+            var message = new CheckPointMessage();
+            message.Type = CheckPointMessage.CheckPointMessageType.QueryPeersRequest;
+            message.MeID = LocalPeer.UID;
+            message.Query = query;
 
-            var q = new PendingRequest();
-            q.PeerQueryCompleted = callback;
-            q.AvailableData = new List<Peer>();
-            q.TransactionUid = cPMsg.TransactionUid;
-            q.StartDateTime = DateTime.MinValue;
-            q.PartDataCurrent = page;
-            q.PartDataCount = pageLimit;
+            var request = new PendingRequest();
+            request.PeerQueryCompleted = callback;
+            request.AvailableData = new List<Peer>();
+            request.TransactionUid = message.TransactionUid;
+            request.StartDateTime = DateTime.MinValue;
+            request.PartDataCurrent = page;
+            request.PartDataCount = pageLimit;
 
-            this.pendingRequests.Add(q);
-            dispatcher.Send(cPMsg, alternateEndPoint, service, null, -1, false);
+            this.pendingRequests.Add(request);
+            dispatcher.Send(message, alternateEndPoint, service, null, -1, false);
 
             Helper.Delay(16500, () =>
             {
-                if (q.StartDateTime != DateTime.MinValue)
+                if (request.StartDateTime != DateTime.MinValue)
                 {
                     return;
                 }
 
-                q.Expired = true;
+                request.Expired = true;
                 Logger.WriteLogEntry(this, StringTable.Get(16405981));
             });
 
 
-            return q.TransactionUid;
+            return request.TransactionUid;
         }
 
         #region State Tracking
@@ -264,9 +264,9 @@ namespace dorroTix
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
-            var s = new List<Guid>();
-            s.Add(PeerUID);
-            return RegisterStateTracking(s);
+            var peers = new List<Guid>();
+            peers.Add(PeerUID);
+            return RegisterStateTracking(peers);
         }
 
         public Guid UnregisterStateTracking(Guid PeerUID)
@@ -275,9 +275,9 @@ namespace dorroTix
             {
                 throw SP2PEXCREG.exc(SP2PEXCREG.Code.CONNECTIONMANAGER_CAN_NOT_ACCESS_DISPOSED_OBJECT);
             }
-            var s = new List<Guid>();
-            s.Add(PeerUID);
-            return UnregisterStateTracking(s);
+            var peers = new List<Guid>();
+            peers.Add(PeerUID);
+            return UnregisterStateTracking(peers);
         }
 
         public Guid RegisterStateTracking(List<Guid> PeerUIDList)
@@ -288,12 +288,12 @@ namespace dorroTix
             }
             if (PeerUIDList != null && PeerUIDList.Count != 0)
             {
-                var s = new CheckPointMessage();
-                s.Type = CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack;
-                s.MeID = LocalPeer.UID;
-                s.PeerUIDS = PeerUIDList;
-                dispatcher.Send(s, alternateEndPoint, service, null, -1, false);
-                return s.TransactionUid;
+                var message = new CheckPointMessage();
+                message.Type = CheckPointMessage.CheckPointMessageType.RegisterPeerStateTrack;
+                message.MeID = LocalPeer.UID;
+                message.PeerUIDS = PeerUIDList;
+                dispatcher.Send(message, alternateEndPoint, service, null, -1, false);
+                return message.TransactionUid;
             }
             return Guid.Empty;
         }
@@ -307,12 +307,12 @@ namespace dorroTix
             if (PeerUIDList != null && PeerUIDList.Count != 0)
             {
 
-                var s = new CheckPointMessage();
-                s.Type = CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack;
-                s.MeID = LocalPeer.UID;
-                s.PeerUIDS = PeerUIDList;
-                dispatcher.Send(s, alternateEndPoint, service, null, -1, false);
-                return s.TransactionUid;
+                var message = new CheckPointMessage();
+                message.Type = CheckPointMessage.CheckPointMessageType.UnregisterPeerStateTrack;
+                message.MeID = LocalPeer.UID;
+                message.PeerUIDS = PeerUIDList;
+                dispatcher.Send(message, alternateEndPoint, service, null, -1, false);
+                return message.TransactionUid;
             }
             return Guid.Empty;
         }
