@@ -158,7 +158,7 @@ namespace dorroTix
                 aes.Crypt(Helper.CombineByteArrays(getProviderUID().ToByteArray(), getApplicationUID().ToByteArray()), encryptedSeed);
 
 
-                request.AccessSeed = string.Join("", encryptedSeed.Select(x => ((byte)x).ToString("X2")).ToArray());
+                request.AccessSeed = string.Join("", encryptedSeed.Select(x => x.ToString("X2")).ToArray());
             } else
             {
                 request.AccessSeed = string.Empty;
